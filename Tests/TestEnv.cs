@@ -1,0 +1,51 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DORMEVEL.Tests
+{
+    /// <summary>Where things are: the repository, the built programs and the stand-ins.</summary>
+    static class TestEnv
+    {
+        public static readonly string Repo = FindRepo();
+
+        static string FindRepo()
+        {
+            var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (d != null && !File.Exists(Path.Combine(d.FullName, "DORMEVEL.slnx"))) d = d.Parent;
+            return d?.FullName ?? throw new InvalidOperationException("repository not found");
+        }
+
+        public static string Bin(string part, string exe) => Path.Combine(Repo, part, "bin", "Debug", "net48", exe);
+
+        public static string NewFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "dormevel-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>Runs a .exe with mono in the given folder, with the stand-ins of stubs/ first on PATH.</summary>
+        public static int RunMono(string exe, string args, string workDir, int timeoutMs = 60000)
+        {
+            var psi = new ProcessStartInfo("mono", $"\"{exe}\" {args}")
+            {
+                WorkingDirectory = workDir,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            psi.EnvironmentVariables["PATH"] = Path.Combine(Repo, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+            using var p = Process.Start(psi);
+            p.OutputDataReceived += (s, e) => { };
+            p.ErrorDataReceived += (s, e) => { };
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            if (!p.WaitForExit(timeoutMs)) { p.Kill(); throw new TimeoutException(exe); }
+            return p.ExitCode;
+        }
+    }
+}
