@@ -8,7 +8,9 @@ ROOT="$PWD"
 dotnet build DORMEVEL.slnx -nologo -v q || exit 1
 
 export PATH="$ROOT/stubs:$PATH"
-mkdir -p work
+# A fresh shared working folder, with the art the program loads from its Windows path.
+rm -rf work && mkdir work
+cp 002_DORMEVELWinForms/icon.png 'work/C:\ProgramData\SecureNxG\Icon\icon.png'
 
 # A display for the windows.
 if [ -z "${DISPLAY:-}" ]; then

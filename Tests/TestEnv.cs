@@ -5,12 +5,25 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class ModuleInitializerAttribute : Attribute { }
+}
+
 namespace DORMEVEL.Tests
 {
     /// <summary>Where things are: the repository, the built programs and the stand-ins.</summary>
     static class TestEnv
     {
         public static readonly string Repo = FindRepo();
+
+        /// <summary>
+        /// The runner moves into the test assembly's folder; the program's Windows paths are names
+        /// in the shared working folder, so the tests run from there as the programs do.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void EnterWorkingFolder() => Environment.CurrentDirectory = Path.Combine(Repo, "work");
 
         static string FindRepo()
         {

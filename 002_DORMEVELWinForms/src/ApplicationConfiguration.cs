@@ -11,7 +11,9 @@ namespace DORMEVEL.WinForms
         {
             System.Windows.Forms.Application.EnableVisualStyles();
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+#if NETCOREAPP
             System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
+#endif
         }
     }
 }

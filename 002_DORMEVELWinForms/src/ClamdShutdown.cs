@@ -139,7 +139,7 @@ namespace DORMEVEL.WinForms
                         continue;
 
                     // Kill(true) also ends the process's child processes.
-                    proc.Kill(true);
+                    proc.Kill();
                     proc.WaitForExit(2000);
                 }
                 catch

@@ -166,7 +166,7 @@ public static class FeatureSettingsManager
             }
 
             // Grant read access to Users group on this directory and its children to avoid reads failing under ProgramData
-            if (OperatingSystem.IsWindows())
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                 var dirInfo = new DirectoryInfo(path);
                 var dirSecurity = dirInfo.GetAccessControl();

@@ -115,9 +115,9 @@ public static class InternetOptionsManager
             if (parts.Length < 2) return;
 
             // Base domain = last two parts (e.g., youtube.com)
-            string baseDomain = $"{parts[^2]}.{parts[^1]}";
+            string baseDomain = $"{parts[parts.Length - 2]}.{parts[parts.Length - 1]}";
             // Subdomain = everything before base, may be empty
-            string subDomain = string.Join('.', parts[..^2]);
+            string subDomain = string.Join(".", parts.Take(parts.Length - 2));
 
             var baseKey = root.OpenSubKey(baseDomain, true) ?? root.CreateSubKey(baseDomain);
 
@@ -154,8 +154,8 @@ public static class InternetOptionsManager
             var parts = domain.Split('.');
             if (parts.Length < 2) return;
 
-            string baseDomain = $"{parts[^2]}.{parts[^1]}";
-            string subDomain = string.Join('.', parts[..^2]);
+            string baseDomain = $"{parts[parts.Length - 2]}.{parts[parts.Length - 1]}";
+            string subDomain = string.Join(".", parts.Take(parts.Length - 2));
 
             var baseKey = root.OpenSubKey(baseDomain, true) ?? root.CreateSubKey(baseDomain);
 
@@ -186,8 +186,8 @@ public static class InternetOptionsManager
             var parts = domain.Split('.');
             if (parts.Length < 2) return;
 
-            string baseDomain = $"{parts[^2]}.{parts[^1]}";
-            string subDomain = string.Join('.', parts[..^2]);
+            string baseDomain = $"{parts[parts.Length - 2]}.{parts[parts.Length - 1]}";
+            string subDomain = string.Join(".", parts.Take(parts.Length - 2));
 
             var baseKey = root.OpenSubKey(baseDomain, true);
             if (baseKey == null) return;
@@ -252,7 +252,7 @@ public static class InternetOptionsManager
             }
 
             var keyToDelete = parts.Last();      // "com"
-            var parentPath = parts.SkipLast(1).ToArray();  // ["music", "youtube"]
+            var parentPath = parts.Take(parts.Length - 1).ToArray();  // ["music", "youtube"]
 
             // Navigate to parent one more time
             var parent = root;
@@ -269,7 +269,7 @@ public static class InternetOptionsManager
             catch { }
 
             // Cleanup upward if now empty
-            CleanupEmptyKeys(root, parentPath.Reverse().ToArray());
+            CleanupEmptyKeys(root, Enumerable.Reverse(parentPath).ToArray());
         }
     }
 

@@ -618,7 +618,7 @@ namespace DORMEVEL.WinForms
                     }
 
                     // Start the process
-                    await ClamdShutdown.CloseEarlierInstancesAsync(clamdPath, confPath, waitMs: 3000);
+                    await ClamdShutdown.CloseEarlierInstancesAsync(clamdPath, confPath, graceMs: 3000);
                     _clamd = await StartClamdAsync(clamdPath, confPath);
                     AppendLog("✅ clamd started successfully.");
                     await Task.Delay(2000);
@@ -763,7 +763,7 @@ namespace DORMEVEL.WinForms
                             return;
                         }
 
-                        await File.WriteAllBytesAsync(
+                        File.WriteAllBytes(
                             zipPath,
                             data
                         );
@@ -2183,7 +2183,7 @@ namespace DORMEVEL.WinForms
         private async void btnStartClamd_Click(object sender, EventArgs e)
         {
             // Close any stray/earlier instance so only one listener binds to :3310
-            await ClamdShutdown.CloseEarlierInstancesAsync( @"C:\Program Files\ClamAV\clamd.exe", @"C:\ProgramData\Eltavik\SEM\clam.conf", waitMs: 4000);
+            await ClamdShutdown.CloseEarlierInstancesAsync( @"C:\Program Files\ClamAV\clamd.exe", @"C:\ProgramData\Eltavik\SEM\clam.conf", graceMs: 4000);
             try
             {
                 _clamd = await StartClamdAsync(@"C:\Program Files\ClamAV\clamd.exe", @"C:\ProgramData\Eltavik\SEM\clam.conf");
@@ -2332,7 +2332,7 @@ namespace DORMEVEL.WinForms
             {
                 if (_clamd != null && !_clamd.HasExited)
                 {
-                    _clamd.Kill(entireProcessTree: true);
+                    _clamd.Kill();
                     _clamd.WaitForExit(2000);
                 }
             }

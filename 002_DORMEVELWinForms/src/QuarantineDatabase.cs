@@ -111,7 +111,7 @@ public static class QuarantineDatabase
 
                         // Move first and delete the row after. If the move throws, the entry stays
                         // and is tried again on the next run.
-                        File.Move(item.Location, item.OriginalLocation, overwrite: true);
+                        File.Copy(item.Location, item.OriginalLocation, true); File.Delete(item.Location);
                         // Deletes by OriginalLocation, so every row sharing that original path
                         // goes, not only this one.
                         DeleteItem(item.OriginalLocation);

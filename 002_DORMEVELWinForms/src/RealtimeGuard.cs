@@ -225,10 +225,10 @@ namespace DORMEVEL.WinForms
             {
                 // Entries are checked every 250 ms. With a 600 ms Debounce, a file is queued
                 // between 600 and about 850 ms after its first event.
-                var ticker = new PeriodicTimer(TimeSpan.FromMilliseconds(250));
+                var ticker = TimeSpan.FromMilliseconds(250);
                 try
                 {
-                    while (await ticker.WaitForNextTickAsync(_cts!.Token))
+                    while (await Task.Delay(ticker, _cts!.Token).ContinueWith(t => !t.IsCanceled))
                     {
                         // While paused, pending entries stay in the map and are flushed after
                         // Resume.
@@ -677,8 +677,8 @@ namespace DORMEVEL.WinForms
             {
                 using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
                 using var sha = SHA256.Create();
-                var hash = await sha.ComputeHashAsync(fs, ct);
-                return Convert.ToHexString(hash);
+                var hash = sha.ComputeHash(fs);
+                return BitConverter.ToString(hash).Replace("-", "");
             }
             catch { return null; }
         }
@@ -691,21 +691,21 @@ namespace DORMEVEL.WinForms
                 tcp.ReceiveTimeout = ClamdTimeoutMs;
                 tcp.SendTimeout = ClamdTimeoutMs;
 
-                await tcp.ConnectAsync(ClamdHost, ClamdPort, ct);
+                await tcp.ConnectAsync(ClamdHost, ClamdPort);
 
                 using var s = tcp.GetStream();
 
                 // The "z" prefix is clamd's null-terminated command form. The reply is
                 // null-terminated too, which is why "\0" is stripped below.
                 byte[] cmd = Encoding.ASCII.GetBytes("zINSTREAM\0");
-                await s.WriteAsync(cmd, ct);
+                await s.WriteAsync(cmd, 0, cmd.Length, ct);
 
                 byte[] lenBuf = new byte[4];
                 var buf = new byte[128 * 1024];
 
                 using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
                 int n;
-                while ((n = await fs.ReadAsync(buf, ct)) > 0)
+                while ((n = await fs.ReadAsync(buf, 0, buf.Length, ct)) > 0)
                 {
                     // Each chunk is preceded by its length as a 4-byte big-endian integer. A full
                     // 128 KiB chunk, n = 131072, is sent as 00 02 00 00.
@@ -713,17 +713,17 @@ namespace DORMEVEL.WinForms
                     lenBuf[1] = (byte)((n >> 16) & 0xFF);
                     lenBuf[2] = (byte)((n >> 8) & 0xFF);
                     lenBuf[3] = (byte)(n & 0xFF);
-                    await s.WriteAsync(lenBuf, ct);
-                    await s.WriteAsync(buf.AsMemory(0, n), ct);
+                    await s.WriteAsync(lenBuf, 0, 4, ct);
+                    await s.WriteAsync(buf, 0, n, ct);
                 }
 
                 // A zero-length chunk marks the end of the stream and makes clamd reply.
-                await s.WriteAsync(new byte[4], ct);
+                await s.WriteAsync(new byte[4], 0, 4, ct);
                 await s.FlushAsync(ct);
 
                 var resp = new byte[4096];
                 // The reply is taken from a single read of up to 4096 bytes.
-                int r = await s.ReadAsync(resp, ct);
+                int r = await s.ReadAsync(resp, 0, resp.Length, ct);
                 var msg = r > 0 ? Encoding.UTF8.GetString(resp, 0, r).Replace("\0", "").Trim() : "";
 
                 // Order matters: a reply containing "OK" is returned as clean before "FOUND" is
@@ -734,8 +734,8 @@ namespace DORMEVEL.WinForms
                 if (msg.Contains("FOUND", StringComparison.OrdinalIgnoreCase))
                 {
                     // "stream: Eicar-Test-Signature FOUND" becomes "Eicar-Test-Signature".
-                    var sig = msg.Replace("stream:", "", StringComparison.OrdinalIgnoreCase)
-                                 .Replace("FOUND", "", StringComparison.OrdinalIgnoreCase)
+                    var sig = msg.Replace("stream:", "")
+                                 .Replace("FOUND", "")
                                  .Trim();
                     return (Verdict.Infected, sig);
                 }
@@ -766,7 +766,7 @@ namespace DORMEVEL.WinForms
                               DateTime.UtcNow.ToString("yyyyMMdd_HHmmssfff_") + Path.GetFileName(path));
                 // The UTC timestamp prefix down to milliseconds keeps repeated detections of the
                 // same name apart. Overwrite is allowed if a name still collides.
-                File.Move(path, dest, true);
+                File.Copy(path, dest, true); File.Delete(path);
 
                 var item = new QuarantineItem
                 {

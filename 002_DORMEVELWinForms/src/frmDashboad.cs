@@ -125,7 +125,7 @@ namespace DORMEVEL.WinForms
         {
             // Earlier copies are closed before a new one is started, so only the process started
             // below remains.
-            await ClamdShutdown.CloseEarlierInstancesAsync(clamdExe: @"C:\Program Files\ClamAV\bradaro.exe", confPath: @"C:\ProgramData\Eltavik\SEM\clamd.conf", gracefulMs: 4000);
+            await ClamdShutdown.CloseEarlierInstancesAsync(clamdPath: @"C:\Program Files\ClamAV\bradaro.exe", clamdConfPath: @"C:\ProgramData\Eltavik\SEM\clamd.conf", graceMs: 4000);
 
             try
             {

@@ -332,7 +332,7 @@ namespace DORMEVEL.WinForms
 
             // IgnoreInaccessible skips folders that deny listing instead of failing the whole
             // enumeration.
-            var enumOptions = new EnumerationOptions { IgnoreInaccessible = true, RecurseSubdirectories = true, ReturnSpecialDirectories = false };
+            var enumOptions = SearchOption.AllDirectories;
             string[] files;
             try
             {

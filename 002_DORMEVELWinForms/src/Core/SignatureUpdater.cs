@@ -104,8 +104,8 @@ namespace DORMEVEL.WinForms.Core
 
                 // FileMode.Create truncates any existing file; FileShare.Read lets readers open it
                 // during the write.
-                await using var fs = File.Open(dest, FileMode.Create, FileAccess.Write, FileShare.Read);
-                await resp.Content.CopyToAsync(fs, ct);
+                using var fs = File.Open(dest, FileMode.Create, FileAccess.Write, FileShare.Read);
+                await resp.Content.CopyToAsync(fs);
 
                 downloaded.Add(dest);
             }
@@ -114,7 +114,7 @@ namespace DORMEVEL.WinForms.Core
             var marker = Path.Combine(_dbDir, "VERSION.txt");
             // Format "u" gives sortable UTC text shaped like yyyy-MM-dd HH:mm:ssZ.
             var when = DateTimeOffset.UtcNow.ToString("u");
-            await File.WriteAllTextAsync(marker, $"UpdatedUTC: {when}\nSource: direct\n", ct);
+            File.WriteAllText(marker, $"UpdatedUTC: {when}\nSource: direct\n");
 
             return downloaded;
         }

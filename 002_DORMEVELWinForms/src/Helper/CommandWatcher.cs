@@ -1,7 +1,6 @@
 namespace DORMEVEL.WinForms.Helper
 {
     using Newtonsoft.Json;
-    using IxvaNex;
     using System;
     using System.IO;
     using System.Net.Http;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using IxvaNex;
 
 namespace DORMEVEL.WinForms.Helper
 {

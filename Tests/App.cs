@@ -1,0 +1,29 @@
+using System;
+using System.IO;
+using DORMEVEL.WinForms;
+
+namespace DORMEVEL.Tests
+{
+    /// <summary>
+    /// The desktop program as Program.Main joins it after activation: the quarantine table, then one
+    /// MainForm shown, shared by the tests that run behind the licence check.
+    /// </summary>
+    static class App
+    {
+        static MainForm _main;
+
+        public static MainForm Main
+        {
+            get
+            {
+                if (_main == null)
+                {
+                    QuarantineDatabase.Initialize();
+                    _main = Ui.Run(() => { var f = new MainForm(); f.Show(); return f; });
+                    Ui.Until(() => MainForm.Instance == _main, "the main window to load");
+                }
+                return _main;
+            }
+        }
+    }
+}
