@@ -1,36 +1,47 @@
 #!/bin/bash
-# Builds everything, starts what the tests need, runs the tests from the shared working folder ./work
-# and prints "N passed, N failed".
+# Builds everything, starts what the tests need (Xvfb, clamd), runs the tests from the shared working
+# folder ./work and prints "N passed, N failed".
 set -u
 cd "$(dirname "$0")"
 ROOT="$PWD"
+RUNNER=~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 
 dotnet build DORMEVEL.slnx -nologo -v q || exit 1
 
 export PATH="$ROOT/stubs:$PATH"
 # A fresh shared working folder, with the art the program loads from its Windows path.
-rm -rf work && mkdir work
+rm -rf work && mkdir -p work/home
 cp 002_DORMEVELWinForms/icon.png 'work/C:\ProgramData\SecureNxG\Icon\icon.png'
+# The programs' user folders (Desktop, Documents, the Mono registry) live in the working folder too.
+export HOME="$ROOT/work/home" TMPDIR="$ROOT/work/tmp"
+mkdir -p "$TMPDIR"
+
+PIDS=()
+cleanup() { for p in "${PIDS[@]}"; do kill "$p" 2>/dev/null; done; pkill -f "clamd -c $ROOT/work/clamd.conf" 2>/dev/null; }
+trap cleanup EXIT
 
 # A display for the windows.
 if [ -z "${DISPLAY:-}" ]; then
     Xvfb :99 -screen 0 1280x800x24 >/dev/null 2>&1 &
-    XVFB=$!
+    PIDS+=($!)
     export DISPLAY=:99
-    sleep 1
 fi
 
+# clamd with the project's config and test signatures; started again if the program stops it.
+{ cat Tests/data/clamd.conf; echo "DatabaseDirectory $ROOT/Tests/data/clamav"; } > work/clamd.conf
+(while true; do clamd -c "$ROOT/work/clamd.conf" >/dev/null 2>&1; sleep 1; done) &
+PIDS+=($!)
+for _ in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/3311) 2>/dev/null && break; sleep 1; done
+
 cd work
-mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe \
-    "$ROOT/Tests/bin/Debug/net48/DORMEVEL.Tests.dll" -noshadow | tee "$ROOT/work/xunit.out"
+mono "$RUNNER" "$ROOT/Tests/bin/Debug/net48/DORMEVEL.Tests.dll" -noshadow ${XUNIT_ARGS:-} | tee "$ROOT/work/xunit.out"
 status=${PIPESTATUS[0]}
 
-[ -n "${XVFB:-}" ] && kill "$XVFB" 2>/dev/null
 summary=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" "$ROOT/work/xunit.out" | tail -1)
+if [ -z "$summary" ]; then echo "Tests: 0 passed, 1 failed"; exit 1; fi
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$summary")
 errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$summary")
 failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$summary")
 skipped=$(sed -E 's/.*Skipped: ([0-9]+).*/\1/' <<<"$summary")
-if [ -z "$summary" ]; then echo "Tests: 0 passed, 1 failed"; exit 1; fi
 echo "Tests: $((total - failed - skipped)) passed, $((failed + errors)) failed"
 exit $status

@@ -32,6 +32,18 @@ namespace DORMEVEL.Tests
             return d?.FullName ?? throw new InvalidOperationException("repository not found");
         }
 
+        /// <summary>The public EICAR test string; Tests/data/clamav/test.hdb names it Eicar-Test-Signature.</summary>
+        public const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
+        public const string EicarSignature = "Eicar-Test-Signature.UNOFFICIAL";
+
+        /// <summary>A new folder inside the working folder.</summary>
+        public static string WorkFolder(string name)
+        {
+            string dir = Path.Combine(Environment.CurrentDirectory, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
         public static string Bin(string part, string exe) => Path.Combine(Repo, part, "bin", "Debug", "net48", exe);
 
         public static string NewFolder()

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -8,13 +9,14 @@ namespace DORMEVEL.Tests
 {
     /// <summary>
     /// One UI thread with a message loop for every window of the test run, as the program has one.
-    /// Message boxes the code shows are closed and their texts kept in Dialogs.
+    /// Message boxes the code shows are answered (Yes, else OK) and their texts kept in Dialogs.
     /// </summary>
     static class Ui
     {
         static Form _host;
         public static readonly List<string> Dialogs = new List<string>();
         public static readonly List<Exception> Errors = new List<Exception>();
+        const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
         static Ui()
         {
@@ -26,7 +28,7 @@ namespace DORMEVEL.Tests
                 host = new Form { ShowInTaskbar = false };
                 _ = host.Handle;
                 var closer = new System.Windows.Forms.Timer { Interval = 100 };
-                closer.Tick += (s, e) => CloseMessageBoxes();
+                closer.Tick += (s, e) => AnswerMessageBoxes();
                 closer.Start();
                 ready.Set();
                 Application.Run();
@@ -39,6 +41,8 @@ namespace DORMEVEL.Tests
 
         public static T Run<T>(Func<T> f) => (T)_host.Invoke(f);
         public static void Run(Action a) => _host.Invoke(a);
+        /// <summary>For actions that open a modal dialog: runs them without waiting.</summary>
+        public static void Post(Action a) => _host.BeginInvoke(a);
 
         /// <summary>Waits until the condition, checked on the UI thread, holds.</summary>
         public static void Until(Func<bool> condition, string what, int timeoutMs = 30000)
@@ -54,19 +58,52 @@ namespace DORMEVEL.Tests
         public static T Find<T>(Control root, string name) where T : Control =>
             (T)root.Controls.Find(name, true).First();
 
-        static void CloseMessageBoxes()
+        public static IEnumerable<Control> All(Control root) =>
+            root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        /// <summary>A user's click: the control's MouseClick and Click events.</summary>
+        public static void Click(Control c)
+        {
+            typeof(Control).GetMethod("OnMouseClick", Any).Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 1, 1, 0) });
+            c.GetType().GetMethod("OnClick", Any).Invoke(c, new object[] { EventArgs.Empty });
+        }
+
+        /// <summary>Waits for an open window of type T (a dialog the code shows).</summary>
+        public static T WaitForForm<T>(Func<T, bool> match = null) where T : Form
+        {
+            T form = null;
+            Until(() => (form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (match == null || match(f)))) != null, typeof(T).Name);
+            return form;
+        }
+
+        /// <summary>Answers the open file dialog with a path, as a user typing it and pressing Open.</summary>
+        public static void ChooseFile(string path)
+        {
+            var form = WaitForForm<Form>(f => f.GetType().Name == "DialogForm");
+            Run(() =>
+            {
+                var dialog = form.GetType().GetField("owner", Any).GetValue(form);
+                ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", Any).GetValue(dialog)).Text = path;
+                ((Button)typeof(FileDialog).GetField("openSaveButton", Any).GetValue(dialog)).PerformClick();
+            });
+        }
+
+        static void AnswerMessageBoxes()
         {
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
             {
-                if (f.GetType().FullName.Contains("MessageBox"))
-                {
-                    lock (Dialogs) Dialogs.Add(f.Text + ": " + string.Join(" ", Texts(f)));
-                    f.Close();
-                }
+                if (f.GetType().FullName != "System.Windows.Forms.MessageBox+MessageBoxForm" || !f.Visible) continue;
+                lock (Dialogs) Dialogs.Add(f.Text + ": " + f.GetType().GetField("msgbox_text", Any).GetValue(f));
+                var buttons = (Button[])f.GetType().GetField("buttons", Any).GetValue(f);
+                var answer = buttons?.FirstOrDefault(b => b != null && b.Text.Replace("&", "") == "Yes")
+                          ?? buttons?.FirstOrDefault(b => b != null && b.Text.Replace("&", "") == "OK");
+                if (answer != null) answer.PerformClick(); else f.Close();
             }
         }
 
-        static IEnumerable<string> Texts(Control c) =>
-            new[] { c.Text }.Concat(c.Controls.Cast<Control>().SelectMany(Texts)).Where(t => !string.IsNullOrEmpty(t));
+        public static bool Shown(string text)
+        {
+            lock (Dialogs) return Dialogs.Any(d => d.Contains(text));
+        }
     }
 }

@@ -431,7 +431,7 @@ namespace DORMEVEL.WinForms
 
             try
             {
-                var doc = System.Xml.Linq.XDocument.Load(_exclusionXmlPath);
+                var doc = System.Xml.Linq.XDocument.Parse(File.ReadAllText(_exclusionXmlPath));
                 var root = doc.Root;
                 if (root != null)
                 {

@@ -134,7 +134,7 @@ namespace DORMEVEL.WinForms
                         // saved and applied.
                         try
                         {
-                            Directory.CreateDirectory(Path.GetDirectoryName(pausePath));
+                            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(pausePath)));
                             File.WriteAllText(pausePath, expiry);
                         }
                         catch { }
@@ -179,7 +179,7 @@ namespace DORMEVEL.WinForms
             // With no file, the list starts empty. Entries that lack a Path attribute are skipped.
             if (!File.Exists(xmlFilePath)) return;
 
-            XDocument doc = XDocument.Load(xmlFilePath);
+            XDocument doc = XDocument.Parse(File.ReadAllText(xmlFilePath));
             foreach (var file in doc.Root.Elements("File"))
             {
                 string filePath = file.Attribute("Path")?.Value;
@@ -203,7 +203,7 @@ namespace DORMEVEL.WinForms
 
             XDocument doc;
             if (File.Exists(xmlFilePath))
-                doc = XDocument.Load(xmlFilePath);
+                doc = XDocument.Parse(File.ReadAllText(xmlFilePath));
             else
                 doc = new XDocument(new XElement("ExcludedFiles"));
 
@@ -297,7 +297,7 @@ namespace DORMEVEL.WinForms
             // removed.
             if (!File.Exists(xmlFilePath)) return;
 
-            XDocument doc = XDocument.Load(xmlFilePath);
+            XDocument doc = XDocument.Parse(File.ReadAllText(xmlFilePath));
             var match = doc.Root.Elements("File")
                                 .FirstOrDefault(x => (string)x.Attribute("Path") == filePath);
 

@@ -9,7 +9,7 @@ namespace DORMEVEL.WinForms.Core
 {
     /// <summary>
     /// Talks to clamd over TCP with its null-terminated ("z") commands, one connection per command.
-    /// Files are sent with INSTREAM, so clamd needs no access to the path itself.
+    /// Files are scanned in place by their full path.
     /// </summary>
     public class ClamAvClient
     {
@@ -23,33 +23,30 @@ namespace DORMEVEL.WinForms.Core
         }
 
         /// <summary>
-        /// "stream: Name FOUND" gives (true, "Name"), "stream: OK" gives (false, null); any other
-        /// reply, such as "... ERROR", throws, so an error is never taken for a clean file.
+        /// "path: Name FOUND" gives (true, "Name"), "path: OK" gives (false, null); any other
+        /// reply, such as "path: ... ERROR", throws, so an error is never taken for a clean file.
         /// </summary>
         public async Task<(bool infected, string signature)> ScanAndParseAsync(string path)
         {
-            string reply;
-            using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                reply = await SendAsync("INSTREAM", fs, CancellationToken.None);
-
-            string body = reply.StartsWith("stream:") ? reply.Substring(7).Trim() : reply;
-            if (body.EndsWith(" FOUND"))
-                return (true, body.Substring(0, body.Length - 6).Trim());
-            if (body == "OK")
+            string reply = await SendAsync("SCAN " + Path.GetFullPath(path), CancellationToken.None);
+            string verdict = reply.Substring(reply.LastIndexOf(": ") + 2);
+            if (verdict.EndsWith(" FOUND"))
+                return (true, verdict.Substring(0, verdict.Length - 6));
+            if (verdict == "OK")
                 return (false, null);
             throw new InvalidOperationException("clamd: " + reply);
         }
 
         public async Task<(string version, string stats)> GetVersionInfoAsync()
         {
-            string version = await SendAsync("VERSION", null, CancellationToken.None);
-            string stats = await SendAsync("STATS", null, CancellationToken.None);
+            string version = await SendAsync("VERSION", CancellationToken.None);
+            string stats = await SendAsync("STATS", CancellationToken.None);
             return (version, stats);
         }
 
-        public Task<string> ReloadAsync(CancellationToken ct) => SendAsync("RELOAD", null, ct);
+        public Task<string> ReloadAsync(CancellationToken ct) => SendAsync("RELOAD", ct);
 
-        private async Task<string> SendAsync(string command, Stream data, CancellationToken ct)
+        private async Task<string> SendAsync(string command, CancellationToken ct)
         {
             using (var tcp = new TcpClient())
             {
@@ -57,23 +54,8 @@ namespace DORMEVEL.WinForms.Core
                 using (var s = tcp.GetStream())
                 using (ct.Register(() => tcp.Close()))
                 {
-                    byte[] cmd = Encoding.ASCII.GetBytes("z" + command + "\0");
+                    byte[] cmd = Encoding.UTF8.GetBytes("z" + command + "\0");
                     await s.WriteAsync(cmd, 0, cmd.Length, ct);
-
-                    if (data != null)
-                    {
-                        // Each chunk goes with its length as a 4-byte big-endian integer; a zero
-                        // length ends the stream.
-                        var buf = new byte[64 * 1024];
-                        int n;
-                        while ((n = await data.ReadAsync(buf, 0, buf.Length, ct)) > 0)
-                        {
-                            byte[] len = { (byte)(n >> 24), (byte)(n >> 16), (byte)(n >> 8), (byte)n };
-                            await s.WriteAsync(len, 0, 4, ct);
-                            await s.WriteAsync(buf, 0, n, ct);
-                        }
-                        await s.WriteAsync(new byte[4], 0, 4, ct);
-                    }
 
                     var reply = new MemoryStream();
                     await s.CopyToAsync(reply, 4096, ct);

@@ -1,0 +1,66 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using DORMEVEL.WinForms;
+using Xunit;
+
+namespace DORMEVEL.Tests
+{
+    public class QuarantineTests
+    {
+        const string QuarantineXml = @"C:\ProgramData\EltavikAV\QuarantineItems.xml";
+
+        [Fact]
+        public void Quarantine_page_lists_shows_info_restores_and_deletes_items()
+        {
+            var main = App.Main;
+            string dir = TestEnv.WorkFolder("found");
+            string keep = Path.Combine(dir, "keep.doc"), drop = Path.Combine(dir, "drop.doc");
+            File.WriteAllText(keep, "a trusted document");
+            File.WriteAllText(drop, "a bad document");
+            var guard = new RealtimeGuard();
+            string keepQ = guard.TryQuarantine(keep, "Doc.Test.Keep");
+            string dropQ = guard.TryQuarantine(drop, "Doc.Test.Drop");
+            Assert.False(File.Exists(keep));
+
+            Ui.Run(() => Ui.Click(Ui.All(main).First(c => c.Tag as string == "Quarantined Items" && c.GetType().Name == "RoundButton")));
+            var page = Ui.Run(() => Ui.All(main).OfType<frmQuarantine>().Single());
+            var grid = Ui.Run(() => Ui.All(page).OfType<DataGridView>().Single());
+            Ui.Until(() => Rows(grid).Contains(keep) && Rows(grid).Contains(drop), "both items listed");
+
+            Ui.Run(() => CellClick(grid, Rows(grid).IndexOf(keep), grid.ColumnCount - 1));
+            Assert.Contains("Threat: Doc.Test.Keep", Ui.Run(() => Ui.All(page).OfType<Label>().Where(l => l.Visible).Select(l => l.Text).FirstOrDefault(t => t.StartsWith("Threat:"))));
+
+            Ui.Run(() => { Select(grid, keep); ((Button)Ui.All(page).First(c => c.Text == "Restore File")).PerformClick(); });
+            Assert.Equal("a trusted document", File.ReadAllText(keep));
+            Assert.False(File.Exists(keepQ));
+
+            Ui.Run(() => { Select(grid, drop); ((Button)Ui.All(page).First(c => c.Text == "Delete Permanent")).PerformClick(); });
+            Assert.True(Ui.Shown("Delete 'drop.doc' permanently?"));
+            Assert.False(File.Exists(dropQ));
+            Assert.False(File.Exists(drop));
+
+            var left = QuarantineDatabase.GetAllItems().Select(i => i.OriginalLocation).ToList();
+            Assert.DoesNotContain(keep, left);
+            Assert.DoesNotContain(drop, left);
+            Assert.DoesNotContain(dir, File.ReadAllText(QuarantineXml));
+            Assert.DoesNotContain(keep, Ui.Run(() => Rows(grid)));
+        }
+
+        static System.Collections.Generic.List<string> Rows(DataGridView grid) =>
+            grid.Rows.Cast<DataGridViewRow>().Select(r => ((QuarantineItem)r.DataBoundItem).OriginalLocation).ToList();
+
+        static void Select(DataGridView grid, string original)
+        {
+            int row = Rows(grid).IndexOf(original);
+            grid.CurrentCell = grid.Rows[row].Cells[0];
+            CellClick(grid, row, 0);
+        }
+
+        static void CellClick(DataGridView grid, int row, int column) =>
+            typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(grid, new object[] { new DataGridViewCellEventArgs(column, row) });
+    }
+}
