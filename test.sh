@@ -13,11 +13,18 @@ export PATH="$ROOT/stubs:$PATH"
 rm -rf work && mkdir -p work/home
 cp 002_DORMEVELWinForms/icon.png 'work/C:\ProgramData\SecureNxG\Icon\icon.png'
 # The programs' user folders (Desktop, Documents, the Mono registry) live in the working folder too.
-export HOME="$ROOT/work/home" TMPDIR="$ROOT/work/tmp"
+export HOME="$ROOT/work/home" TMPDIR="$ROOT/work/tmp" MONO_REGISTRY_PATH="$ROOT/work/registry"
 mkdir -p "$TMPDIR"
+# Mono's registry holds only what is written to it: the USB storage driver's key, as every Windows has it.
+USBSTOR="$MONO_REGISTRY_PATH/LocalMachine/system/currentcontrolset/services/usbstor"
+mkdir -p "$USBSTOR" && printf '<values>\n<value name="Start"\ntype="int">3</value>\n</values>\n' > "$USBSTOR/values.xml"
 
 PIDS=()
-cleanup() { for p in "${PIDS[@]}"; do kill "$p" 2>/dev/null; done; pkill -f "clamd -c $ROOT/work/clamd.conf" 2>/dev/null; }
+cleanup() {
+    [ -f "$ROOT/work/SecureNxGService.lock" ] && kill "$(cat "$ROOT/work/SecureNxGService.lock")" 2>/dev/null
+    for p in "${PIDS[@]}"; do kill "$p" 2>/dev/null; done
+    pkill -f "clamd -c $ROOT/work/clamd.conf" 2>/dev/null
+}
 trap cleanup EXIT
 
 # A display for the windows.
@@ -32,6 +39,9 @@ fi
 (while true; do clamd -c "$ROOT/work/clamd.conf" >/dev/null 2>&1; sleep 1; done) &
 PIDS+=($!)
 for _ in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/3311) 2>/dev/null && break; sleep 1; done
+
+# The service, run by mono-service from the shared working folder under the name the updater stops and starts.
+mono-service -d:"$ROOT/work" -l:"$ROOT/work/SecureNxGService.lock" "$ROOT/001_DORMEVELServiceWrapper/bin/Debug/net48/DORMEVEL.ServiceWrapper.exe"
 
 cd work
 mono "$RUNNER" "$ROOT/Tests/bin/Debug/net48/DORMEVEL.Tests.dll" -noshadow ${XUNIT_ARGS:-} | tee "$ROOT/work/xunit.out"

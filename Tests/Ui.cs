@@ -16,6 +16,8 @@ namespace DORMEVEL.Tests
         static Form _host;
         public static readonly List<string> Dialogs = new List<string>();
         public static readonly List<Exception> Errors = new List<Exception>();
+        /// <summary>The button pressed on the program's own message dialogs (DynamicMessageBox).</summary>
+        public static string DynamicAnswer = "OK";
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
         static Ui()
@@ -76,13 +78,20 @@ namespace DORMEVEL.Tests
             return form;
         }
 
-        /// <summary>Answers the open file dialog with a path, as a user typing it and pressing Open.</summary>
+        /// <summary>Answers the open file or folder dialog with a path, as a user choosing it and pressing OK.</summary>
         public static void ChooseFile(string path)
         {
             var form = WaitForForm<Form>(f => f.GetType().Name == "DialogForm");
+            Thread.Sleep(1000); // Mono's file view fills itself on a thread; closing before that hangs the dialog
             Run(() =>
             {
                 var dialog = form.GetType().GetField("owner", Any).GetValue(form);
+                if (dialog is FolderBrowserDialog folders)
+                {
+                    folders.SelectedPath = path;
+                    ((Button)typeof(FolderBrowserDialog).GetField("okButton", Any).GetValue(folders)).PerformClick();
+                    return;
+                }
                 ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", Any).GetValue(dialog)).Text = path;
                 ((Button)typeof(FileDialog).GetField("openSaveButton", Any).GetValue(dialog)).PerformClick();
             });
@@ -92,6 +101,14 @@ namespace DORMEVEL.Tests
         {
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
             {
+                if (f is EltavikAV.Win.DynamicMessageBox box && f.Visible)
+                {
+                    var button = All(box).OfType<Button>().FirstOrDefault(b => b.Text == DynamicAnswer || b.Text == "OK");
+                    if (button == null) continue;
+                    lock (Dialogs) Dialogs.Add(box.Text + ": " + string.Join(" ", All(box).OfType<Label>().Select(l => l.Text)));
+                    button.PerformClick();
+                    continue;
+                }
                 if (f.GetType().FullName != "System.Windows.Forms.MessageBox+MessageBoxForm" || !f.Visible) continue;
                 lock (Dialogs) Dialogs.Add(f.Text + ": " + f.GetType().GetField("msgbox_text", Any).GetValue(f));
                 var buttons = (Button[])f.GetType().GetField("buttons", Any).GetValue(f);

@@ -1,0 +1,145 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using DORMEVEL.WinForms;
+using Xunit;
+
+namespace DORMEVEL.Tests
+{
+    /// <summary>Scans as the user runs them: the scan page, the service, clamd and back.</summary>
+    public class ScanTests
+    {
+        static frmScan Start(string button)
+        {
+            var main = App.Main;
+            lock (Ui.Dialogs) Ui.Dialogs.Clear();
+            var dashboard = Ui.Run(() => { var d = main.GetScanDashboardPage(); main.PageCall(d); d.ShowSelectors(); return d; });
+            Ui.Run(() => ((Button)Ui.All(dashboard).First(c => c.Text == button)).PerformClick());
+            System.Threading.Thread.Sleep(1000); // the page settles (its OnLoad hides the scan buttons after a delay)
+            return Ui.Run(() => dashboard.Controls.OfType<frmScan>().Single());
+        }
+
+        static string WaitForResult(string title)
+        {
+            Ui.Until(() => Ui.Shown(title), title, 120000);
+            lock (Ui.Dialogs) return Ui.Dialogs.Last(d => d.StartsWith(title));
+        }
+
+        static ListBox Infected(frmScan scan) => Ui.Run(() => Ui.All(scan).OfType<ListBox>().Single());
+        static string[] Items(ListBox list) => Ui.Run(() => list.Items.Cast<string>().ToArray());
+
+        static string UserFolder(string user, string folder)
+        {
+            string dir = Path.Combine(@"C:\Users", user, folder);
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        [Fact]
+        public void Quick_scan_finds_the_infected_files_in_the_users_folders_and_acts_on_them()
+        {
+            string user = "tester" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string desktopThreat = Path.Combine(UserFolder(user, "Desktop"), "eicar.com");
+            string downloadThreat = Path.Combine(UserFolder(user, "Downloads"), "setup.com");
+            File.WriteAllText(desktopThreat, TestEnv.Eicar);
+            File.WriteAllText(downloadThreat, TestEnv.Eicar);
+            File.WriteAllText(Path.Combine(UserFolder(user, "Documents"), "report.txt"), "quarterly report");
+
+            var scan = Start("Run Quick Scan");
+            string result = WaitForResult("Scan Completed!");
+            Assert.Contains("Threats Found: 2", result);
+            var list = Infected(scan);
+            Assert.Contains(desktopThreat, Items(list));
+            Assert.Contains(downloadThreat, Items(list));
+
+            // The actions of the detected file's menu.
+            void Act(string file, string action) => Ui.Run(() =>
+            {
+                list.SelectedItem = file;
+                list.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == action).PerformClick();
+            });
+
+            Act(desktopThreat, "Copy Path");
+            Assert.Equal(desktopThreat, Ui.Run(() => Clipboard.GetText()));
+            Act(desktopThreat, "Open Location");
+            Act(desktopThreat, "Quarantine");
+            Assert.False(File.Exists(desktopThreat));
+            var item = QuarantineDatabase.GetAllItems().First(i => i.OriginalLocation == desktopThreat);
+            Assert.Equal(TestEnv.Eicar, File.ReadAllText(item.Location));
+            Act(downloadThreat, "Delete");
+            Assert.False(File.Exists(downloadThreat));
+            Assert.DoesNotContain(downloadThreat, Items(list));
+            Assert.True(Ui.Shown("File deleted."));
+            Assert.False(Ui.Shown("Error"));
+        }
+
+        [Fact]
+        public void Custom_scan_of_a_chosen_folder_and_of_a_chosen_file()
+        {
+            string folder = TestEnv.WorkFolder("custom");
+            Directory.CreateDirectory(Path.Combine(folder, "sub"));
+            string threat = Path.Combine(folder, "sub", "tool.com");
+            File.WriteAllText(threat, TestEnv.Eicar);
+            File.WriteAllText(Path.Combine(folder, "a.txt"), "a");
+            File.WriteAllText(Path.Combine(folder, "b.txt"), "b");
+
+            var scan = Start("Run Manual Scan");
+            Ui.Post(() => ((Button)Ui.All(scan).First(c => c.Text.Contains("Scan Folder"))).PerformClick());
+            Ui.ChooseFile(folder);
+            string result = WaitForResult("Scan Completed!");
+            Assert.Contains("Files Scanned: 3", result);
+            Assert.Contains("Threats Found: 1", result);
+            Assert.Equal(new[] { Path.GetFullPath(threat) }, Items(Infected(scan)).Select(Path.GetFullPath));
+
+            lock (Ui.Dialogs) Ui.Dialogs.Clear();
+            string clean = Path.Combine(folder, "a.txt");
+            Ui.Post(() => ((Button)Ui.All(scan).First(c => c.Text.Contains("Scan File"))).PerformClick());
+            Ui.ChooseFile(clean);
+            result = WaitForResult("Scan Completed!");
+            Assert.Contains("Files Scanned: 1", result);
+            Assert.Contains("Threats Found: 0", result);
+        }
+
+        [Fact]
+        public void A_running_scan_pauses_resumes_and_cancels()
+        {
+            string folder = TestEnv.WorkFolder("many");
+            for (int i = 0; i < 3000; i++) File.WriteAllText(Path.Combine(folder, $"f{i}.txt"), "file " + i);
+
+            var scan = Start("Run Manual Scan");
+            Control pause = Ui.Run(() => Ui.All(scan).First(c => c.Text.Contains("Pause")));
+            Ui.Post(() => ((Button)Ui.All(scan).First(c => c.Text.Contains("Scan Folder"))).PerformClick());
+            Ui.ChooseFile(folder);
+            Ui.Until(() => pause.Visible, "the scan to start");
+            Ui.Run(() => ((Button)pause).PerformClick());
+            Assert.Contains("Resume", Ui.Run(() => pause.Text));
+
+            string progressDir = @"C:\ProgramData\DORMEVEL\progress";
+            string session = Ui.Run(() => Directory.GetFiles(progressDir, "*_pause.txt").Single());
+            session = Path.GetFileName(session).Replace("_pause.txt", "");
+            string progress = Path.Combine(progressDir, session + "_progress.txt");
+            string resultFile = Path.Combine(@"C:\ProgramData\DORMEVEL\results", session + "_result.txt");
+            System.Threading.Thread.Sleep(4000);
+            string paused = File.Exists(progress) ? File.ReadAllText(progress).Split('|')[0] : "0";
+            System.Threading.Thread.Sleep(2000);
+            Assert.Equal(paused, File.Exists(progress) ? File.ReadAllText(progress).Split('|')[0] : "0");
+            Assert.False(File.Exists(resultFile));
+
+            Ui.Run(() => ((Button)pause).PerformClick());
+            Ui.Until(() => File.Exists(resultFile) || File.Exists(progress) && File.ReadAllText(progress).Split('|')[0] != paused, "the scan to go on");
+
+            Ui.DynamicAnswer = "Yes, Cancel";
+            try
+            {
+                Ui.Post(() => ((Button)Ui.All(scan).First(c => c.Text == "Cancel Scan")).PerformClick());
+                Ui.Until(() => Ui.Shown("Scan Cancelled"), "the cancelled result");
+            }
+            finally { Ui.DynamicAnswer = "OK"; }
+            Ui.Until(() => File.Exists(resultFile), "the service to stop the scan", 60000);
+            string serviceResult = File.ReadAllText(resultFile);
+            Assert.Contains("STATUS:cancelled", serviceResult);
+            Assert.DoesNotContain("SCANNED:3000", serviceResult);
+        }
+    }
+}
