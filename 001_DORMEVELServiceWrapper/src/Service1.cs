@@ -148,7 +148,7 @@ namespace DORMEVEL.ServiceWrapper
         static void Update(string content)
         {
             string zip = content.Substring(content.IndexOf('|') + 1);
-            string updater = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DORMEVEL.Updater.exe");
+            string updater = Path.Combine(Path.GetDirectoryName(typeof(Service1).Assembly.Location), "DORMEVEL.Updater.exe");
             Log($"update {zip}");
             Process.Start(new ProcessStartInfo(updater, $"\"{zip}\"") { UseShellExecute = false });
         }

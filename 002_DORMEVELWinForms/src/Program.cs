@@ -61,13 +61,13 @@ namespace DORMEVEL.WinForms
         }
 
         /// <summary>
-        /// Reads appsettings.json beside the program; AppConfig's defaults stand for a missing file.
+        /// Reads appsettings.json beside the program (the service runs from its own working folder); AppConfig's defaults stand for a missing file.
         /// </summary>
         public static void LoadConfig()
         {
             try
             {
-                string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "appsettings.json");
+                string path = Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "appsettings.json");
                 Config = File.Exists(path)
                     ? JsonConvert.DeserializeObject<AppConfig>(File.ReadAllText(path)) ?? new AppConfig()
                     : new AppConfig();
