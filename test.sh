@@ -40,11 +40,18 @@ fi
 PIDS+=($!)
 for _ in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/3311) 2>/dev/null && break; sleep 1; done
 
+# The management server stand-in on this machine, with a copy of its data files; the program's api.url points at it.
+cp -r stubs/Server/data work/server
+dotnet stubs/Server/bin/Debug/net10.0/ManagementServer.dll 5080 "$ROOT/work/server" >/dev/null 2>&1 &
+PIDS+=($!); disown
+echo "http://127.0.0.1:5080/" > 'work/C:\ProgramData\SecureMelraRo\api.url'
+for _ in $(seq 30); do (exec 3<>/dev/tcp/127.0.0.1/5080) 2>/dev/null && break; sleep 1; done
+
 # The service, run by mono-service from the shared working folder under the name the updater stops and starts.
 mono-service -d:"$ROOT/work" -l:"$ROOT/work/SecureNxGService.lock" "$ROOT/001_DORMEVELServiceWrapper/bin/Debug/net48/DORMEVEL.ServiceWrapper.exe"
 
 cd work
-mono "$RUNNER" "$ROOT/Tests/bin/Debug/net48/DORMEVEL.Tests.dll" -noshadow ${XUNIT_ARGS:-} | tee "$ROOT/work/xunit.out"
+mono "$RUNNER" "$ROOT/Tests/bin/Debug/net48/DORMEVEL.Tests.exe" -noshadow ${XUNIT_ARGS:-} | tee "$ROOT/work/xunit.out"
 status=${PIPESTATUS[0]}
 
 summary=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" "$ROOT/work/xunit.out" | tail -1)

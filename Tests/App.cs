@@ -6,7 +6,8 @@ namespace DORMEVEL.Tests
 {
     /// <summary>
     /// The desktop program as Program.Main joins it after activation: the quarantine table, then one
-    /// MainForm shown, shared by the tests that run behind the licence check.
+    /// MainForm shown, shared by the tests that run behind the licence check. The heartbeat is not
+    /// started: the licence server always answers expired, which locks protection down.
     /// </summary>
     static class App
     {

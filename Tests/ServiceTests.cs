@@ -35,12 +35,14 @@ namespace DORMEVEL.Tests
                 using (var w = new StreamWriter(z.CreateEntry("release-notes.txt").Open())) w.Write("version 2");
             string log = @"C:\ProgramData\SecureNxG\updater_log.txt";
             int servicePid = int.Parse(File.ReadAllText("SecureNxGService.lock").Trim());
+            int logStart = File.Exists(log) ? File.ReadAllText(log).Length : 0;
+            string NewLog() => File.Exists(log) ? File.ReadAllText(log).Substring(logStart) : "";
 
             Send("update", "7|" + zip);
-            Ui.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("UPDATE COMPLETE"), "the updater", 60000);
+            Ui.Until(() => NewLog().Contains("UPDATE COMPLETE"), "the updater", 60000);
 
             Assert.Equal("version 2", File.ReadAllText(Path.Combine(install, "release-notes.txt")));
-            Assert.Contains("Updated: release-notes.txt", File.ReadAllText(log));
+            Assert.Contains("Updated: release-notes.txt", NewLog());
             Ui.Until(() => File.Exists("SecureNxGService.lock") && int.TryParse(File.ReadAllText("SecureNxGService.lock").Trim(), out int pid)
                            && pid != servicePid && Running(pid), "the service to run again", 30000);
             Send("usb", "block");

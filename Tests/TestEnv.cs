@@ -27,7 +27,7 @@ namespace DORMEVEL.Tests
 
         static string FindRepo()
         {
-            var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            var d = new DirectoryInfo(Path.GetDirectoryName(typeof(TestEnv).Assembly.Location));
             while (d != null && !File.Exists(Path.Combine(d.FullName, "DORMEVEL.slnx"))) d = d.Parent;
             return d?.FullName ?? throw new InvalidOperationException("repository not found");
         }

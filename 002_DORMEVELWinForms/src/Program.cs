@@ -17,7 +17,7 @@ namespace DORMEVEL.WinForms
     public static class Program
     {
         private const string DataDir = @"C:\ProgramData\SecureMelraRo";
-        private static readonly string ActivationFile = Path.Combine(DataDir, "activation.dat");
+        private const string ActivationFile = @"C:\ProgramData\SecureMelraRo\activation.dat";
 
         public static AppConfig Config { get; private set; } = new AppConfig();
         public static int ClientId { get; private set; }
@@ -87,7 +87,7 @@ namespace DORMEVEL.WinForms
             string apiUrl = "https://api.service.example/";
             try
             {
-                string configPath = Path.Combine(DataDir, "api.url");
+                string configPath = @"C:\ProgramData\SecureMelraRo\api.url";
                 if (File.Exists(configPath) && File.ReadAllText(configPath).Trim() is string url && url.Length > 0)
                     apiUrl = url;
             }

@@ -1,0 +1,137 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using DORMEVEL.WinForms;
+using DORMEVEL.WinForms.Helper;
+using Xunit;
+
+namespace DORMEVEL.Tests
+{
+    /// <summary>The jobs that talk to the management server stand-in (test.sh starts it; its data folder is work/server).</summary>
+    public class ServerTests
+    {
+        const string Server = "server";
+        const string Commands = @"C:\ProgramData\DORMEVEL\commands";
+        static string Received() => File.ReadAllText(Path.Combine(Server, "received.log"));
+
+        [Fact]
+        public void Activation_is_refused_and_the_form_shows_the_servers_message()
+        {
+            var form = Ui.Run(() => { var f = new FrmActivation(); f.Show(); return f; });
+            try
+            {
+                Ui.Run(() =>
+                {
+                    Ui.All(form).OfType<TextBox>().Single().Text = "abcd1234efgh";
+                    ((Button)Ui.All(form).First(c => c.Text.Contains("Activate"))).PerformClick();
+                });
+                Assert.Equal("SNXG-ABCD-1234-EFGH", Ui.Run(() => Ui.All(form).OfType<TextBox>().Single().Text));
+                Ui.Until(() => Ui.All(form).OfType<Label>().Any(l => l.Text.StartsWith("Activation refused")), "the refusal");
+                Assert.False(Ui.Run(() => form.DialogResult == DialogResult.OK));
+                Assert.Contains("\"licenseKey\":\"SNXG-ABCD-1234-EFGH\"", Received());
+                Assert.Equal(0, Program.ClientId);
+                Assert.False(File.Exists(@"C:\ProgramData\SecureMelraRo\activation.dat"));
+            }
+            finally { Ui.Run(() => form.Close()); }
+        }
+
+        [Fact]
+        public async Task An_expired_heartbeat_locks_protection_down_and_renewal_resumes_it()
+        {
+            var main = App.Main;
+            Ui.Until(() => main.RealtimeEnabled, "protection on");
+            var flag = typeof(Program).GetProperty(nameof(Program.IsSubscriptionExpired));
+            try
+            {
+                await Program.SendHeartbeat();
+                Assert.True(Program.IsSubscriptionExpired);
+                Ui.Until(() => !main.RealtimeEnabled && Ui.Shown("subscription has expired"), "the lock-down");
+                Assert.NotEmpty(Directory.GetFiles(Commands, "camera_*"));
+                Assert.Contains("POST /api/client/heartbeat", Received());
+                Assert.Equal("Off", FeatureSettingsManager.Load().Single(f => f.FeatureName == "Real-Time Scanning").Status);
+            }
+            finally
+            {
+                // Renewal: only this test's own call sets the flag back; the stand-in always answers expired.
+                flag.SetValue(null, false);
+                var changed = (Action<bool>)typeof(Program).GetField(nameof(Program.OnSubscriptionStatusChanged), BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+                changed(false);
+            }
+            Ui.Until(() => main.RealtimeEnabled, "protection resumed");
+            Assert.Equal("On", FeatureSettingsManager.Load().Single(f => f.FeatureName == "Real-Time Scanning").Status);
+        }
+
+        [Fact]
+        public async Task Server_commands_start_a_quick_scan_reported_done_and_leave_trigger_files()
+        {
+            var main = App.Main;
+            foreach (var kind in new[] { "scan", "vulnscan", "patchscan", "patchinstall", "tuneup", "uninstall" })
+                File.WriteAllText(Path.Combine(Server, "pending", kind), kind == "scan" ? "4242" : "77");
+            lock (Ui.Dialogs) Ui.Dialogs.Clear();
+
+            await Task.WhenAll(ScanCommandWatcher.CheckCommand(), VulnScanWatcher.CheckCommand(), PatchScanWatcher.CheckCommand(),
+                PatchInstallWatcher.CheckCommand(), TuneupWatcher.CheckCommand(), UninstallCommandWatcher.CheckCommand());
+
+            foreach (var trigger in new[] { "vulnscan_", "patchscan_", "patch_", "tuneup_", "uninstall_" })
+                Assert.NotEmpty(Directory.GetFiles(Commands, trigger + "*"));
+            Ui.Until(() => Ui.Shown("Scan Completed!"), "the quick scan", 120000);
+            Ui.Until(() => Received().Contains("\"eventId\":4242,\"type\":\"SCAN\",\"severity\":\"DONE\""), "the DONE event");
+            Assert.Contains("\"eventId\":4242,\"type\":\"SCAN\",\"severity\":\"PROCESSING\"", Received());
+            Assert.Contains("\"ScanType\":\"Quick\"", Received());
+            Assert.False(File.Exists(Path.Combine(Server, "pending", "scan")));
+        }
+
+        [Fact]
+        public void A_newer_version_is_downloaded_and_handed_to_the_service_which_runs_the_updater()
+        {
+            Directory.CreateDirectory(@"C:\Program Files\SecureNxG"); // the install folder
+            string zip = Path.Combine(Server, "files", "update.zip");
+            using (var z = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                using (var w = new StreamWriter(z.CreateEntry("changelog.txt").Open())) w.Write("2.0.0");
+                var data = new byte[150000];
+                new Random(1).NextBytes(data);
+                using (var s = z.CreateEntry("engine.bin", CompressionLevel.NoCompression).Open()) s.Write(data, 0, data.Length);
+            }
+            File.WriteAllText(Path.Combine(Server, "update.json"), "{ \"update\": true, \"version\": \"2.0.0\", \"fileUrl\": \"/files/update.zip\" }");
+            try
+            {
+                Assert.Equal(0, TestEnv.RunMono(TestEnv.Bin("Tests", "DORMEVEL.Tests.exe"), "", Environment.CurrentDirectory, 90000));
+            }
+            finally { File.WriteAllText(Path.Combine(Server, "update.json"), "{ \"update\": false }"); }
+
+            Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(@"C:\ProgramData\SecureNxG/update.zip"));
+            Assert.Contains("POST /api/updateclientversion?clientId=0&version=", Received());
+            string log = @"C:\ProgramData\SecureNxG\updater_log.txt";
+            Ui.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("Updated: engine.bin") && File.ReadAllText(log).Contains("UPDATE COMPLETE"), "the updater", 60000);
+            Assert.Equal("2.0.0", File.ReadAllText(@"C:\Program Files\SecureNxG/changelog.txt"));
+        }
+
+        [Fact]
+        public void Uninstall_needs_the_servers_password()
+        {
+            File.WriteAllText(Path.Combine(Server, "uninstall-password.txt"), "s3cret");
+            const string authFile = @"C:\ProgramData\SecureMelraRo\auth.ok";
+            File.Delete(authFile);
+            foreach (var (password, granted) in new[] { ("guess", false), ("s3cret", true) })
+            {
+                lock (Ui.Dialogs) Ui.Dialogs.Clear();
+                var form = Ui.Run(() => { var f = new FrmUninstallAuth(); f.Show(); return f; });
+                Ui.Run(() =>
+                {
+                    Ui.All(form).OfType<TextBox>().Single().Text = password;
+                    ((Button)Ui.All(form).First(c => c.Text == "OK")).PerformClick();
+                });
+                Ui.Until(() => Ui.Shown(granted ? "Access Granted" : "Invalid Password"), password);
+                Assert.Equal(granted, File.Exists(authFile));
+                Assert.Equal(granted, FrmUninstallAuth.IsAuthorized);
+                Assert.Equal(granted, Received().Contains("POST /api/client/uninstall clientId=0"));
+                Ui.Run(() => { if (!form.IsDisposed) form.Close(); });
+            }
+        }
+    }
+}
