@@ -24,14 +24,18 @@ cleanup() {
     [ -f "$ROOT/work/SecureNxGService.lock" ] && kill "$(cat "$ROOT/work/SecureNxGService.lock")" 2>/dev/null
     for p in "${PIDS[@]}"; do kill "$p" 2>/dev/null; done
     pkill -f "clamd -c $ROOT/work/clamd.conf" 2>/dev/null
+    pkill -f "ManagementServer.dll 5080 $ROOT/work/server" 2>/dev/null
 }
 trap cleanup EXIT
 
-# A display for the windows.
+# A display for the windows, with a window manager (minimising to the tray needs one).
 if [ -z "${DISPLAY:-}" ]; then
     Xvfb :99 -screen 0 1280x800x24 >/dev/null 2>&1 &
     PIDS+=($!)
     export DISPLAY=:99
+    sleep 1
+    openbox >/dev/null 2>&1 &
+    PIDS+=($!)
 fi
 
 # clamd with the project's config and test signatures; started again if the program stops it.

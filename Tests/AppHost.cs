@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using DORMEVEL.WinForms;
 
@@ -6,17 +8,25 @@ namespace DORMEVEL.Tests
 {
     /// <summary>
     /// Run as a program, the desktop program past the licence check as Program.Main goes on after
-    /// activation, for the job that ends the process (the app update exits it).
+    /// activation, for the jobs that end the process: the app update exits it, and with "exit" the
+    /// tray menu's Exit is chosen once the window has loaded.
     /// </summary>
     static class AppHost
     {
         [STAThread]
-        static void Main()
+        static void Main(string[] args)
         {
             Application.EnableVisualStyles();
             Program.LoadConfig();
             QuarantineDatabase.Initialize();
-            Application.Run(new MainForm());
+            var main = new MainForm();
+            if (args.Length > 0 && args[0] == "exit")
+            {
+                var tray = (NotifyIcon)typeof(MainForm).GetField("_tray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(main);
+                main.Shown += (s, e) => main.BeginInvoke(new Action(() =>
+                    tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick()));
+            }
+            Application.Run(main);
         }
     }
 }

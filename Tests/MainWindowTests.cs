@@ -1,4 +1,7 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using DORMEVEL.WinForms;
 using Xunit;
@@ -7,13 +10,74 @@ namespace DORMEVEL.Tests
 {
     public class MainWindowTests
     {
+        static Control Page(MainForm main) => main.Controls.Find("pnlMain", true).Single().Controls.Cast<Control>().Last();
+        static void Sidebar(MainForm main, int index) => Ui.Run(() => Ui.Click(Ui.All(main).OfType<Button>().First(b => b.Tag is int i && i == index)));
+
         [Fact]
-        public void Main_window_opens_with_the_home_page()
+        public void Sidebar_home_tiles_and_settings_submenu_open_their_pages()
         {
             var main = App.Main;
-            Ui.Run(() => Ui.Click(Ui.All(main).OfType<Button>().First(b => b.Tag is int i && i == 0)));
-            Ui.Until(() => main.Visible && main.Controls.Find("tileScan", true).Any(), "the home page");
-            Assert.True(Ui.Run(() => main.Controls.Find("pnlMain", true).Single().Controls.OfType<frmHome>().Any()));
+            foreach (var (tile, page) in new[] { ("tileScan", typeof(frmScanDashboard)), ("tileShredder", typeof(frmFileShredder)), ("tileWebProtection", typeof(frmWebProtection)) })
+            {
+                Sidebar(main, 0);
+                Ui.Until(() => main.Visible && Page(main) is frmHome, "the home page");
+                Ui.Run(() => ((Button)main.Controls.Find(tile, true).Single()).PerformClick());
+                Assert.IsType(page, Ui.Run(() => Page(main)));
+            }
+            Sidebar(main, 1);
+            Assert.IsType<frmScanDashboard>(Ui.Run(() => Page(main)));
+
+            Sidebar(main, 2);
+            var submenu = Ui.Run(() => Ui.All(main).OfType<Panel>().Single(p => p.Controls.OfType<Button>().Any(b => b.Text == "Run Scan")));
+            Ui.Until(() => submenu.Width == 300, "the settings submenu to open");
+            var rows = Ui.Run(() => Ui.All(submenu).Where(c => c.GetType().Name == "RoundButton").ToDictionary(c => (string)c.Tag, c => c.Text));
+            foreach (var feature in FeatureSettingsManager.Load())
+                Assert.True(rows.ContainsKey(feature.FeatureName), feature.FeatureName);
+            Assert.Equal("View", rows["Security Report"]);
+            Ui.Run(() => Ui.Click(Ui.All(submenu).First(c => c.Tag as string == "Quarantined Items" && c is Label)));
+            Assert.IsType<frmQuarantine>(Ui.Run(() => Page(main)));
+            Ui.Until(() => submenu.Width == 0, "the submenu to close");
+        }
+
+        [Fact]
+        public void Tray_menu_and_window_buttons_minimise_close_to_tray_pause_and_scan()
+        {
+            var main = App.Main;
+            var tray = (NotifyIcon)typeof(MainForm).GetField("_tray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(main);
+            ToolStripItem Item(string text) => tray.ContextMenuStrip.Items.Cast<ToolStripItem>().FirstOrDefault(i => i.Text == text) ?? throw new InvalidOperationException(text + " not in " + string.Join(",", tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text)));
+            try
+            {
+                Assert.True(Ui.Run(() => tray.Visible));
+                Ui.Run(() => ((Button)Ui.All(main).First(c => c.Text == "─")).PerformClick());
+                Ui.Until(() => !main.Visible, "minimised to the tray");
+                Ui.Run(() => Item("Open").PerformClick());
+                Ui.Until(() => main.Visible && main.WindowState == FormWindowState.Normal, "opened from the tray");
+                Ui.Run(() => ((Button)Ui.All(main).First(c => c.Text == "✕")).PerformClick());
+                Ui.Until(() => !main.Visible, "closed to the tray");
+                Assert.False(main.IsDisposed);
+                Ui.Run(() => Item("Open").PerformClick());
+
+                Ui.Run(() => Item("Pause Protection").PerformClick());
+                Assert.NotNull(Ui.Run(() => Item("Resume Protection")));
+                Ui.Run(() => Item("Resume Protection").PerformClick());
+                Assert.NotNull(Ui.Run(() => Item("Pause Protection")));
+
+                string file = Path.Combine(TestEnv.WorkFolder("scan-now"), "picked.txt");
+                File.WriteAllText(file, "picked");
+                File.SetLastWriteTime(file, new DateTime(2020, 1, 1));
+                Ui.Post(() => Item("Scan Now").PerformClick());
+                Ui.ChooseFile(file);
+                Ui.Until(() => File.GetLastWriteTime(file) > DateTime.Now.AddMinutes(-1), "the picked file touched for the guard");
+            }
+            finally { Ui.Run(() => { if (!main.Visible) Item("Open").PerformClick(); }); }
+        }
+
+        [Fact]
+        public void Exit_from_the_tray_ends_the_program()
+        {
+            var started = DateTime.Now;
+            Assert.Equal(0, TestEnv.RunMono(TestEnv.Bin("Tests", "DORMEVEL.Tests.exe"), "exit", Environment.CurrentDirectory, 60000));
+            Assert.True(DateTime.Now - started < TimeSpan.FromSeconds(60));
         }
     }
 }

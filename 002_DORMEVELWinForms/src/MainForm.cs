@@ -307,7 +307,7 @@ namespace DORMEVEL.WinForms
 
         private async void MainForm_Load(object sender, EventArgs e)
         {
-            
+            Load -= MainForm_Load; // once: Mono raises Load again when ShowInTaskbar re-creates the window
             CreateDashboardPanel();
             CreateLogsPanel();
             SetupUI() ;
@@ -1476,7 +1476,7 @@ namespace DORMEVEL.WinForms
                     {
                         string dormevelDir = @"C:\ProgramData\DORMEVEL";
                         if (!Directory.Exists(dormevelDir)) Directory.CreateDirectory(dormevelDir);
-                        File.WriteAllLines(Path.Combine(dormevelDir, "blocked_apps.txt"), appsToBlock);
+                        File.WriteAllLines(@"C:\ProgramData\DORMEVEL\blocked_apps.txt", appsToBlock);
                     }
                     catch (Exception ex)
                     {
@@ -2313,7 +2313,7 @@ namespace DORMEVEL.WinForms
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            if (_startMinimized) BeginInvoke(new Action(MinimizeToTray));
+            if (_startMinimized && !_balloonShown) BeginInvoke(new Action(MinimizeToTray));
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)
