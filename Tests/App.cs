@@ -22,6 +22,9 @@ namespace DORMEVEL.Tests
                     QuarantineDatabase.Initialize();
                     _main = Ui.Run(() => { var f = new MainForm(); f.Show(); return f; });
                     Ui.Until(() => MainForm.Instance == _main, "the main window to load");
+                    // The tray icon goes before the display does; finalised later it hangs the runner's unload.
+                    var tray = (System.Windows.Forms.NotifyIcon)typeof(MainForm).GetField("_tray", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(_main);
+                    AppDomain.CurrentDomain.DomainUnload += (s, e) => { try { Ui.Run(() => tray.Dispose()); } catch { } };
                 }
                 return _main;
             }

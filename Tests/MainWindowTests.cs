@@ -57,10 +57,15 @@ namespace DORMEVEL.Tests
                 Assert.False(main.IsDisposed);
                 Ui.Run(() => Item("Open").PerformClick());
 
-                Ui.Run(() => Item("Pause Protection").PerformClick());
-                Assert.NotNull(Ui.Run(() => Item("Resume Protection")));
-                Ui.Run(() => Item("Resume Protection").PerformClick());
-                Assert.NotNull(Ui.Run(() => Item("Pause Protection")));
+                // Both clicks in one go on the UI thread: the 5-second policy sync resumes the guard too.
+                var toggled = Ui.Run(() =>
+                {
+                    Item("Pause Protection").PerformClick();
+                    var paused = Item("Resume Protection");
+                    paused.PerformClick();
+                    return paused.Text;
+                });
+                Assert.Equal("Pause Protection", toggled);
 
                 string file = Path.Combine(TestEnv.WorkFolder("scan-now"), "picked.txt");
                 File.WriteAllText(file, "picked");

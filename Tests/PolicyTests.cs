@@ -25,6 +25,7 @@ namespace DORMEVEL.Tests
             string at = DateTime.Today.AddHours(DateTime.Now.Hour).AddHours(12).ToString("s");
             File.WriteAllText(PolicyFile, original
                 .Replace("\"realtimeEnabled\": true", "\"realtimeEnabled\": false")
+                .Replace("\"firewallEnabled\": true", "\"firewallEnabled\": false")
                 .Replace("\"ScheduledScanTime\": null", $"\"ScheduledScanTime\": \"{at}\"")
                 .Replace("\"ScheduledScanType\": \"Disabled\"", "\"ScheduledScanType\": \"Daily\"")
                 .Replace("\"usbAccessBlocked\": false", "\"usbAccessBlocked\": true")
@@ -40,17 +41,17 @@ namespace DORMEVEL.Tests
                 Ui.Until(() => !main.RealtimeEnabled, "real-time off by policy");
                 Ui.Until(() => ServiceLog().Substring(logStart).Contains("web 2 blocked, 1 trusted"), "the web policy applied by the service");
                 Assert.Contains("usb block", ServiceLog().Substring(logStart));
-                Assert.Contains("fw enable", ServiceLog().Substring(logStart));
+                Assert.Contains("fw disable", ServiceLog().Substring(logStart));
                 foreach (var device in new[] { "camera", "screen", "autorun" })
                     Assert.Contains(Directory.GetFiles(Commands, device + "_*"), f => File.ReadAllText(f) == "block");
-                Assert.Equal(new[] { "evil.exe" }, File.ReadAllLines(@"C:\ProgramData\DORMEVEL\blocked_apps.txt"));
+                Assert.False(File.Exists(@"C:\ProgramData\DORMEVEL\blocked_apps.txt")); // no app list while the firewall is off
                 // The service's zone entries, in Mono's registry files for HKCU (written a moment after the change).
                 string zones = Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".mono", "registry", "CurrentUser", "software", "microsoft",
                     "windows", "currentversion", "internet settings", "zonemap", "domains");
                 string Zone(string site) => File.Exists(Path.Combine(zones, site, "values.xml")) ? File.ReadAllText(Path.Combine(zones, site, "values.xml")) : "";
                 Ui.Until(() => Zone("bad.example").Contains(">4<") && Zone("good.example").Contains(">2<"), "the sites in the restricted and trusted zones");
                 Assert.Equal("Off", Status("Real-Time Scanning"));
-                Assert.Equal("On", Status("Advanced Firewall"));
+                Assert.Equal("Off", Status("Advanced Firewall"));
                 Assert.Equal("On", Status("Scheduled Scans"));
                 Assert.False(main.IsScheduledScanOverrideAllowed());
                 Ui.Until(() => Ui.All(main).Any(c => c.Tag as string == "Real-Time Scanning" && c.GetType().Name == "RoundButton" && c.Text == "Off"), "the submenu row showing Off");

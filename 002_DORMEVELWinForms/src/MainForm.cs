@@ -891,7 +891,6 @@ namespace DORMEVEL.WinForms
 
             try
             {
-                _policy = policy;
                 ApplyRealtimePolicy(policy);
                 ApplyScheduledScanPolicy(policy);
 
@@ -901,6 +900,7 @@ namespace DORMEVEL.WinForms
                 ApplyAutorunPolicy(policy);
                 ApplyFirewallPolicy(policy);
                 ApplyWebPolicy(policy);
+                _policy = policy;
 
                 PopulateFeaturePanel();
 

@@ -137,7 +137,7 @@ namespace DORMEVEL.WinForms
                 }
                 else if (rbTempFiles.Checked)
                 {
-                    string tempPath = Environment.GetFolderPath(Environment.SpecialFolder.InternetCache);
+                    string tempPath = Environment.GetFolderPath(Environment.SpecialFolder.InternetCache) is var c && c != "" ? c : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "/.cache";
                     await Task.Run(() => ShredTarget(tempPath, passes, _cts.Token));
                 }
                 else
@@ -228,7 +228,7 @@ namespace DORMEVEL.WinForms
 
             if (rbTempFiles.Checked)
             {
-                return Environment.GetFolderPath(Environment.SpecialFolder.InternetCache);
+                return Environment.GetFolderPath(Environment.SpecialFolder.InternetCache) is var c && c != "" ? c : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "/.cache";
             }
 
             if (rbCustomFolder.Checked)
@@ -322,7 +322,7 @@ namespace DORMEVEL.WinForms
         private void RefreshRecycleBinShell()
         {
             // No item is named, so the notice asks the shell for a general refresh.
-            SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, IntPtr.Zero, IntPtr.Zero);
+            try { SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, IntPtr.Zero, IntPtr.Zero); } catch (DllNotFoundException) { }
         }
 
         // Shreds files and then deletes any remaining empty folders
@@ -511,15 +511,15 @@ namespace DORMEVEL.WinForms
                 // The drive root blocks only an exact match, while every other entry also blocks
                 // its subtree, such as C:\Windows\Temp. The separator added before StartsWith
                 // keeps "C:\Program FilesX" from matching "C:\Program Files".
-                string systemRoot = Path.GetPathRoot(Environment.SystemDirectory);
+                string systemRoot = Path.GetPathRoot(Environment.SystemDirectory + "/");
                 var protectedSystemPaths = new[]
                 {
                     Environment.GetFolderPath(Environment.SpecialFolder.System),
                     Environment.GetFolderPath(Environment.SpecialFolder.Windows),
-                    Path.GetPathRoot(Environment.SystemDirectory),
-                    Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), "Program Files"),
-                    Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), "Program Files (x86)"),
-                    Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), "ProgramData")
+                    Path.GetPathRoot(Environment.SystemDirectory + "/"),
+                    Path.Combine(Path.GetPathRoot(Environment.SystemDirectory + "/"), "Program Files"),
+                    Path.Combine(Path.GetPathRoot(Environment.SystemDirectory + "/"), "Program Files (x86)"),
+                    Path.Combine(Path.GetPathRoot(Environment.SystemDirectory + "/"), "ProgramData")
                 };
 
                 // The drive root itself is protected, but not everything beneath it

@@ -213,7 +213,7 @@ namespace DORMEVEL.WinForms
         {
             try
             {
-                string dir = Path.GetDirectoryName(xmlPath);
+                string dir = Path.GetDirectoryName(Path.GetFullPath(xmlPath));
                 // Creates the schedule folder on first save so doc.Save does not fail.
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
 

@@ -166,7 +166,7 @@ namespace DORMEVEL.WinForms
 
         private void UpdateChart(List<HistoryDto> history)
         {
-            var chart = panelHistory.Controls.OfType<System.Windows.Forms.DataVisualization.Charting.Chart>().FirstOrDefault();
+            var chart = panelHistory.Controls[0].Controls.OfType<System.Windows.Forms.DataVisualization.Charting.Chart>().FirstOrDefault();
             if (chart == null) return;
 
             if (history == null || history.Count == 0)

@@ -185,7 +185,7 @@ private void InitializeAutoScanTimer()
                         new XElement("CreatedOn", DateTime.Now.ToString("s"))
                     )
                 );
-                Directory.CreateDirectory(Path.GetDirectoryName(xmlPath));
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(xmlPath)));
                 doc.Save(xmlPath);
             }
 
@@ -399,7 +399,7 @@ private void InitializeAutoScanTimer()
             List<(string DayName, bool IsChecked)> days, TimeSpan time,
             bool removeTempFiles, bool removeRecycleBin, bool removeBrowserHistory, bool removeCookiesTrackers)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(xmlPath));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(xmlPath)));
 
             XElement scheduleElem;
             if (scheduleType == "Preset")

@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using DORMEVEL.WinForms;
+using Xunit;
+
+namespace DORMEVEL.Tests
+{
+    public class ScheduleTests
+    {
+        const string ScheduleXml = @"C:\ProgramData\EltavikAV\ScanSchedule.xml";
+        static readonly string PolicyJson = Path.Combine("server", "policy.json");
+
+        static Control Row(MainForm main) =>
+            Ui.All(main).FirstOrDefault(c => c.Tag as string == "Scheduled Scans" && c.GetType().Name == "RoundButton");
+
+        static frmScheduleScan Open(MainForm main)
+        {
+            Ui.Run(() => Ui.Click(Row(main)));
+            return Ui.Run(() => Ui.All(main).OfType<frmScheduleScan>().Single());
+        }
+
+        [Fact]
+        public void The_users_schedule_is_saved_and_applied_and_the_servers_locked_schedule_starts_a_quick_scan_at_its_minute()
+        {
+            var main = App.Main;
+            string policy = File.ReadAllText(PolicyJson);
+            try
+            {
+                Ui.Until(() => Row(main)?.Text == "Off", "the server's policy without a schedule");
+
+                // The user's weekly scan on the page, about three hours ahead (the picker goes in 5-minute steps).
+                var now = DateTime.Now;
+                var slot = now.Date.AddHours(now.Hour + 3).AddMinutes(now.Minute / 5 * 5);
+                var page = Open(main);
+                Ui.Run(() =>
+                {
+                    var combos = Ui.All(page).OfType<ComboBox>().ToList();
+                    combos.Single(c => c.Items.Contains("Weekly")).SelectedItem = "Weekly";
+                    combos.Single(c => c.Items.Contains("12")).SelectedItem = (slot.Hour % 12 == 0 ? 12 : slot.Hour % 12).ToString("D2");
+                    combos.Single(c => c.Items.Contains("55")).SelectedItem = slot.Minute.ToString("D2");
+                    Ui.All(page).OfType<RadioButton>().Single(r => r.Text == (slot.Hour < 12 ? "AM" : "PM")).Checked = true;
+                    Ui.All(page).OfType<CheckBox>().ElementAt((int)slot.DayOfWeek).Checked = true;
+                    ((Button)Ui.All(page).First(c => c.Text == "Apply")).PerformClick();
+                });
+                var root = XDocument.Parse(File.ReadAllText(ScheduleXml)).Root;
+                Assert.Equal("true", root.Element("Enabled").Value);
+                Assert.Equal(slot, DateTime.Parse(root.Element("NextScan").Value));
+                Assert.Equal("Weekly", root.Element("CustomSchedule").Element("Frequency").Value);
+                Assert.Equal(slot.ToString("HH:mm"), root.Element("CustomSchedule").Element("Time").Value);
+                Assert.Equal(new[] { slot.DayOfWeek.ToString() }, root.Descendants("Day").Where(d => (string)d.Attribute("set") == "true").Select(d => (string)d.Attribute("name")));
+                Assert.Contains($"Next scheduled scan: {slot:dddd, d MMMM yyyy h:mm tt}", Ui.Run(() => Ui.All(page).Select(c => c.Text).ToList()));
+                Ui.Until(() => Row(main)?.Text == "On", "the user's schedule applied");
+
+                // The server takes the schedule over: a daily scan at the next minute, not to be overridden.
+                var at = DateTime.Now.AddMinutes(1);
+                string locked = Regex.Replace(policy, "\"allowClientOverride\":\\s*true", "\"allowClientOverride\": false");
+                locked = Regex.Replace(locked, "\"ScheduledScanType\":\\s*\"[^\"]*\"", "\"ScheduledScanType\": \"Daily\"");
+                locked = Regex.Replace(locked, "\"ScheduledScanTime\":\\s*[^,]*", $"\"ScheduledScanTime\": \"{at:HH:mm}\"");
+                File.WriteAllText(PolicyJson, locked);
+                Ui.Until(() => main.ActivePolicy?.allowClientOverride == false, "the locked policy");
+                page = Open(main);
+                Assert.Contains(Ui.Run(() => Ui.All(page).Select(c => c.Text).ToList()), t => t.Contains("managed by administrator policy"));
+                Assert.False(Ui.Run(() => Ui.All(page).First(c => c.Text == "Apply").Enabled));
+
+                lock (Ui.Dialogs) Ui.Dialogs.Clear();
+                var pnlMain = Ui.Run(() => main.Controls.Find("pnlMain", true).Single());
+                Ui.Until(() => pnlMain.Controls.OfType<frmScan>().Any(s => Ui.All(s).Any(c => c.Text == "Quick Scan")), "the scheduled quick scan", 100000);
+                Assert.Equal(at.ToString("HH:mm"), DateTime.Now.ToString("HH:mm"));
+                Ui.Until(() => Ui.Shown("Scan Completed!"), "the quick scan's result", 120000);
+            }
+            finally
+            {
+                File.WriteAllText(PolicyJson, policy);
+                File.Delete(ScheduleXml);
+            }
+        }
+    }
+}

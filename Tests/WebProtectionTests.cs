@@ -1,0 +1,92 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using DORMEVEL.WinForms;
+using Xunit;
+
+namespace DORMEVEL.Tests
+{
+    public class WebProtectionTests
+    {
+        const string PolicyFile = "server/policy.json";
+
+        /// <summary>
+        /// The zone the service gave a site, read from Mono's files for HKCU (HOME is shared with the
+        /// service): "2" trusted, "4" restricted, "" none. The files, not a key: Mono caches keys per process.
+        /// </summary>
+        static string Zone(string site)
+        {
+            string values = Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".mono", "registry", "CurrentUser", "software",
+                "microsoft", "windows", "currentversion", "internet settings", "zonemap", "domains", site, "values.xml");
+            if (!File.Exists(values)) return "";
+            string xml = File.ReadAllText(values);
+            return xml.Contains(">2<") ? "2" : xml.Contains(">4<") ? "4" : "";
+        }
+
+        [Fact]
+        public void Trusted_and_blocked_sites_are_saved_merged_or_locked_by_policy_and_applied_by_the_service()
+        {
+            var main = App.Main;
+            string id = Guid.NewGuid().ToString("N").Substring(0, 6);
+            string mine = $"mine-{id}.test", bad = $"bad-{id}.test", admin = $"admin-{id}.test", adminBad = $"adminbad-{id}.test";
+            string policy = File.ReadAllText(PolicyFile);
+            string withLists = policy.Replace("\"trustedWebsitesList\": \"\"", $"\"trustedWebsitesList\": \"{admin}\"")
+                                     .Replace("\"blockedWebsitesList\": \"\"", $"\"blockedWebsitesList\": \"{adminBad}\"");
+            try
+            {
+                Ui.Run(() => Ui.Click(Ui.All(main).OfType<Button>().First(b => b.Tag is int i && i == 0)));
+                Ui.Run(() => Ui.Click(main.Controls.Find("tileWebProtection", true).Single()));
+                var page = Ui.Run(() => Ui.All(main).OfType<frmWebProtection>().Single());
+                ListBox trusted = Ui.Find<ListBox>(page, "lstTrusted"), blocked = Ui.Find<ListBox>(page, "lstBlocked");
+                string[] Items(ListBox l) => Ui.Run(() => l.Items.Cast<string>().ToArray());
+                bool Locked() => Ui.Run(() => Ui.All(page).OfType<Label>().Any(l => l.Text.StartsWith("🔒")));
+
+                Ui.Run(() =>
+                {
+                    Ui.Find<TextBox>(page, "txtTrusted").Text = $"https://{mine}/welcome";
+                    Ui.Click(Ui.Find<Button>(page, "btnAddTrusted"));
+                    Ui.Find<TextBox>(page, "txtBlocked").Text = bad;
+                    Ui.Click(Ui.Find<Button>(page, "btnAddBlocked"));
+                });
+                Assert.Contains(mine, Items(trusted));
+                Assert.Contains(bad, Items(blocked));
+                string saved = File.ReadAllText(TestEnv.Bin("Tests", "WebTrustedBlocked.xml"));
+                Assert.Contains($"<string>{mine}</string>", saved);
+                Assert.Contains($"<string>{bad}</string>", saved);
+                Ui.Until(() => Zone(mine) == "2" && Zone(bad) == "4", "the service to apply the page's lists");
+
+                // The policy's lists join the user's while the user may override.
+                File.WriteAllText(PolicyFile, withLists);
+                Ui.Until(() => Items(trusted).Contains(admin) && Items(blocked).Contains(adminBad), "the policy's lists merged");
+                Assert.Contains(mine, Items(trusted));
+                Assert.False(Locked());
+                Ui.Until(() => Zone(admin) == "2" && Zone(adminBad) == "4" && Zone(mine) == "2", "the service to apply the merged lists");
+
+                // Locked: only the policy's lists, no editing.
+                File.WriteAllText(PolicyFile, withLists.Replace("\"allowClientOverride\": true", "\"allowClientOverride\": false"));
+                Ui.Until(() => Locked() && Items(trusted).SequenceEqual(new[] { admin }) && Items(blocked).SequenceEqual(new[] { adminBad }), "the lock");
+                Ui.Until(() => Zone(mine) == "" && Zone(bad) == "" && Zone(admin) == "2", "the service to drop the user's sites");
+
+                // Unlocked again: the user's own lists come back, and a removed site leaves the zone lists.
+                File.WriteAllText(PolicyFile, policy);
+                Ui.Until(() => !Locked() && Items(trusted).Contains(mine) && !Items(trusted).Contains(admin), "the unlock");
+                Ui.Until(() => Zone(mine) == "2" && Zone(bad) == "4" && Zone(admin) == "", "the service to restore the user's sites");
+                Ui.Run(() =>
+                {
+                    trusted.SelectedItem = mine;
+                    Ui.Click(Ui.Find<Button>(page, "btnRemoveTrusted"));
+                    blocked.SelectedItem = bad;
+                    Ui.Click(Ui.Find<Button>(page, "btnRemoveBlocked"));
+                });
+                Assert.DoesNotContain(mine, Items(trusted));
+                Assert.DoesNotContain(bad, Items(blocked));
+                saved = File.ReadAllText(TestEnv.Bin("Tests", "WebTrustedBlocked.xml"));
+                Assert.DoesNotContain(mine, saved);
+                Assert.DoesNotContain(bad, saved);
+                Ui.Until(() => Zone(mine) == "" && Zone(bad) == "" && Zone(admin) == "", "the service to drop the removed sites");
+            }
+            finally { File.WriteAllText(PolicyFile, policy); }
+        }
+    }
+}
