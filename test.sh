@@ -22,6 +22,7 @@ mkdir -p "$USBSTOR" && printf '<values>\n<value name="Start"\ntype="int">3</valu
 PIDS=()
 cleanup() {
     [ -f "$ROOT/work/SecureNxGService.lock" ] && kill "$(cat "$ROOT/work/SecureNxGService.lock")" 2>/dev/null
+    pkill -f "mono-service.exe -d:$ROOT/work" 2>/dev/null    # also one the updater has just started again
     for p in "${PIDS[@]}"; do kill "$p" 2>/dev/null; done
     pkill -f "clamd -c $ROOT/work/clamd.conf" 2>/dev/null
     pkill -f "ManagementServer.dll 5080 $ROOT/work/server" 2>/dev/null

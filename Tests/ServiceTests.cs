@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace DORMEVEL.Tests
@@ -47,6 +49,20 @@ namespace DORMEVEL.Tests
                            && pid != servicePid && Running(pid), "the service to run again", 30000);
             Send("usb", "block");
             Ui.Until(() => Directory.GetFiles(Commands, "usb_*").Length == 0, "the restarted service to take commands");
+        }
+
+        [Fact]
+        public void A_clamd_stop_request_stops_clamd()
+        {
+            const string stop = @"C:\ProgramData\DORMEVEL\commands\clamd_stop.txt";
+            int before = Process.GetProcessesByName("clamd").Single().Id;
+            File.WriteAllText(stop, "stop");
+            Ui.Until(() => !File.Exists(stop), "the service to take the request");
+            Assert.Contains("clamd stop", File.ReadAllText(@"C:\DORMEVEL\service.log"));
+            Assert.False(Running(before));
+            // test.sh keeps clamd as a service would and starts it again.
+            var clamd = new DORMEVEL.WinForms.Core.ClamAvClient("127.0.0.1", 3311);
+            Ui.Until(() => Task.Run(() => clamd.GetVersionInfoAsync()).ContinueWith(t => !t.IsFaulted).Result, "clamd back", 60000);
         }
 
         static bool Running(int pid)
