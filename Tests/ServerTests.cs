@@ -86,7 +86,7 @@ namespace DORMEVEL.Tests
         }
 
         [Fact]
-        public void A_newer_version_is_downloaded_and_handed_to_the_service_which_runs_the_updater()
+        public void A_newer_version_is_downloaded_and_handed_to_the_service_whose_updater_applies_it_and_restarts_it()
         {
             Directory.CreateDirectory(@"C:\Program Files\SecureNxG"); // the install folder
             string zip = Path.Combine(Server, "files", "update.zip");
@@ -98,6 +98,10 @@ namespace DORMEVEL.Tests
                 using (var s = z.CreateEntry("engine.bin", CompressionLevel.NoCompression).Open()) s.Write(data, 0, data.Length);
             }
             File.WriteAllText(Path.Combine(Server, "update.json"), "{ \"update\": true, \"version\": \"2.0.0\", \"fileUrl\": \"/files/update.zip\" }");
+            string log = @"C:\ProgramData\SecureNxG\updater_log.txt";
+            int logStart = File.Exists(log) ? File.ReadAllText(log).Length : 0;
+            string NewLog() => File.Exists(log) ? File.ReadAllText(log).Substring(logStart) : "";
+            int servicePid = int.Parse(File.ReadAllText("SecureNxGService.lock").Trim());
             try
             {
                 Assert.Equal(0, TestEnv.RunMono(TestEnv.Bin("Tests", "DORMEVEL.Tests.exe"), "", Environment.CurrentDirectory, 90000));
@@ -106,9 +110,15 @@ namespace DORMEVEL.Tests
 
             Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(@"C:\ProgramData\SecureNxG/update.zip"));
             Assert.Contains("POST /api/updateclientversion?clientId=0&version=", Received());
-            string log = @"C:\ProgramData\SecureNxG\updater_log.txt";
-            Ui.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("Updated: engine.bin") && File.ReadAllText(log).Contains("UPDATE COMPLETE"), "the updater", 60000);
+            Ui.Until(() => NewLog().Contains("UPDATE COMPLETE"), "the updater", 60000);
+            Assert.Contains("Updated: engine.bin", NewLog());
             Assert.Equal("2.0.0", File.ReadAllText(@"C:\Program Files\SecureNxG/changelog.txt"));
+
+            // The updater stopped the service and started it again; the new one takes commands.
+            Ui.Until(() => File.Exists("SecureNxGService.lock") && int.TryParse(File.ReadAllText("SecureNxGService.lock").Trim(), out int pid)
+                           && pid != servicePid && TestEnv.Running(pid), "the service to run again", 30000);
+            File.WriteAllText(Path.Combine(Commands, $"usb_{DateTime.Now.Ticks}.txt"), "unblock");
+            Ui.Until(() => Directory.GetFiles(Commands, "usb_*").Length == 0, "the restarted service to take commands");
         }
 
         [Fact]

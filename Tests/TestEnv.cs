@@ -53,6 +53,11 @@ namespace DORMEVEL.Tests
             return dir;
         }
 
+        public static bool Running(int pid)
+        {
+            try { return !Process.GetProcessById(pid).HasExited; } catch { return false; }
+        }
+
         /// <summary>Runs a .exe with mono in the given folder, with the stand-ins of stubs/ first on PATH.</summary>
         public static int RunMono(string exe, string args, string workDir, int timeoutMs = 60000)
         {

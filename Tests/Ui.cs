@@ -15,7 +15,6 @@ namespace DORMEVEL.Tests
     {
         static Form _host;
         public static readonly List<string> Dialogs = new List<string>();
-        public static readonly List<Exception> Errors = new List<Exception>();
         /// <summary>The button pressed on the program's own message dialogs (DynamicMessageBox).</summary>
         public static string DynamicAnswer = "OK";
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
@@ -26,7 +25,8 @@ namespace DORMEVEL.Tests
             Form host = null;
             var thread = new Thread(() =>
             {
-                Application.ThreadException += (s, e) => { if (e.Exception is ThreadAbortException) return; lock (Errors) Errors.Add(e.Exception); Console.WriteLine("UI thread: " + e.Exception); };
+                // Reported here rather than in Mono's modal error dialog, which would stop the UI thread.
+                Application.ThreadException += (s, e) => { if (!(e.Exception is ThreadAbortException)) Console.WriteLine("UI thread: " + e.Exception); };
                 host = new Form { ShowInTaskbar = false };
                 _ = host.Handle;
                 var closer = new System.Windows.Forms.Timer { Interval = 100 };
