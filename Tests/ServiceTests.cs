@@ -31,9 +31,15 @@ namespace DORMEVEL.Tests
         {
             const string stop = @"C:\ProgramData\DORMEVEL\commands\clamd_stop.txt";
             int before = Process.GetProcessesByName("clamd").Single().Id;
-            File.WriteAllText(stop, "stop");
-            Ui.Until(() => !File.Exists(stop), "the service to take the request");
-            Assert.Contains("clamd stop", File.ReadAllText(@"C:\DORMEVEL\service.log"));
+            const string log = @"C:\DORMEVEL\service.log";
+            int seen = File.Exists(log) ? File.ReadAllLines(log).Length : 0;
+            // The real-time guard takes a request back whenever it scans; it is asked again until the service takes it.
+            Ui.Until(() =>
+            {
+                bool taken = File.Exists(log) && File.ReadAllLines(log).Skip(seen).Any(l => l.EndsWith(" clamd stop"));
+                if (!taken && !File.Exists(stop)) File.WriteAllText(stop, "stop");
+                return taken && !File.Exists(stop);
+            }, "the service to take the request");
             Assert.False(TestEnv.Running(before));
             // test.sh keeps clamd as a service would and starts it again.
             var clamd = new DORMEVEL.WinForms.Core.ClamAvClient("127.0.0.1", 3311);
