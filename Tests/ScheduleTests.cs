@@ -77,6 +77,7 @@ namespace DORMEVEL.Tests
                 File.WriteAllText(PolicyJson, policy);
                 File.Delete(ScheduleXml);
             }
+            Ui.Until(() => main.ActivePolicy?.allowClientOverride == true, "the policy unlocked again");
         }
     }
 }

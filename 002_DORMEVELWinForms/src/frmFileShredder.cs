@@ -368,7 +368,7 @@ namespace DORMEVEL.WinForms
                 // Failed files are counted too, so progress still reaches 100%.
                 processed++;
                 UpdateProgress(processed, totalFiles);
-                Application.DoEvents();
+                if (!InvokeRequired) Application.DoEvents(); // from a worker thread, Mono's DoEvents reads the UI thread's events
             }
 
             // Delete folders in deepest-first order (safety: re-enumerate after file deletion)
