@@ -21,8 +21,9 @@ namespace DORMEVEL.Tests
             var main = App.Main;
             Ui.Until(() => main.ActivePolicy != null, "the server's policy, which allows the override");
             int logStart = File.Exists(ServiceLog) ? File.ReadAllText(ServiceLog).Length : 0;
-            string exe = Path.Combine(TestEnv.WorkFolder("apps"), "chatter.exe");
-            File.WriteAllText(exe, "MZ");
+            string folder = TestEnv.WorkFolder("apps"), chatter = Path.Combine(folder, "chatter.exe"), editor = Path.Combine(folder, "editor.exe");
+            File.WriteAllText(chatter, "MZ");
+            File.WriteAllText(editor, "MZ");
             File.Delete(RulesFile);
 
             try
@@ -32,40 +33,47 @@ namespace DORMEVEL.Tests
                 var toggle = Ui.Find<CheckBox>(page, "chkFirewall");
                 ListBox apps = Ui.Find<ListBox>(page, "lstBlockedApps"), rules = Ui.Find<ListBox>(page, "lstRules");
                 string[] Items(ListBox l) => Ui.Run(() => l.Items.Cast<string>().ToArray());
+                // The rules the service's firewall holds, as it wrote them back, then shown by Refresh.
+                string[] ServiceRules(Func<string, bool> until)
+                {
+                    Ui.Until(() => File.Exists(RulesFile) && until(File.ReadAllText(RulesFile)), "the service to write its firewall's rules");
+                    Ui.Run(() => Ui.Click(Ui.Find<Button>(page, "btnRefresh")));
+                    return Items(rules);
+                }
 
                 bool wasOn = Ui.Run(() => toggle.Checked);
                 Assert.True(Ui.Run(() => toggle.Enabled) && main.IsFirewallOn() == wasOn);
                 Ui.Run(() => Ui.Click(toggle));
                 Assert.Equal(wasOn ? "Firewall: Off" : "Firewall: On", Ui.Run(() => toggle.Text));
                 Assert.Equal(!wasOn, main.IsFirewallOn());
-                Ui.Until(() => NewLog(logStart).Contains(wasOn ? "fw disable" : "fw enable"), "the service to take the override");
+                Ui.Until(() => NewLog(logStart).Contains(wasOn ? "(firewall off)" : "(firewall on)"), "the service's firewall to take the override");
 
-                Ui.Post(() => Ui.Click(Ui.Find<Button>(page, "btnAddApp")));
-                Ui.ChooseFile(exe);
-                Ui.Until(() => Items(apps).Contains("chatter.exe"), "the app listed as blocked");
-                Ui.Until(() => NewLog(logStart).Contains("fw block Blocked_chatter " + exe), "the service to take the block command");
-
-                // The service writes the firewall's rules back after each command (COM, so on Windows only).
-                File.WriteAllText(RulesFile, "[{\"Name\":\"Blocked_chatter\",\"Action\":\"Block\"},{\"Name\":\"Allowed_editor\",\"Action\":\"Allow\"}]");
-                Ui.Run(() => Ui.Click(Ui.Find<Button>(page, "btnRefresh")));
-                Assert.Equal(new[] { "Blocked_chatter  —  Block", "Allowed_editor  —  Allow" }, Items(rules));
-                Assert.Equal(new[] { "Blocked_chatter" }, Items(apps));
+                foreach (var exe in new[] { chatter, editor })
+                {
+                    Ui.Post(() => Ui.Click(Ui.Find<Button>(page, "btnAddApp")));
+                    Ui.ChooseFile(exe);
+                    Ui.Until(() => Items(apps).Contains(Path.GetFileName(exe)), "the app listed as blocked");
+                }
+                var listed = ServiceRules(json => json.Contains("Blocked_chatter") && json.Contains("Blocked_editor"));
+                Assert.Contains("Blocked_chatter  —  Block", listed);
+                Assert.Contains("Blocked_editor  —  Block", listed);
+                Assert.Contains("Blocked_chatter", Items(apps));
+                Assert.Contains("fw block Blocked_chatter " + chatter, NewLog(logStart));
 
                 Ui.Run(() =>
                 {
                     apps.SelectedItem = "Blocked_chatter";
                     Ui.Click(Ui.Find<Button>(page, "btnRemoveApp"));
                 });
-                Assert.Empty(Items(apps));
-                Ui.Until(() => NewLog(logStart).Contains("fw remove Blocked_chatter"), "the service to take the remove command");
-                File.WriteAllText(RulesFile, "[{\"Name\":\"Allowed_editor\",\"Action\":\"Allow\"}]");
-                Ui.Run(() => Ui.Click(Ui.Find<Button>(page, "btnRefresh")));
-                Assert.Equal(new[] { "Allowed_editor  —  Allow" }, Items(rules));
-                Assert.Empty(Items(apps));
+                Assert.DoesNotContain("Blocked_chatter", Items(apps));
+                listed = ServiceRules(json => !json.Contains("Blocked_chatter"));
+                Assert.DoesNotContain("Blocked_chatter  —  Block", listed);
+                Assert.Contains("Blocked_editor  —  Block", listed);
+                Assert.Equal(new[] { "Blocked_editor" }, Items(apps).Where(a => a == "Blocked_chatter" || a == "Blocked_editor"));
 
                 Ui.Run(() => Ui.Click(toggle));
                 Assert.Equal(wasOn, main.IsFirewallOn());
-                Ui.Until(() => NewLog(logStart).Contains("fw enable") && NewLog(logStart).Contains("fw disable"), "the service to take the override back");
+                Ui.Until(() => NewLog(logStart).Contains("(firewall on)") && NewLog(logStart).Contains("(firewall off)"), "the service's firewall to take the override back");
             }
             finally { File.Delete(RulesFile); }
         }

@@ -96,13 +96,12 @@ namespace DORMEVEL.ServiceWrapper
         }
 
         /// <summary>
-        /// Lines: command, rule name, exe path. Afterwards the rules this program made are written
-        /// back for the window.
+        /// Lines: command, rule name, exe path. Afterwards the firewall's state is logged and the rules
+        /// this program made are written back for the window.
         /// </summary>
         static void Firewall(string[] lines)
         {
             string command = lines[0], rule = lines.Length > 1 ? lines[1] : "", exe = lines.Length > 2 ? lines[2] : "";
-            Log($"fw {command} {rule} {exe}");
             switch (command)
             {
                 case "enable": FirewallHelper.SetFirewall(true); break;
@@ -111,6 +110,7 @@ namespace DORMEVEL.ServiceWrapper
                 case "allow": FirewallHelper.AllowApp(rule, exe); break;
                 case "remove": FirewallHelper.RemoveRule(rule); break;
             }
+            Log($"fw {command} {rule} {exe} (firewall {(FirewallHelper.IsFirewallEnabled() ? "on" : "off")})");
 
             var rules = new List<FirewallRuleModel>();
             foreach (NetFwTypeLib.INetFwRule r in FirewallHelper.GetPolicy().Rules)

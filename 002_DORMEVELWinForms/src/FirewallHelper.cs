@@ -35,7 +35,7 @@ public static class FirewallHelper
 
     public static INetFwPolicy2 GetPolicy()
     {
-        return (INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
+        return new NetFwPolicy2();
     }
 
     public static bool IsFirewallEnabled()
@@ -60,7 +60,7 @@ public static class FirewallHelper
         // app from allowed to blocked leaves a single rule.
         RemoveRule(ruleName);
 
-        INetFwRule rule = (INetFwRule)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
+        INetFwRule rule = new NetFwRule();
         rule.Name = ruleName;
         rule.Description = "Allowed app by application";
         rule.ApplicationName = exePath;
@@ -77,7 +77,7 @@ public static class FirewallHelper
         var policy = GetPolicy();
         RemoveRule(ruleName);
 
-        INetFwRule rule = (INetFwRule)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
+        INetFwRule rule = new NetFwRule();
         rule.Name = ruleName;
         rule.Description = "Blocked app by application";
         rule.ApplicationName = exePath;
