@@ -11,6 +11,8 @@ dotnet build DORMEVEL.slnx -nologo -v q || exit 1
 export PATH="$ROOT/stubs:$PATH"
 # A fresh shared working folder, with the art the program loads from its Windows path.
 rm -rf work && mkdir -p work/home
+# The user's profile in the Windows profiles folder, where the quick scan looks for it.
+mkdir -p 'work/C:\Users' && ln -s "$ROOT/work/home" 'work/C:\Users'/"$(id -un)"
 cp 002_DORMEVELWinForms/icon.png 'work/C:\ProgramData\SecureNxG\Icon\icon.png'
 # The programs' user folders (Desktop, Documents, the Mono registry) live in the working folder too.
 export HOME="$ROOT/work/home" TMPDIR="$ROOT/work/tmp" MONO_REGISTRY_PATH="$ROOT/work/registry"

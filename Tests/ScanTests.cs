@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using DORMEVEL.WinForms;
 using Xunit;
@@ -29,49 +30,80 @@ namespace DORMEVEL.Tests
         static ListBox Infected(frmScan scan) => Ui.Run(() => Ui.All(scan).OfType<ListBox>().Single());
         static string[] Items(ListBox list) => Ui.Run(() => list.Items.Cast<string>().ToArray());
 
-        static string UserFolder(string user, string folder)
+        /// <summary>A folder of the user's profile, where the README's start and test.sh link it: C:\Users\NAME.</summary>
+        static string UserFolder(string folder)
         {
-            string dir = Path.Combine(@"C:\Users", user, folder);
-            Directory.CreateDirectory(dir);
-            return dir;
+            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), folder));
+            return Path.Combine(@"C:\Users", Environment.UserName, folder);
         }
+
+        static ToolStripItem TrayItem(MainForm main, string text) =>
+            ((NotifyIcon)typeof(MainForm).GetField("_tray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(main))
+                .ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == text);
 
         [Fact]
         public void Quick_scan_finds_the_infected_files_in_the_users_folders_and_acts_on_them()
         {
-            string user = "tester" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            string desktopThreat = Path.Combine(UserFolder(user, "Desktop"), "eicar.com");
-            string downloadThreat = Path.Combine(UserFolder(user, "Downloads"), "setup.com");
-            File.WriteAllText(desktopThreat, TestEnv.Eicar);
-            File.WriteAllText(downloadThreat, TestEnv.Eicar);
-            File.WriteAllText(Path.Combine(UserFolder(user, "Documents"), "report.txt"), "quarterly report");
-
-            var scan = Start("Run Quick Scan");
-            string result = WaitForResult("Scan Completed!");
-            Assert.Contains("Threats Found: 2", result);
-            var list = Infected(scan);
-            Assert.Contains(desktopThreat, Items(list));
-            Assert.Contains(downloadThreat, Items(list));
-
-            // The actions of the detected file's menu.
-            void Act(string file, string action) => Ui.Run(() =>
+            // Protection paused from the tray, or the real-time guard takes the threats first.
+            var main = App.Main;
+            Ui.Run(() => TrayItem(main, "Pause Protection").PerformClick());
+            try
             {
-                list.SelectedItem = file;
-                list.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == action).PerformClick();
-            });
+                string desktopThreat = Path.Combine(UserFolder("Desktop"), "eicar-" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".com");
+                string downloadThreat = Path.Combine(UserFolder("Downloads"), "setup-" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".com");
+                File.WriteAllText(desktopThreat, TestEnv.Eicar);
+                File.WriteAllText(downloadThreat, TestEnv.Eicar);
+                File.WriteAllText(Path.Combine(UserFolder("Documents"), "report.txt"), "quarterly report");
 
-            Act(desktopThreat, "Copy Path");
-            Assert.Equal(desktopThreat, Ui.Run(() => Clipboard.GetText()));
-            Act(desktopThreat, "Open Location");
-            Act(desktopThreat, "Quarantine");
-            Assert.False(File.Exists(desktopThreat));
-            var item = QuarantineDatabase.GetAllItems().First(i => i.OriginalLocation == desktopThreat);
-            Assert.Equal(TestEnv.Eicar, File.ReadAllText(item.Location));
-            Act(downloadThreat, "Delete");
-            Assert.False(File.Exists(downloadThreat));
-            Assert.DoesNotContain(downloadThreat, Items(list));
-            Assert.True(Ui.Shown("File deleted."));
-            Assert.False(Ui.Shown("Error"));
+                var scan = Start("Run Quick Scan");
+                string result = WaitForResult("Scan Completed!");
+                Assert.Contains("Threats Found: 2", result);
+                var list = Infected(scan);
+                Assert.Contains(desktopThreat, Items(list));
+                Assert.Contains(downloadThreat, Items(list));
+
+                // The actions of the detected file's menu.
+                void Act(string file, string action) => Ui.Run(() =>
+                {
+                    list.SelectedItem = file;
+                    list.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == action).PerformClick();
+                });
+
+                Act(desktopThreat, "Copy Path");
+                Assert.Equal(desktopThreat, Ui.Run(() => Clipboard.GetText()));
+                Act(desktopThreat, "Open Location");
+                Act(desktopThreat, "Quarantine");
+                Assert.False(File.Exists(desktopThreat));
+                var item = QuarantineDatabase.GetAllItems().Single(i => i.OriginalLocation == desktopThreat);
+                Assert.Equal(TestEnv.Eicar, File.ReadAllText(item.Location));
+                Act(downloadThreat, "Delete");
+                Assert.False(File.Exists(downloadThreat));
+                Assert.DoesNotContain(downloadThreat, Items(list));
+                Assert.True(Ui.Shown("File deleted."));
+                Assert.False(Ui.Shown("Error"));
+            }
+            finally { Ui.Run(() => TrayItem(main, "Resume Protection").PerformClick()); }
+        }
+
+        [Fact]
+        public void Full_scan_gathers_the_drives_files_scans_them_and_ends_on_cancel()
+        {
+            string resultsDir = @"C:\ProgramData\DORMEVEL\results";
+            var before = Directory.Exists(resultsDir) ? Directory.GetFiles(resultsDir) : new string[0];
+            var scan = Start("Run Full Scan");
+            var itemsScanned = (Label)typeof(frmScan).GetField("lblItemsScanned", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(scan);
+            Ui.Until(() => int.TryParse(itemsScanned.Text.Split('\n')[0], out int n) && n > 0, "files scanned", 300000);
+
+            Ui.DynamicAnswer = "Yes, Cancel";
+            try
+            {
+                Ui.Post(() => ((Button)Ui.All(scan).First(c => c.Text == "Cancel Scan")).PerformClick());
+                Ui.Until(() => Ui.Shown("Scan Cancelled"), "the cancelled result");
+            }
+            finally { Ui.DynamicAnswer = "OK"; }
+            string resultFile = null;
+            Ui.Until(() => (resultFile = Directory.GetFiles(resultsDir).Except(before).FirstOrDefault()) != null, "the service to stop the scan", 120000);
+            Assert.Contains("STATUS:cancelled", File.ReadAllText(resultFile));
         }
 
         [Fact]
@@ -129,6 +161,8 @@ namespace DORMEVEL.Tests
             Ui.Run(() => ((Button)pause).PerformClick());
             Ui.Until(() => File.Exists(resultFile) || File.Exists(progress) && File.ReadAllText(progress).Split('|')[0] != paused, "the scan to go on");
 
+            // Paused again, then cancelled: the cancel ends the paused scan.
+            Ui.Run(() => ((Button)pause).PerformClick());
             Ui.DynamicAnswer = "Yes, Cancel";
             try
             {

@@ -21,6 +21,7 @@ namespace DORMEVEL.ServiceWrapper
         const string RulesFile = @"C:\ProgramData\DORMEVEL\firewall_rules.json";
         const string LogFile = @"C:\DORMEVEL\service.log";
 
+        static readonly object ScanLock = new object();
         Timer _poll;
         int _busy;
 
@@ -76,15 +77,21 @@ namespace DORMEVEL.ServiceWrapper
             }
         }
 
-        /// <summary>Lines: session id, scan type, path.</summary>
+        /// <summary>
+        /// Lines: session id, scan type, path. The scan engine holds one session at a time, so
+        /// scans run one after another.
+        /// </summary>
         static void Scan(string[] lines)
         {
             string session = lines[0], type = lines[1], path = lines.Length > 2 ? lines[2] : "";
             Log($"scan {session} {type} {path}");
             new Thread(() =>
             {
-                ServiceScanEngine.SetSession(session);
-                ServiceScanEngine.ScanPath(type, path);
+                lock (ScanLock)
+                {
+                    ServiceScanEngine.SetSession(session);
+                    ServiceScanEngine.ScanPath(type, path);
+                }
             }) { IsBackground = true }.Start();
         }
 

@@ -2287,12 +2287,15 @@ namespace DORMEVEL.WinForms
             if (_guard.IsPaused)
             {
                 _guard.Resume();
+                File.Delete(@"C:\ProgramData\SecureNxG\realtime_pause.until");
                 if (sender is ToolStripItem t) t.Text = "Pause Protection";
                 _tray.ShowBalloonTip(1500, "Eltavik AV", "Protection resumed", ToolTipIcon.Info);
             }
             else
             {
                 _guard.Pause();
+                // The policy sync keeps the guard off while the pause file says so.
+                File.WriteAllText(@"C:\ProgramData\SecureNxG\realtime_pause.until", "restart");
                 if (sender is ToolStripItem t) t.Text = "Resume Protection";
                 _tray.ShowBalloonTip(1500, "Eltavik AV", "Protection paused", ToolTipIcon.Warning);
             }

@@ -405,8 +405,8 @@ namespace DORMEVEL.WinForms
         /// <summary>
         /// Uses an explicit stack instead of recursion, so deep trees cannot overflow the call
         /// stack and one unreadable directory skips only itself. Subdirectories marked Hidden or
-        /// System are never entered, but the root is not checked. The last subdirectory pushed is
-        /// visited first.
+        /// System, and links (ReparsePoint, which can loop), are never entered, but the root is
+        /// not checked. The last subdirectory pushed is visited first.
         /// </summary>
         private static List<string> SafeEnumerateFilesDeepWithExclusions(
             string root, HashSet<string> excludedDirs)
@@ -445,9 +445,9 @@ namespace DORMEVEL.WinForms
                         try
                         {
                             var di = new DirectoryInfo(sub);
-                            // Skip hidden and system directories
+                            // Skip hidden, system and linked directories
                             if ((di.Attributes & FileAttributes.System) != 0 ||
-                                (di.Attributes & FileAttributes.Hidden) != 0)
+                                (di.Attributes & (FileAttributes.Hidden | FileAttributes.ReparsePoint)) != 0)
                                 continue;
 
                             stack.Push(sub);
@@ -482,13 +482,12 @@ namespace DORMEVEL.WinForms
         }
 
         /// <summary>
-        /// Polls every 500 ms for as long as the pause file exists. Cancel is not checked while
-        /// paused, so a cancel takes effect only after the pause file is gone.
+        /// Polls every 500 ms for as long as the pause file exists and no cancel has come.
         /// </summary>
         static void WaitIfPaused()
         {
             string pauseFile = Path.Combine(ProgressDir, $"{currentSessionId}_pause.txt");
-            while (File.Exists(pauseFile))
+            while (File.Exists(pauseFile) && !CheckCancellation())
             {
                 Thread.Sleep(500);
             }

@@ -1527,7 +1527,7 @@ namespace DORMEVEL.WinForms
         /// <summary>
         /// The list item must still exist on disk. RealtimeGuard.TryQuarantine returns the new
         /// location, and a null or empty result counts as failure. Only a successful move is
-        /// recorded in the quarantine database.
+        /// recorded in the quarantine database, by TryQuarantine itself.
         /// </summary>
         private void QuarantineSelectedFile()
         {
@@ -1552,17 +1552,6 @@ namespace DORMEVEL.WinForms
                 MessageBox.Show("Failed to quarantine the file.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
-
-            // Insert file into the quarantine database
-            QuarantineDatabase.InsertItem(new QuarantineItem
-            {
-                FileName = Path.GetFileName(filePath),
-                ThreatId = "Manual Quarantine",
-                QuarantinedAt = DateTime.Now,
-                Location = quarantinedPath,
-                OriginalLocation = filePath,
-                Details = "File manually quarantined by user."
-            });
 
             MessageBox.Show($"✅ File moved to quarantine:\n{quarantinedPath}", "Quarantine", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
