@@ -45,6 +45,8 @@ namespace DORMEVEL.Tests
             var main = App.Main;
             var tray = (NotifyIcon)typeof(MainForm).GetField("_tray", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(main);
             ToolStripItem Item(string text) => tray.ContextMenuStrip.Items.Cast<ToolStripItem>().FirstOrDefault(i => i.Text == text) ?? throw new InvalidOperationException(text + " not in " + string.Join(",", tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text)));
+            const string title = "Eltavik Endpoint Manager";
+            lock (Ui.Errors) Ui.Errors.Clear();
             try
             {
                 Assert.True(Ui.Run(() => tray.Visible));
@@ -54,18 +56,34 @@ namespace DORMEVEL.Tests
                 Ui.Until(() => main.Visible && main.WindowState == FormWindowState.Normal, "opened from the tray");
                 Ui.Run(() => ((Button)Ui.All(main).First(c => c.Text == "✕")).PerformClick());
                 Ui.Until(() => !main.Visible, "closed to the tray");
+                System.Threading.Thread.Sleep(1000);
+                Assert.False(Ui.Mapped(title), "the closed window is still on the screen");
                 Assert.False(main.IsDisposed);
                 Ui.Run(() => Item("Open").PerformClick());
+                Ui.Until(() => main.Visible, "opened again");
+                System.Threading.Thread.Sleep(1000);
+                Assert.True(Ui.Mapped(title));
 
-                // Both clicks in one go on the UI thread: the 5-second policy sync resumes the guard too.
-                var toggled = Ui.Run(() =>
-                {
-                    Item("Pause Protection").PerformClick();
-                    var paused = Item("Resume Protection");
-                    paused.PerformClick();
-                    return paused.Text;
-                });
-                Assert.Equal("Pause Protection", toggled);
+                // After Open the Settings submenu opens in front of the page: a click on a row opens its page.
+                Ui.XClick(Ui.Run(() => Ui.All(main).OfType<Button>().First(b => b.Tag is int i && i == 2)));
+                var submenu = Ui.Run(() => Ui.All(main).OfType<Panel>().Single(p => p.Controls.OfType<Button>().Any(b => b.Text == "Run Scan")));
+                Ui.Until(() => submenu.Width == 300, "the settings submenu to open");
+                Ui.XClick(Ui.Run(() => Ui.All(submenu).First(c => c.Tag as string == "Quarantined Items" && c.GetType().Name == "RoundButton")));
+                Ui.Until(() => Page(main) is frmQuarantine, "the row's page");
+
+                // Pause holds through the policy sync until Resume; then the file written meanwhile is caught.
+                Ui.Run(() => Item("Pause Protection").PerformClick());
+                string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+                Directory.CreateDirectory(desktop);
+                string threat = Path.Combine(desktop, "paused-" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".com");
+                File.WriteAllText(threat, TestEnv.Eicar);
+                Ui.Until(() => !main.RealtimeEnabled, "the policy sync to keep protection off");
+                System.Threading.Thread.Sleep(6000);
+                Assert.True(File.Exists(threat));
+                Assert.False(Ui.Run(() => main.RealtimeEnabled));
+                Ui.Run(() => Item("Resume Protection").PerformClick());
+                Ui.Until(() => !File.Exists(threat) && main.RealtimeEnabled, "protection back on, catching the file");
+                Assert.Equal("Pause Protection", Ui.Run(() => Item("Pause Protection").Text));
 
                 string file = Path.Combine(TestEnv.WorkFolder("scan-now"), "picked.txt");
                 File.WriteAllText(file, "picked");
@@ -75,6 +93,7 @@ namespace DORMEVEL.Tests
                 Ui.Until(() => File.GetLastWriteTime(file) > DateTime.Now.AddMinutes(-1), "the picked file touched for the guard");
             }
             finally { Ui.Run(() => { if (!main.Visible) Item("Open").PerformClick(); }); }
+            Assert.Empty(Ui.Errors);
         }
 
         [Fact]

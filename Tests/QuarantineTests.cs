@@ -30,8 +30,13 @@ namespace DORMEVEL.Tests
             var grid = Ui.Run(() => Ui.All(page).OfType<DataGridView>().Single());
             Ui.Until(() => Rows(grid).Contains(keep) && Rows(grid).Contains(drop), "both items listed");
 
-            Ui.Run(() => CellClick(grid, Rows(grid).IndexOf(keep), grid.ColumnCount - 1));
+            // More info, clicked with the mouse: the row's details open and its button says Less info.
+            lock (Ui.Errors) Ui.Errors.Clear();
+            int keepRow = Ui.Run(() => Rows(grid).IndexOf(keep));
+            Ui.XClick(grid, Ui.Run(() => { var r = grid.GetCellDisplayRectangle(grid.ColumnCount - 1, keepRow, false); return new System.Drawing.Point(r.X + r.Width / 2, r.Y + 12); }));
             Assert.Contains("Threat: Doc.Test.Keep", Ui.Run(() => Ui.All(page).OfType<Label>().Where(l => l.Visible).Select(l => l.Text).FirstOrDefault(t => t.StartsWith("Threat:"))));
+            Assert.Equal("Less info", Ui.Run(() => grid.Rows[keepRow].Cells[grid.ColumnCount - 1].FormattedValue));
+            Assert.Empty(Ui.Errors);
 
             Ui.Run(() => { Select(grid, keep); ((Button)Ui.All(page).First(c => c.Text == "Restore File")).PerformClick(); });
             Assert.Equal("a trusted document", File.ReadAllText(keep));

@@ -123,6 +123,11 @@ namespace DORMEVEL.Tests
             Assert.Contains("Files Scanned: 3", result);
             Assert.Contains("Threats Found: 1", result);
             Assert.Equal(new[] { Path.GetFullPath(threat) }, Items(Infected(scan)).Select(Path.GetFullPath));
+            // The page shows whole in the main window: its Take Action button lies inside the page area.
+            var area = App.Main.Controls.Find("pnlMain", true).Single();
+            var take = Ui.Run(() => Ui.All(scan).Single(c => c.Text == "Take Action"));
+            Assert.True(Ui.Run(() => take.Visible && take.RectangleToScreen(take.ClientRectangle).Bottom <= Math.Min(
+                area.RectangleToScreen(area.ClientRectangle).Bottom, scan.RectangleToScreen(scan.ClientRectangle).Bottom)));
 
             lock (Ui.Dialogs) Ui.Dialogs.Clear();
             string clean = Path.Combine(folder, "a.txt");

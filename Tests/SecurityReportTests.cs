@@ -40,9 +40,15 @@ namespace DORMEVEL.Tests
             foreach (var (series, field) in new[] { ("Threats Resolved", "threats"), ("Files Scanned", "scanned"), ("Items Quarantined", "quarantined") })
                 Assert.Equal(history.Select(h => ((string)h["date"], (double)h[field])), Ui.Run(() => Points(chart, series)));
 
-            Ui.Run(() => Ui.Click(Ui.All(page).OfType<LinkLabel>().Single(l => l.Text == "See items")));
-            var pages = Ui.Run(() => main.Controls.Find("pnlMain", true).Single().Controls.OfType<UserControl>().ToList());
-            Assert.IsType<frmQuarantine>(Assert.Single(pages));
+            Ui.Run(() => Ui.Click(Ui.All(page).First(c => c.Text == "Summary")));
+            var link = Ui.Run(() => Ui.All(page).OfType<LinkLabel>().Single(l => l.Text == "See items"));
+            Ui.Until(() => link.Parent.Parent.Parent.Left >= 20, "the summary panel");
+            lock (Ui.Errors) Ui.Errors.Clear();
+            Ui.XClick(link);
+            var pnlMain = main.Controls.Find("pnlMain", true).Single();
+            Ui.Until(() => pnlMain.Controls.OfType<UserControl>().Any(c => c is frmQuarantine), "the quarantine page");
+            Assert.IsType<frmQuarantine>(Assert.Single(Ui.Run(() => pnlMain.Controls.OfType<UserControl>().ToList())));
+            Assert.Empty(Ui.Errors);
         }
 
         /// <summary>A chart series' points as (X label, Y), read by name so the test needs no charting assembly.</summary>

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -15,6 +17,8 @@ namespace DORMEVEL.Tests
     {
         static Form _host;
         public static readonly List<string> Dialogs = new List<string>();
+        /// <summary>What the UI thread threw: each would have ended the program.</summary>
+        public static readonly List<Exception> Errors = new List<Exception>();
         /// <summary>The button pressed on the program's own message dialogs (DynamicMessageBox).</summary>
         public static string DynamicAnswer = "OK";
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
@@ -26,7 +30,12 @@ namespace DORMEVEL.Tests
             var thread = new Thread(() =>
             {
                 // Reported here rather than in Mono's modal error dialog, which would stop the UI thread.
-                Application.ThreadException += (s, e) => { if (!(e.Exception is ThreadAbortException)) Console.WriteLine("UI thread: " + e.Exception); };
+                Application.ThreadException += (s, e) =>
+                {
+                    if (e.Exception is ThreadAbortException) return;
+                    Console.WriteLine("UI thread: " + e.Exception);
+                    lock (Errors) Errors.Add(e.Exception);
+                };
                 host = new Form { ShowInTaskbar = false };
                 _ = host.Handle;
                 var closer = new System.Windows.Forms.Timer { Interval = 100 };
@@ -68,6 +77,29 @@ namespace DORMEVEL.Tests
         {
             typeof(Control).GetMethod("OnMouseClick", Any).Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 1, 1, 0) });
             c.GetType().GetMethod("OnClick", Any).Invoke(c, new object[] { EventArgs.Empty });
+        }
+
+        /// <summary>
+        /// A user's click through the X server (xdotool), at a point of the control (its middle
+        /// unless given), taking the toolkit's own mouse path; then the pointer moves away.
+        /// </summary>
+        public static void XClick(Control c, Point? at = null)
+        {
+            var p = Run(() => { c.FindForm().Activate(); return c.PointToScreen(at ?? new Point(c.Width / 2, c.Height / 2)); });
+            Thread.Sleep(300);
+            Xdotool($"mousemove {p.X} {p.Y} sleep 0.2 click 1 sleep 0.5 mousemove 0 0");
+            Thread.Sleep(500);
+        }
+
+        /// <summary>Whether a window with this title is mapped (shown) on the X screen.</summary>
+        public static bool Mapped(string title) => Xdotool($"search --onlyvisible --name \"{title}\"").Trim() != "";
+
+        static string Xdotool(string args)
+        {
+            using var p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true });
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output;
         }
 
         /// <summary>Waits for an open window of type T (a dialog the code shows).</summary>

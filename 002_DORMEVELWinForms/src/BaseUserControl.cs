@@ -22,14 +22,14 @@ namespace DORMEVEL.WinForms
         }
 
         /// <summary>
-        /// Font-based autoscaling against a 7x15 design unit lets derived panels scale with the
-        /// system font and DPI.
+        /// DPI-based autoscaling against the 96 DPI design lets derived panels scale with the
+        /// display's DPI, whatever font the system substitutes.
         /// </summary>
         private void InitializeComponent()
         {
             this.SuspendLayout();
-            this.AutoScaleDimensions = new SizeF(7F, 15F);
-            this.AutoScaleMode = AutoScaleMode.Font;
+            this.AutoScaleDimensions = new SizeF(96F, 96F);
+            this.AutoScaleMode = AutoScaleMode.Dpi;
             this.Name = "BaseUserControl";
             this.ResumeLayout(false);
         }

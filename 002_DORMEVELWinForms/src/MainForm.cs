@@ -2251,8 +2251,8 @@ namespace DORMEVEL.WinForms
         private void MinimizeToTray()
         {
             _tray.Visible = true;
-            Hide();
             ShowInTaskbar = false;
+            Hide();
 
             if (!_balloonShown)
             {
@@ -2267,6 +2267,8 @@ namespace DORMEVEL.WinForms
         {
             Show();
             ShowInTaskbar = true;
+            // Mono re-creates the window for ShowInTaskbar and loses its children's stacking.
+            foreach (Control c in Controls.Cast<Control>().Reverse().ToList()) c.BringToFront();
             WindowState = FormWindowState.Normal;
             Activate();
         }
@@ -2524,8 +2526,8 @@ namespace DORMEVEL.WinForms
             // 
             // MainForm
             // 
-            this.AutoScaleDimensions = new System.Drawing.SizeF(7F, 15F);
-            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.AutoScaleDimensions = new System.Drawing.SizeF(96F, 96F);
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
             this.ClientSize = new System.Drawing.Size(1100, 700);
             this.Controls.Add(this.pnlMain);
             this.ControlBox = false;

@@ -310,11 +310,11 @@ namespace DORMEVEL.WinForms
         
             // Expand the selected row so overlay fully sits within the row's space
             dgv.Rows[rowIndex].Height = overlayHeight + 30; // extra space for the button row
-            var btnCell = new DataGridViewButtonCell();
+            var btnCell = (DataGridViewButtonCell)dgv.Rows[rowIndex].Cells[dgv.ColumnCount - 1];
             btnCell.Value = "Less info";
-            // This row gets its own cell in place of the column's shared one. HideOverlay later
+            // This row's cell shows its own Value in place of the column's text. HideOverlay later
             // sets its Value back to "More info".
-            dgv.Rows[rowIndex].Cells[dgv.ColumnCount - 1] = btnCell;
+            btnCell.UseColumnTextForButtonValue = false;
             btnCell.Style = new DataGridViewCellStyle
             {
                 Padding = new Padding(2),

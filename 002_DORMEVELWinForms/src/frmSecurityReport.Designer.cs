@@ -395,7 +395,8 @@ namespace DORMEVEL.WinForms
             {
                 if (MainForm.Instance != null)
                 {
-                    MainForm.Instance.PageCall(new DORMEVEL.WinForms.frmQuarantine());
+                    // After the click: the page swap disposes this link.
+                    MainForm.Instance.BeginInvoke(new Action(() => MainForm.Instance.PageCall(new DORMEVEL.WinForms.frmQuarantine())));
                 }
             };
             grpQuarantined.Controls.Add(linkQuarantineView);
