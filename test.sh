@@ -10,7 +10,7 @@ dotnet build DORMEVEL.slnx -nologo -v q || exit 1
 
 export PATH="$ROOT/stubs:$PATH"
 # A fresh shared working folder, with the art the program loads from its Windows path.
-rm -rf work && mkdir -p work/home
+rm -rf work && mkdir -p work/home/Desktop work/home/Documents work/home/Downloads
 # The user's profile in the Windows profiles folder, where the quick scan looks for it.
 mkdir -p 'work/C:\Users' && ln -s "$ROOT/work/home" 'work/C:\Users'/"$(id -un)"
 cp 002_DORMEVELWinForms/icon.png 'work/C:\ProgramData\SecureNxG\Icon\icon.png'

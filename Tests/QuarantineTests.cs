@@ -52,6 +52,33 @@ namespace DORMEVEL.Tests
             Assert.DoesNotContain(drop, left);
             Assert.DoesNotContain(dir, File.ReadAllText(QuarantineXml));
             Assert.DoesNotContain(keep, Ui.Run(() => Rows(grid)));
+
+            // Restored while protection is on, an infected file is caught again before the user
+            // reads the message: the new record stays, with the file it names.
+            Ui.Until(() => main.RealtimeEnabled, "protection on");
+            string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+            Directory.CreateDirectory(desktop);
+            string caught = Path.Combine(desktop, "caught-" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".com");
+            File.WriteAllText(caught, TestEnv.Eicar);
+            Ui.Until(() => QuarantineDatabase.GetAllItems().Any(i => i.OriginalLocation == caught), "the guard to quarantine the file");
+            page = Ui.Run(() =>
+            {
+                Ui.Click(Ui.All(main).First(c => c.Tag as string == "Quarantined Items" && c.GetType().Name == "RoundButton"));
+                return Ui.All(main).OfType<frmQuarantine>().Single();
+            });
+            grid = Ui.Run(() => Ui.All(page).OfType<DataGridView>().Single());
+            Ui.Until(() => Rows(grid).Contains(caught), "the caught file listed");
+            Ui.Hold = true;
+            try
+            {
+                Ui.Post(() => { Select(grid, caught); ((Button)Ui.All(page).First(c => c.Text == "Restore File")).PerformClick(); });
+                Ui.Until(() => QuarantineDatabase.GetAllItems().Count(i => i.OriginalLocation == caught) == 2 && !File.Exists(caught), "the restored file caught again");
+            }
+            finally { Ui.Hold = false; }
+            Ui.Until(() => Ui.Shown("Restored: " + Path.GetFileName(caught)) && !Rows(grid).Contains(caught), "the restore to finish");
+            var again = QuarantineDatabase.GetAllItems().Single(i => i.OriginalLocation == caught);
+            Assert.Equal(TestEnv.Eicar, File.ReadAllText(again.Location));
+            Assert.Contains(again.Location, File.ReadAllText(QuarantineXml));
         }
 
         static System.Collections.Generic.List<string> Rows(DataGridView grid) =>

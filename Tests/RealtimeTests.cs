@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -13,6 +12,7 @@ namespace DORMEVEL.Tests
     public class RealtimeTests
     {
         const string QuarantineXml = @"C:\ProgramData\EltavikAV\QuarantineItems.xml";
+        const string PolicyXml = @"C:\ProgramData\EltavikAV\RealtimePolicy.xml";
 
         static void WaitFor(Func<bool> condition, string what, int timeoutMs = 30000)
         {
@@ -24,28 +24,37 @@ namespace DORMEVEL.Tests
             }
         }
 
+        /// <summary>A file of the tests' own; Tests/data/clamav/test.hdb names it Win.Trojan.Bokbot-Test, a name holding "ok".</summary>
+        const string BokbotTestFile = "DORMEVEL test file: a signature name that holds ok";
+
         [Fact]
-        public void New_files_in_a_watched_folder_are_scanned_and_the_infected_one_quarantined()
+        public void New_files_in_the_users_folders_are_scanned_by_the_programs_guard_and_the_infected_ones_quarantined_reported_and_toasted()
         {
-            QuarantineDatabase.Initialize();
-            string dir = TestEnv.WorkFolder("watched");
-            var results = new ConcurrentDictionary<string, (Verdict, string)>();
-            using var guard = new RealtimeGuard { WatchRoots = new[] { dir } };
-            guard.OnScanResult = (path, verdict, sig) => results[Path.GetFileName(path)] = (verdict, sig);
-            guard.Start();
+            var main = App.Main;
+            Ui.Until(() => main.RealtimeEnabled, "protection on");
+            string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop), id = Guid.NewGuid().ToString("N").Substring(0, 6);
+            Directory.CreateDirectory(desktop);
+            string infected = Path.Combine(desktop, $"invoice-{id}.txt"), bokbot = Path.Combine(desktop, $"notes-{id}.txt"), letter = Path.Combine(desktop, $"letter-{id}.txt");
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(output));
+            try
+            {
+                File.WriteAllText(infected, TestEnv.Eicar);
+                File.WriteAllText(bokbot, BokbotTestFile);
+                File.WriteAllText(letter, "Dear reader");
+                WaitFor(() => !File.Exists(infected) && !File.Exists(bokbot), "both infected files quarantined");
+                WaitFor(() => output.ToString().Contains($"[toast] Threat Detected | invoice-{id}.txt") && output.ToString().Contains($"[toast] Threat Detected | notes-{id}.txt"), "the toasts");
+            }
+            finally { Console.SetOut(console); }
 
-            string infected = Path.Combine(dir, "invoice.txt");
-            File.WriteAllText(infected, TestEnv.Eicar);
-            File.WriteAllText(Path.Combine(dir, "letter.txt"), "Dear reader");
-            WaitFor(() => results.ContainsKey("invoice.txt") && results.ContainsKey("letter.txt"), "both scan results");
-
-            Assert.Equal((Verdict.Infected, TestEnv.EicarSignature), results["invoice.txt"]);
-            Assert.Equal(Verdict.Clean, results["letter.txt"].Item1);
-            Assert.False(File.Exists(infected));
+            Assert.True(File.Exists(letter));
             var item = QuarantineDatabase.GetAllItems().Single(i => i.OriginalLocation == infected);
             Assert.Equal(TestEnv.Eicar, File.ReadAllText(item.Location));
             Assert.Equal(TestEnv.EicarSignature, item.ThreatId);
+            Assert.Equal("Win.Trojan.Bokbot-Test.UNOFFICIAL", QuarantineDatabase.GetAllItems().Single(i => i.OriginalLocation == bokbot).ThreatId);
             Assert.Contains(infected, File.ReadAllText(QuarantineXml));
+            WaitFor(() => File.ReadLines("server/received.log").Any(l => l.Contains("POST /api/client/save-scan") && l.Contains($"\"fullPath\":\"{infected}\"")), "the save-scan post");
         }
 
         [Fact]
@@ -56,7 +65,8 @@ namespace DORMEVEL.Tests
             Control toggle = Ui.Run(() => Ui.All(page).First(c => c.GetType().Name == "RoundedRadioButton"));
             const string pauseFile = @"C:\ProgramData\SecureNxG\realtime_pause.until";
 
-            foreach (var (choice, expect) in new[] { ("In 30 minutes", "T"), ("Until I restart my PC", "restart") })
+            string Saved() => File.Exists(PolicyXml) ? XDocument.Load(PolicyXml).Root.Element("Enabled").Value : "";
+            void TurnOff(string choice)
             {
                 Ui.Post(() => Ui.Click(toggle));
                 var options = Ui.WaitForForm<DORMEVEL.WinForms.Helper.frmRealtimeTurnOffOptions>();
@@ -66,14 +76,22 @@ namespace DORMEVEL.Tests
                     Ui.All(options).OfType<Button>().Single(b => b.Text == "Turn off").PerformClick();
                 });
                 Ui.Until(() => !main.RealtimeEnabled && Ui.Shown("Real-time scanning turned off: " + choice), "protection off: " + choice);
-                Assert.Contains(expect, File.ReadAllText(pauseFile));
-                Assert.Equal("false", XDocument.Load(@"C:\ProgramData\EltavikAV\RealtimePolicy.xml").Root.Element("Enabled").Value);
-
-                Ui.Run(() => Ui.Click(toggle));
-                Ui.Until(() => main.RealtimeEnabled, "protection on again");
-                Assert.False(File.Exists(pauseFile));
-                Assert.Equal("true", XDocument.Load(@"C:\ProgramData\EltavikAV\RealtimePolicy.xml").Root.Element("Enabled").Value);
+                // A pause, not a lasting setting.
+                Assert.NotEqual("false", Saved());
             }
+
+            TurnOff("In 15 minutes");
+            Assert.True(DateTime.Parse(File.ReadAllText(pauseFile)) > DateTime.Now.AddMinutes(14));
+            // The period runs out: its end moved to two seconds from now.
+            File.WriteAllText(pauseFile, DateTime.Now.AddSeconds(2).ToString("o"));
+            Ui.Until(() => main.RealtimeEnabled && !File.Exists(pauseFile), "protection back when the pause ends");
+
+            TurnOff("Until I restart my PC");
+            Assert.Equal("restart", File.ReadAllText(pauseFile));
+            Ui.Run(() => Ui.Click(toggle));
+            Ui.Until(() => main.RealtimeEnabled, "protection on again");
+            Assert.False(File.Exists(pauseFile));
+            Assert.Equal("true", Saved());
         }
 
         [Fact]

@@ -44,15 +44,22 @@ namespace DORMEVEL.Tests
         {
             var main = App.Main;
             Ui.Until(() => main.RealtimeEnabled, "protection on");
+            // A site the server's policy blocks, applied by the service before the lock-down.
+            string policyFile = Path.Combine(Server, "policy.json"), policy = File.ReadAllText(policyFile);
+            string site = "expiry-" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".test";
+            File.WriteAllText(policyFile, policy.Replace("\"blockedWebsitesList\": \"\"", $"\"blockedWebsitesList\": \"{site}\""));
+            string Status(string feature) => FeatureSettingsManager.Load().Single(f => f.FeatureName == feature).Status;
             var flag = typeof(Program).GetProperty(nameof(Program.IsSubscriptionExpired));
             try
             {
+                Ui.Until(() => WebProtectionTests.Zone(site) == "4", "the policy's blocked site applied");
                 await Program.SendHeartbeat();
                 Assert.True(Program.IsSubscriptionExpired);
                 Ui.Until(() => !main.RealtimeEnabled && Ui.Shown("subscription has expired"), "the lock-down");
                 Assert.NotEmpty(Directory.GetFiles(Commands, "camera_*"));
                 Assert.Contains("POST /api/client/heartbeat", Received());
-                Assert.Equal("Off", FeatureSettingsManager.Load().Single(f => f.FeatureName == "Real-Time Scanning").Status);
+                Assert.Equal("Off", Status("Real-Time Scanning"));
+                Ui.Until(() => WebProtectionTests.Zone(site) == "", "web filtering lifted");
             }
             finally
             {
@@ -61,8 +68,18 @@ namespace DORMEVEL.Tests
                 var changed = (Action<bool>)typeof(Program).GetField(nameof(Program.OnSubscriptionStatusChanged), BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
                 changed(false);
             }
-            Ui.Until(() => main.RealtimeEnabled, "protection resumed");
-            Assert.Equal("On", FeatureSettingsManager.Load().Single(f => f.FeatureName == "Real-Time Scanning").Status);
+            try
+            {
+                Ui.Until(() => main.RealtimeEnabled, "protection resumed");
+                Assert.Equal("On", Status("Real-Time Scanning"));
+                Ui.Until(() => WebProtectionTests.Zone(site) == "4" && Status("Web Protection") == "On", "web filtering back");
+                // The firewall as the service's holds it after the lock-down's disable, and as shown.
+                string lastFirewall = File.ReadLines(@"C:\DORMEVEL\service.log").Last(l => l.Contains(" fw "));
+                Assert.EndsWith("(firewall off)", lastFirewall);
+                Assert.False(main.IsFirewallOn());
+                Ui.Until(() => Status("Advanced Firewall") == "Off", "the firewall shown as the service holds it");
+            }
+            finally { File.WriteAllText(policyFile, policy); }
         }
 
         [Fact]

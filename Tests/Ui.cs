@@ -21,6 +21,8 @@ namespace DORMEVEL.Tests
         public static readonly List<Exception> Errors = new List<Exception>();
         /// <summary>The button pressed on the program's own message dialogs (DynamicMessageBox).</summary>
         public static string DynamicAnswer = "OK";
+        /// <summary>While set, the program's message boxes stay open, as with a user who has not read them yet.</summary>
+        public static volatile bool Hold;
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
         static Ui()
@@ -131,6 +133,7 @@ namespace DORMEVEL.Tests
 
         static void AnswerMessageBoxes()
         {
+            if (Hold) return;
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
             {
                 if (f is EltavikAV.Win.DynamicMessageBox box && f.Visible)

@@ -15,7 +15,7 @@ namespace DORMEVEL.Tests
         /// The zone the service gave a site, read from Mono's files for HKCU (HOME is shared with the
         /// service): "2" trusted, "4" restricted, "" none. The files, not a key: Mono caches keys per process.
         /// </summary>
-        static string Zone(string site)
+        internal static string Zone(string site)
         {
             string values = Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".mono", "registry", "CurrentUser", "software",
                 "microsoft", "windows", "currentversion", "internet settings", "zonemap", "domains", site, "values.xml");

@@ -2431,10 +2431,12 @@ namespace DORMEVEL.WinForms
                         File.WriteAllText(webFile, JsonConvert.SerializeObject(payload));
                     }
                     catch { }
+                    _lastWebPolicyHash = "";
                     FeatureSettingsManager.UpdateStatus("Web Protection", "Off");
 
                     // Firewall unblock & cleanup
                     SendFirewallCommand("disable");
+                    _currentFirewallState = false;
                     try
                     {
                         string blockedFile = @"C:\ProgramData\DORMEVEL\blocked_apps.txt";

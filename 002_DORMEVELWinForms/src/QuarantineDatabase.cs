@@ -217,4 +217,20 @@ public static class QuarantineDatabase
         {
         }
     }
+
+    // Erases the one entry whose quarantined file is at this location
+    public static void DeleteItemAt(string location)
+    {
+        try
+        {
+            using var conn = new SqliteConnection($"Data Source={dbPath}");
+            conn.Open();
+            using var cmd = new SqliteCommand("DELETE FROM QuarantineItems WHERE Location=@location", conn);
+            cmd.Parameters.AddWithValue("@location", location);
+            cmd.ExecuteNonQuery();
+        }
+        catch (Exception)
+        {
+        }
+    }
 }

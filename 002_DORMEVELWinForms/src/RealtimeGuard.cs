@@ -726,11 +726,8 @@ namespace DORMEVEL.WinForms
                 int r = await s.ReadAsync(resp, 0, resp.Length, ct);
                 var msg = r > 0 ? Encoding.UTF8.GetString(resp, 0, r).Replace("\0", "").Trim() : "";
 
-                // Order matters: a reply containing "OK" is returned as clean before "FOUND" is
-                // tested.
-                if (msg.Contains("OK", StringComparison.OrdinalIgnoreCase))
-                    return (Verdict.Clean, "OK");
-
+                // Order matters: "FOUND" is tested before "OK", which a signature name may hold
+                // (Win.Trojan.Bokbot).
                 if (msg.Contains("FOUND", StringComparison.OrdinalIgnoreCase))
                 {
                     // "stream: Eicar-Test-Signature FOUND" becomes "Eicar-Test-Signature".
@@ -739,6 +736,9 @@ namespace DORMEVEL.WinForms
                                  .Trim();
                     return (Verdict.Infected, sig);
                 }
+
+                if (msg.Contains("OK", StringComparison.OrdinalIgnoreCase))
+                    return (Verdict.Clean, "OK");
 
                 // An empty reply, or one with neither marker, is an Error verdict, and errors are
                 // never cached as clean.

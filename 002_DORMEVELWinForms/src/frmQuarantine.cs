@@ -479,11 +479,12 @@ namespace DORMEVEL.WinForms
 
             // Remove matching items (by OriginalLocation / file path)
             int removed = items.RemoveAll(item =>
-                string.Equals(item.OriginalLocation, filePathToRemove, StringComparison.OrdinalIgnoreCase));
+                string.Equals(item.OriginalLocation, filePathToRemove, StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(item.Location, filePathToRemove, StringComparison.OrdinalIgnoreCase));
 
             // The file is rewritten only when something matched; FileMode.Create truncates it
             // first. Matching ignores case, so every entry sharing that original path is dropped,
-            // not just the selected one.
+            // while a quarantine path matches only its own entry.
             if (removed > 0)
             {
                 using (var fs = new FileStream(QuarantineXmlPath, FileMode.Create))
@@ -551,10 +552,10 @@ namespace DORMEVEL.WinForms
 
                 // Update DB / UI
                 boundList.Remove(item);                 // remove only the selected item
-                // Both the database and the XML file are keyed by OriginalLocation, not by the
-                // quarantine path.
-                QuarantineDatabase.DeleteItem(originalPath);    // remove DB entry (keyed by OriginalLocation)
-                RemoveItemFromXml(originalPath); // remove from XML
+                // Only this item's own record goes, keyed by its quarantine path: protection may
+                // already have caught the restored file again under the same original path.
+                QuarantineDatabase.DeleteItemAt(currentPath);    // remove DB entry
+                RemoveItemFromXml(currentPath); // remove from XML
                 // boundList no longer holds the item, so HideOverlay finds no row to reset and
                 // only hides the panel.
                 HideOverlay();

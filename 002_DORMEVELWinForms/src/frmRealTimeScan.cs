@@ -138,8 +138,8 @@ namespace DORMEVEL.WinForms
                             File.WriteAllText(pausePath, expiry);
                         }
                         catch { }
-                        // These three steps match the turn-on branch, with Off in place of On.
-                        SaveRealtimeXml(false);
+                        // The pause file alone keeps protection off: the saved setting stays, so
+                        // protection comes back when the pause ends or at the next start.
                         FeatureSettingsManager.UpdateStatus("Real-Time Scanning", "Off");
                         _mainForm.InvokeApplyRealtimePolicy();
                         MessageBox.Show("Real-time scanning turned off: " + choice, "SecureNxG", MessageBoxButtons.OK, MessageBoxIcon.Information);
