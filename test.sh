@@ -13,6 +13,8 @@ export PATH="$ROOT/stubs:$PATH"
 rm -rf work && mkdir -p work/home/Desktop work/home/Documents work/home/Downloads
 # The user's profile in the Windows profiles folder, where the quick scan looks for it.
 mkdir -p 'work/C:\Users' && ln -s "$ROOT/work/home" 'work/C:\Users'/"$(id -un)"
+# The install folder the updater fills, and the same path as nested folders, where Mono starts the updated program.
+mkdir -p 'work/C:\Program Files\SecureNxG' 'work/C:/Program Files/SecureNxG'
 cp 002_DORMEVELWinForms/icon.png 'work/C:\ProgramData\SecureNxG\Icon\icon.png'
 # The programs' user folders (Desktop, Documents, the Mono registry) live in the working folder too.
 export HOME="$ROOT/work/home" TMPDIR="$ROOT/work/tmp" MONO_REGISTRY_PATH="$ROOT/work/registry"

@@ -105,15 +105,12 @@ namespace DORMEVEL.Tests
         [Fact]
         public void A_newer_version_is_downloaded_and_handed_to_the_service_whose_updater_applies_it_and_restarts_it()
         {
-            Directory.CreateDirectory(@"C:\Program Files\SecureNxG"); // the install folder
+            // The update holds the program's files, as a real one does.
+            string program = Path.GetDirectoryName(TestEnv.Bin("002_DORMEVELWinForms", "Secure NxG.exe"));
             string zip = Path.Combine(Server, "files", "update.zip");
             using (var z = ZipFile.Open(zip, ZipArchiveMode.Create))
-            {
-                using (var w = new StreamWriter(z.CreateEntry("changelog.txt").Open())) w.Write("2.0.0");
-                var data = new byte[150000];
-                new Random(1).NextBytes(data);
-                using (var s = z.CreateEntry("engine.bin", CompressionLevel.NoCompression).Open()) s.Write(data, 0, data.Length);
-            }
+                foreach (var file in Directory.GetFiles(program))
+                    z.CreateEntryFromFile(file, Path.GetFileName(file));
             File.WriteAllText(Path.Combine(Server, "update.json"), "{ \"update\": true, \"version\": \"2.0.0\", \"fileUrl\": \"/files/update.zip\" }");
             string log = @"C:\ProgramData\SecureNxG\updater_log.txt";
             int logStart = File.Exists(log) ? File.ReadAllText(log).Length : 0;
@@ -128,14 +125,25 @@ namespace DORMEVEL.Tests
             Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(@"C:\ProgramData\SecureNxG/update.zip"));
             Assert.Contains("POST /api/updateclientversion?clientId=0&version=", Received());
             Ui.Until(() => NewLog().Contains("UPDATE COMPLETE"), "the updater", 60000);
-            Assert.Contains("Updated: engine.bin", NewLog());
-            Assert.Equal("2.0.0", File.ReadAllText(@"C:\Program Files\SecureNxG/changelog.txt"));
+            const string installed = @"C:\Program Files\SecureNxG/Secure NxG.exe";
+            Assert.Equal(File.ReadAllBytes(Path.Combine(program, "Secure NxG.exe")), File.ReadAllBytes(installed));
+            Assert.Contains("Starting UI app via  cmd...", NewLog());
 
             // The updater stopped the service and started it again; the new one takes commands.
             Ui.Until(() => File.Exists("SecureNxGService.lock") && int.TryParse(File.ReadAllText("SecureNxGService.lock").Trim(), out int pid)
                            && pid != servicePid && TestEnv.Running(pid), "the service to run again", 30000);
             File.WriteAllText(Path.Combine(Commands, $"usb_{DateTime.Now.Ticks}.txt"), "unblock");
             Ui.Until(() => Directory.GetFiles(Commands, "usb_*").Length == 0, "the restarted service to take commands");
+
+            // The updated program runs again from the install folder.
+            int Restarted() => Directory.GetDirectories("/proc").Where(d => int.TryParse(Path.GetFileName(d), out _))
+                .Where(d => { try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains(installed); } catch { return false; } })
+                .Select(d => int.Parse(Path.GetFileName(d))).FirstOrDefault();
+            Ui.Until(() => Restarted() != 0, "the updated program to start", 60000);
+            System.Threading.Thread.Sleep(3000);
+            int restarted = Restarted();
+            Assert.True(restarted != 0, "the updated program ended");
+            System.Diagnostics.Process.GetProcessById(restarted).Kill();
         }
 
         [Fact]

@@ -7,7 +7,7 @@ namespace DORMEVEL.Tests
     public class UpdaterTests
     {
         [Fact]
-        public void Updater_extracts_the_zip_into_the_install_folder_and_logs_each_step()
+        public void Updater_on_a_zip_without_the_program_extracts_it_and_logs_that_the_UI_was_not_found()
         {
             string work = TestEnv.NewFolder();
             string install = Path.Combine(work, @"C:\Program Files\SecureNxG");
