@@ -73,9 +73,16 @@ namespace DORMEVEL.Tests
             Shred("Shred complete!");
             Assert.False(File.Exists(cached));
 
-            // The Recycle Bin: under Mono there is no user SID (so no C:\$Recycle.Bin\<SID>) and no shell32; the run ends without an error.
+            // The Recycle Bin: under Mono the user's trash folder, its file overwritten (seen through a second link) and gone.
+            string trash = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Trash");
+            string trashed = Path.Combine(trash, "files", "note.txt"), trashLink = Path.Combine(dir, "note-link.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(trashed));
+            File.WriteAllText(trashed, "a note");
+            Process.Start("ln", $"\"{trashed}\" \"{trashLink}\"").WaitForExit();
             Ui.Run(() => Ui.Click(Find("Recycle Bin")));
             Shred("Shred complete!");
+            Assert.False(File.Exists(trashed));
+            Assert.NotEqual("a note", File.ReadAllText(trashLink));
 
             // Cancel part way through a large folder: the files not reached stay.
             string many = Path.Combine(dir, "many");

@@ -29,15 +29,19 @@ namespace DORMEVEL.Tests
         {
             var main = App.Main;
             string id = Guid.NewGuid().ToString("N").Substring(0, 6);
-            string mine = $"mine-{id}.test", bad = $"bad-{id}.test", admin = $"admin-{id}.test", adminBad = $"adminbad-{id}.test";
+            string mine = $"mine-{id}.test", bad = $"bad-{id}.test", bad2 = $"bad2-{id}.test", admin = $"admin-{id}.test", adminBad = $"adminbad-{id}.test";
             string policy = File.ReadAllText(PolicyFile);
             string withLists = policy.Replace("\"trustedWebsitesList\": \"\"", $"\"trustedWebsitesList\": \"{admin}\"")
                                      .Replace("\"blockedWebsitesList\": \"\"", $"\"blockedWebsitesList\": \"{adminBad}\"");
             try
             {
-                Ui.Run(() => Ui.Click(Ui.All(main).OfType<Button>().First(b => b.Tag is int i && i == 0)));
-                Ui.Run(() => Ui.Click(main.Controls.Find("tileWebProtection", true).Single()));
-                var page = Ui.Run(() => Ui.All(main).OfType<frmWebProtection>().Single());
+                frmWebProtection Open()
+                {
+                    Ui.Run(() => Ui.Click(Ui.All(main).OfType<Button>().First(b => b.Tag is int i && i == 0)));
+                    Ui.Run(() => Ui.Click(main.Controls.Find("tileWebProtection", true).Single()));
+                    return Ui.Run(() => Ui.All(main).OfType<frmWebProtection>().Single());
+                }
+                var page = Open();
                 ListBox trusted = Ui.Find<ListBox>(page, "lstTrusted"), blocked = Ui.Find<ListBox>(page, "lstBlocked");
                 string[] Items(ListBox l) => Ui.Run(() => l.Items.Cast<string>().ToArray());
                 bool Locked() => Ui.Run(() => Ui.All(page).OfType<Label>().Any(l => l.Text.StartsWith("🔒")));
@@ -47,6 +51,8 @@ namespace DORMEVEL.Tests
                     Ui.Find<TextBox>(page, "txtTrusted").Text = $"https://{mine}/welcome";
                     Ui.Click(Ui.Find<Button>(page, "btnAddTrusted"));
                     Ui.Find<TextBox>(page, "txtBlocked").Text = bad;
+                    Ui.Click(Ui.Find<Button>(page, "btnAddBlocked"));
+                    Ui.Find<TextBox>(page, "txtBlocked").Text = bad2;
                     Ui.Click(Ui.Find<Button>(page, "btnAddBlocked"));
                 });
                 Assert.Contains(mine, Items(trusted));
@@ -63,6 +69,19 @@ namespace DORMEVEL.Tests
                 Assert.False(Locked());
                 Ui.Until(() => Zone(admin) == "2" && Zone(adminBad) == "4" && Zone(mine) == "2", "the service to apply the merged lists");
 
+                // Remove on a policy's site, on the page opened again: the page sends the user's own
+                // lists, and the policy's sites stay applied.
+                page = Open();
+                (trusted, blocked) = (Ui.Find<ListBox>(page, "lstTrusted"), Ui.Find<ListBox>(page, "lstBlocked"));
+                Ui.Run(() =>
+                {
+                    blocked.SelectedItem = adminBad;
+                    Ui.Click(Ui.Find<Button>(page, "btnRemoveBlocked"));
+                });
+                Ui.Until(() => Directory.GetFiles(@"C:\ProgramData\DORMEVEL\commands", "web_*").Length == 0, "the service to take the page's lists");
+                System.Threading.Thread.Sleep(6000); // and a policy pass
+                Assert.Equal(("2", "4", "2", "4"), (Zone(admin), Zone(adminBad), Zone(mine), Zone(bad)));
+
                 // Locked: only the policy's lists, no editing.
                 File.WriteAllText(PolicyFile, withLists.Replace("\"allowClientOverride\": true", "\"allowClientOverride\": false"));
                 Ui.Until(() => Locked() && Items(trusted).SequenceEqual(new[] { admin }) && Items(blocked).SequenceEqual(new[] { adminBad }), "the lock");
@@ -72,6 +91,13 @@ namespace DORMEVEL.Tests
                 File.WriteAllText(PolicyFile, policy);
                 Ui.Until(() => !Locked() && Items(trusted).Contains(mine) && !Items(trusted).Contains(admin), "the unlock");
                 Ui.Until(() => Zone(mine) == "2" && Zone(bad) == "4" && Zone(admin) == "", "the service to restore the user's sites");
+
+                // The site chosen stays chosen through a policy pass: Remove Selected takes that one.
+                Ui.Run(() => blocked.SelectedItem = bad2);
+                System.Threading.Thread.Sleep(6000);
+                Ui.Run(() => Ui.Click(Ui.Find<Button>(page, "btnRemoveBlocked")));
+                Assert.DoesNotContain(bad2, Items(blocked));
+                Assert.Contains(bad, Items(blocked));
                 Ui.Run(() =>
                 {
                     trusted.SelectedItem = mine;
@@ -84,7 +110,7 @@ namespace DORMEVEL.Tests
                 saved = File.ReadAllText(TestEnv.Bin("Tests", "WebTrustedBlocked.xml"));
                 Assert.DoesNotContain(mine, saved);
                 Assert.DoesNotContain(bad, saved);
-                Ui.Until(() => Zone(mine) == "" && Zone(bad) == "" && Zone(admin) == "", "the service to drop the removed sites");
+                Ui.Until(() => Zone(mine) == "" && Zone(bad) == "" && Zone(bad2) == "" && Zone(admin) == "", "the service to drop the removed sites");
             }
             finally { File.WriteAllText(PolicyFile, policy); }
         }

@@ -130,7 +130,9 @@ namespace DORMEVEL.ServiceWrapper
 
         /// <summary>
         /// The window's policy ({Enabled, Blocked, Trusted}) or the web page's own lists
-        /// ({is_manual, trusted_sites, blocked_sites}) become the Internet zone lists.
+        /// ({is_manual, trusted_sites, blocked_sites}) go into the Internet zone lists. Only the
+        /// window's full policy removes the entries it does not name: the page's lists leave out
+        /// the server policy's sites.
         /// </summary>
         static void Web(string json)
         {
@@ -140,10 +142,13 @@ namespace DORMEVEL.ServiceWrapper
             var trusted = Sites(policy["Trusted"] ?? policy["trusted_sites"]);
             Log($"web {blocked.Count} blocked, {trusted.Count} trusted");
 
-            foreach (var site in InternetOptionsManager.LoadBlockedSites().Except(blocked, StringComparer.OrdinalIgnoreCase))
-                InternetOptionsManager.RemoveBlockedSite(site);
-            foreach (var site in InternetOptionsManager.LoadTrustedSites().Except(trusted, StringComparer.OrdinalIgnoreCase))
-                InternetOptionsManager.RemoveTrustedSite(site);
+            if (policy["Enabled"] != null)
+            {
+                foreach (var site in InternetOptionsManager.LoadBlockedSites().Except(blocked, StringComparer.OrdinalIgnoreCase))
+                    InternetOptionsManager.RemoveBlockedSite(site);
+                foreach (var site in InternetOptionsManager.LoadTrustedSites().Except(trusted, StringComparer.OrdinalIgnoreCase))
+                    InternetOptionsManager.RemoveTrustedSite(site);
+            }
             foreach (var site in blocked) InternetOptionsManager.AddBlockedSite(site);
             foreach (var site in trusted) InternetOptionsManager.AddTrustedSite(site);
         }

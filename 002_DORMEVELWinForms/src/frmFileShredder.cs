@@ -247,7 +247,17 @@ namespace DORMEVEL.WinForms
             {
                 // The bin subfolder is named by the user's SID, so only this user's items on C:
                 // are touched.
-                string sid = System.Security.Principal.WindowsIdentity.GetCurrent().User.Value;
+                string sid;
+                try
+                {
+                    sid = System.Security.Principal.WindowsIdentity.GetCurrent().User.Value;
+                }
+                catch (NotImplementedException)
+                {
+                    // Mono has no SIDs: there the user's bin is the trash folder SystemCleaner empties.
+                    ShredFolder(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Trash"), passes, token);
+                    return;
+                }
                 string recyclePath = "C:\\$Recycle.Bin\\" + sid;
                 if (!Directory.Exists(recyclePath)) return;
 

@@ -135,13 +135,16 @@ namespace DORMEVEL.WinForms
                     _scanner.AddUntrusted(site);
                 }
 
-                // 4. Update UI ListBoxes
+                // 4. Update UI ListBoxes, keeping the user's choice through the rebind
+                object trustedChoice = lstTrusted.SelectedItem, blockedChoice = lstBlocked.SelectedItem;
                 lstTrusted.DataSource = null;
                 // Setting DataSource to null first forces a full rebind of the ListBox.
                 lstTrusted.DataSource = localTrusted;
 
                 lstBlocked.DataSource = null;
                 lstBlocked.DataSource = localBlocked;
+                if (trustedChoice != null) lstTrusted.SelectedItem = trustedChoice;
+                if (blockedChoice != null) lstBlocked.SelectedItem = blockedChoice;
             }
             catch (Exception ex)
             {
