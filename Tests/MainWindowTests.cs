@@ -57,12 +57,12 @@ namespace DORMEVEL.Tests
                 Ui.Run(() => ((Button)Ui.All(main).First(c => c.Text == "✕")).PerformClick());
                 Ui.Until(() => !main.Visible, "closed to the tray");
                 System.Threading.Thread.Sleep(1000);
-                Assert.False(Ui.Mapped(title), "the closed window is still on the screen");
+                Assert.True(Ui.Mapped(title) == 0, "the closed window is still on the screen");
                 Assert.False(main.IsDisposed);
                 Ui.Run(() => Item("Open").PerformClick());
                 Ui.Until(() => main.Visible, "opened again");
                 System.Threading.Thread.Sleep(1000);
-                Assert.True(Ui.Mapped(title));
+                Assert.Equal(1, Ui.Mapped(title));
 
                 // After Open the Settings submenu opens in front of the page: a click on a row opens its page.
                 Ui.XClick(Ui.Run(() => Ui.All(main).OfType<Button>().First(b => b.Tag is int i && i == 2)));
@@ -99,9 +99,8 @@ namespace DORMEVEL.Tests
         [Fact]
         public void Exit_from_the_tray_ends_the_program()
         {
-            var started = DateTime.Now;
+            // 0: the window closed through the tray's Exit (AppHost).
             Assert.Equal(0, TestEnv.RunMono(TestEnv.Bin("Tests", "DORMEVEL.Tests.exe"), "exit", Environment.CurrentDirectory, 60000));
-            Assert.True(DateTime.Now - started < TimeSpan.FromSeconds(60));
         }
     }
 }

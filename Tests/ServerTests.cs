@@ -16,7 +16,9 @@ namespace DORMEVEL.Tests
     {
         const string Server = "server";
         const string Commands = @"C:\ProgramData\DORMEVEL\commands";
-        static string Received() => File.ReadAllText(Path.Combine(Server, "received.log"));
+        const string ServiceLog = @"C:\DORMEVEL\service.log";
+        static string Read(string file) => File.Exists(file) ? File.ReadAllText(file) : "";
+        static string Received() => Read(Path.Combine(Server, "received.log"));
 
         [Fact]
         public void Activation_is_refused_and_the_form_shows_the_servers_message()
@@ -74,7 +76,7 @@ namespace DORMEVEL.Tests
                 Assert.Equal("On", Status("Real-Time Scanning"));
                 Ui.Until(() => WebProtectionTests.Zone(site) == "4" && Status("Web Protection") == "On", "web filtering back");
                 // The firewall as the service's holds it after the lock-down's disable, and as shown.
-                string lastFirewall = File.ReadLines(@"C:\DORMEVEL\service.log").Last(l => l.Contains(" fw "));
+                string lastFirewall = File.ReadLines(ServiceLog).Last(l => l.Contains(" fw "));
                 Assert.EndsWith("(firewall off)", lastFirewall);
                 Assert.False(main.IsFirewallOn());
                 Ui.Until(() => Status("Advanced Firewall") == "Off", "the firewall shown as the service holds it");
@@ -83,23 +85,27 @@ namespace DORMEVEL.Tests
         }
 
         [Fact]
-        public async Task Server_commands_start_a_quick_scan_reported_done_and_leave_trigger_files()
+        public void Server_commands_through_the_heartbeat_start_a_quick_scan_reported_done_and_leave_trigger_files()
         {
-            var main = App.Main;
-            foreach (var kind in new[] { "scan", "vulnscan", "patchscan", "patchinstall", "tuneup", "uninstall" })
-                File.WriteAllText(Path.Combine(Server, "pending", kind), kind == "scan" ? "4242" : "77");
-            lock (Ui.Dialogs) Ui.Dialogs.Clear();
+            var triggers = new[] { "vulnscan_", "patchscan_", "patch_", "tuneup_", "uninstall_" };
+            foreach (var file in triggers.SelectMany(t => Directory.GetFiles(Commands, t + "*"))) File.Delete(file);
+            // The program as Program.Main starts it after activation, heartbeat included, in a process of its own.
+            int from = Received().Length, logFrom = Read(ServiceLog).Length, windows = Ui.Mapped("Eltavik Endpoint Manager");
+            string New() => Received().Substring(from);
+            using var program = TestEnv.StartMono(TestEnv.Bin("Tests", "DORMEVEL.Tests.exe"), "heartbeat", Environment.CurrentDirectory);
+            try
+            {
+                Ui.Until(() => New().Contains("POST /api/client/heartbeat") && Ui.Mapped("Eltavik Endpoint Manager") > windows, "the program's first heartbeat and window", 60000);
+                foreach (var kind in new[] { "scan", "vulnscan", "patchscan", "patchinstall", "tuneup", "uninstall" })
+                    File.WriteAllText(Path.Combine(Server, "pending", kind), kind == "scan" ? "4242" : "77");
 
-            await Task.WhenAll(ScanCommandWatcher.CheckCommand(), VulnScanWatcher.CheckCommand(), PatchScanWatcher.CheckCommand(),
-                PatchInstallWatcher.CheckCommand(), TuneupWatcher.CheckCommand(), UninstallCommandWatcher.CheckCommand());
-
-            foreach (var trigger in new[] { "vulnscan_", "patchscan_", "patch_", "tuneup_", "uninstall_" })
-                Assert.NotEmpty(Directory.GetFiles(Commands, trigger + "*"));
-            Ui.Until(() => Ui.Shown("Scan Completed!"), "the quick scan", 120000);
-            Ui.Until(() => Received().Contains("\"eventId\":4242,\"type\":\"SCAN\",\"severity\":\"DONE\""), "the DONE event");
-            Assert.Contains("\"eventId\":4242,\"type\":\"SCAN\",\"severity\":\"PROCESSING\"", Received());
-            Assert.Contains("\"ScanType\":\"Quick\"", Received());
-            Assert.False(File.Exists(Path.Combine(Server, "pending", "scan")));
+                Ui.Until(() => triggers.All(t => Directory.GetFiles(Commands, t + "*").Length > 0), "the next heartbeat's trigger files", 60000);
+                Ui.Until(() => New().Contains("\"eventId\":4242,\"type\":\"SCAN\",\"severity\":\"DONE\""), "the quick scan's DONE event", 120000);
+                Assert.Contains("\"eventId\":4242,\"type\":\"SCAN\",\"severity\":\"PROCESSING\"", New());
+                Assert.Matches(@"scan \d+ Quick", Read(ServiceLog).Substring(logFrom));
+                Assert.False(File.Exists(Path.Combine(Server, "pending", "scan")));
+            }
+            finally { program.Kill(); }
         }
 
         [Fact]

@@ -61,6 +61,13 @@ namespace DORMEVEL.Tests
         /// <summary>Runs a .exe with mono in the given folder, with the stand-ins of stubs/ first on PATH.</summary>
         public static int RunMono(string exe, string args, string workDir, int timeoutMs = 60000)
         {
+            using var p = StartMono(exe, args, workDir);
+            if (!p.WaitForExit(timeoutMs)) { p.Kill(); throw new TimeoutException(exe); }
+            return p.ExitCode;
+        }
+
+        public static Process StartMono(string exe, string args, string workDir)
+        {
             var psi = new ProcessStartInfo("mono", $"\"{exe}\" {args}")
             {
                 WorkingDirectory = workDir,
@@ -69,13 +76,12 @@ namespace DORMEVEL.Tests
                 RedirectStandardError = true
             };
             psi.EnvironmentVariables["PATH"] = Path.Combine(Repo, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
-            using var p = Process.Start(psi);
+            var p = Process.Start(psi);
             p.OutputDataReceived += (s, e) => { };
             p.ErrorDataReceived += (s, e) => { };
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
-            if (!p.WaitForExit(timeoutMs)) { p.Kill(); throw new TimeoutException(exe); }
-            return p.ExitCode;
+            return p;
         }
     }
 }

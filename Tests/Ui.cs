@@ -93,8 +93,8 @@ namespace DORMEVEL.Tests
             Thread.Sleep(500);
         }
 
-        /// <summary>Whether a window with this title is mapped (shown) on the X screen.</summary>
-        public static bool Mapped(string title) => Xdotool($"search --onlyvisible --name \"{title}\"").Trim() != "";
+        /// <summary>How many windows with this title are mapped (shown) on the X screen.</summary>
+        public static int Mapped(string title) => Xdotool($"search --onlyvisible --name \"{title}\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length;
 
         static string Xdotool(string args)
         {

@@ -36,18 +36,16 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
     public class DataPoint
     {
-        public double XValue { get; set; }
         public double[] YValues { get; set; } = new double[1];
         public string AxisLabel { get; set; } = "";
     }
 
     public class DataPointCollection : Collection<DataPoint>
     {
-        /// <summary>A string X value becomes the point's axis label; the point is placed by its index.</summary>
+        /// <summary>The X value (a date's text) becomes the point's axis label; the point is placed by its index.</summary>
         public int AddXY(object xValue, params object[] yValue)
         {
-            var point = new DataPoint { YValues = yValue.Select(Convert.ToDouble).ToArray() };
-            if (xValue is string label) point.AxisLabel = label; else point.XValue = Convert.ToDouble(xValue);
+            var point = new DataPoint { YValues = yValue.Select(Convert.ToDouble).ToArray(), AxisLabel = (string)xValue };
             Add(point);
             return Count - 1;
         }

@@ -138,7 +138,6 @@ namespace DORMEVEL.WinForms
                     if (onlyThisPath != null && !PathsEqual(exePath, onlyThisPath))
                         continue;
 
-                    // Kill(true) also ends the process's child processes.
                     proc.Kill();
                     proc.WaitForExit(2000);
                 }

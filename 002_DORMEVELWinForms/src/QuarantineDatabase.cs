@@ -109,9 +109,10 @@ public static class QuarantineDatabase
                         if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                             Directory.CreateDirectory(dir);
 
-                        // Move first and delete the row after. If the move throws, the entry stays
-                        // and is tried again on the next run.
-                        File.Copy(item.Location, item.OriginalLocation, true); File.Delete(item.Location);
+                        // Copy back and delete first, the row after. If either throws, the entry
+                        // stays and is tried again on the next run.
+                        File.Copy(item.Location, item.OriginalLocation, true);
+                        File.Delete(item.Location);
                         // Deletes by OriginalLocation, so every row sharing that original path
                         // goes, not only this one.
                         DeleteItem(item.OriginalLocation);

@@ -766,7 +766,8 @@ namespace DORMEVEL.WinForms
                               DateTime.UtcNow.ToString("yyyyMMdd_HHmmssfff_") + Path.GetFileName(path));
                 // The UTC timestamp prefix down to milliseconds keeps repeated detections of the
                 // same name apart. Overwrite is allowed if a name still collides.
-                File.Copy(path, dest, true); File.Delete(path);
+                File.Copy(path, dest, true);
+                File.Delete(path);
 
                 var item = new QuarantineItem
                 {

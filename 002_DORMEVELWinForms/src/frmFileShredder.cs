@@ -137,7 +137,9 @@ namespace DORMEVEL.WinForms
                 }
                 else if (rbTempFiles.Checked)
                 {
-                    string tempPath = Environment.GetFolderPath(Environment.SpecialFolder.InternetCache) is var c && c != "" ? c : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "/.cache";
+                    string tempPath = Environment.GetFolderPath(Environment.SpecialFolder.InternetCache);
+                    // Mono has no InternetCache folder; the browsers' cache is the XDG cache there.
+                    if (tempPath == "") tempPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "/.cache";
                     await Task.Run(() => ShredTarget(tempPath, passes, _cts.Token));
                 }
                 else
@@ -228,7 +230,9 @@ namespace DORMEVEL.WinForms
 
             if (rbTempFiles.Checked)
             {
-                return Environment.GetFolderPath(Environment.SpecialFolder.InternetCache) is var c && c != "" ? c : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "/.cache";
+                string cachePath = Environment.GetFolderPath(Environment.SpecialFolder.InternetCache);
+                if (cachePath == "") cachePath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "/.cache";
+                return cachePath;
             }
 
             if (rbCustomFolder.Checked)
@@ -340,8 +344,6 @@ namespace DORMEVEL.WinForms
         {
             if (string.IsNullOrWhiteSpace(folderPath) || !Directory.Exists(folderPath)) return;
 
-            // IgnoreInaccessible skips folders that deny listing instead of failing the whole
-            // enumeration.
             var enumOptions = SearchOption.AllDirectories;
             string[] files;
             try

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 namespace DORMEVEL.WinForms
 {
     /// <summary>
-    /// Home page: a heading with the protection status and three tiles. A tile click hands its key
+    /// Home page: a heading and three tiles. A tile click hands its key
     /// ("scan", "shredder", "web_protection") to OnNavigateTo, which MainForm turns into a page.
     /// </summary>
     public class frmHome : UserControl
@@ -24,16 +24,6 @@ namespace DORMEVEL.WinForms
                 Font = new Font("Segoe UI Semibold", 20f),
                 ForeColor = Color.FromArgb(15, 23, 42),
                 Location = new Point(30, 20),
-                AutoSize = true
-            });
-            bool expired = Program.IsSubscriptionExpired;
-            Controls.Add(new Label
-            {
-                Name = "lblStatus",
-                Text = expired ? "Your subscription has expired. Protection is limited." : "Your device is protected.",
-                Font = new Font("Segoe UI", 12f),
-                ForeColor = expired ? Color.FromArgb(239, 68, 68) : Color.FromArgb(16, 185, 129),
-                Location = new Point(32, 70),
                 AutoSize = true
             });
 

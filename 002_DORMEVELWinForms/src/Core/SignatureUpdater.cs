@@ -105,7 +105,7 @@ namespace DORMEVEL.WinForms.Core
                 // FileMode.Create truncates any existing file; FileShare.Read lets readers open it
                 // during the write.
                 using var fs = File.Open(dest, FileMode.Create, FileAccess.Write, FileShare.Read);
-                await resp.Content.CopyToAsync(fs);
+                await (await resp.Content.ReadAsStreamAsync()).CopyToAsync(fs, 81920, ct);
 
                 downloaded.Add(dest);
             }

@@ -10,7 +10,7 @@ namespace DORMEVEL.WinForms.Editable
     /// </summary>
     public class SuccessIcon : Control
     {
-        public enum CheckmarkStyle { SharpAngle, Rounded }
+        public enum CheckmarkStyle { SharpAngle }
 
         private Color outerCircleColor = Color.FromArgb(34, 197, 94);
         private Color checkmarkColor = Color.White;
@@ -46,13 +46,8 @@ namespace DORMEVEL.WinForms.Editable
                 new PointF(circle.X + d * 0.44f, circle.Y + d * 0.68f),
                 new PointF(circle.X + d * 0.73f, circle.Y + d * 0.36f)
             };
-            using (var pen = new Pen(checkmarkColor, Math.Max(2f, d * 0.08f)))
-            {
-                bool sharp = tickStyle == CheckmarkStyle.SharpAngle;
-                pen.LineJoin = sharp ? LineJoin.Miter : LineJoin.Round;
-                pen.StartCap = pen.EndCap = sharp ? LineCap.Flat : LineCap.Round;
+            using (var pen = new Pen(checkmarkColor, Math.Max(2f, d * 0.08f)) { LineJoin = LineJoin.Miter })
                 g.DrawLines(pen, tick);
-            }
         }
     }
 }

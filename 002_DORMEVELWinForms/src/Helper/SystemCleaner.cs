@@ -12,9 +12,6 @@ namespace DORMEVEL.WinForms.Helper
     /// </summary>
     public static class SystemCleaner
     {
-        // Files removed since the last Reset.
-        private static int removed;
-
         private static readonly string[] HistoryFiles =
         {
             "History", "History-journal", "Visited Links", "Top Sites", "Top Sites-journal",          // Chrome, Edge
@@ -32,9 +29,9 @@ namespace DORMEVEL.WinForms.Helper
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         private static extern int SHEmptyRecycleBin(IntPtr hwnd, string pszRootPath, uint dwFlags);
 
+        /// <summary>Nothing is kept from one run to the next.</summary>
         public static void Reset()
         {
-            removed = 0;
         }
 
         public static void ClearTemp()
@@ -57,8 +54,8 @@ namespace DORMEVEL.WinForms.Helper
         }
 
         /// <summary>
-        /// browsersClosed false closes the browsers first (without killing them), since their files
-        /// stay locked while they run.
+        /// The callers close the browsers first (browsersClosed), since their files stay locked
+        /// while they run.
         /// </summary>
         public static void ClearHistory(bool browsersClosed)
         {
@@ -72,9 +69,6 @@ namespace DORMEVEL.WinForms.Helper
 
         private static void DeleteProfileFiles(string[] names, bool browsersClosed)
         {
-            if (!browsersClosed)
-                ProcessUtils.CloseKnownBrowsers(false, 3000);
-
             string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             string roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             var roots = new[]
@@ -113,7 +107,6 @@ namespace DORMEVEL.WinForms.Helper
                 if (!File.Exists(path)) return;
                 File.SetAttributes(path, FileAttributes.Normal);
                 File.Delete(path);
-                removed++;
             }
             catch { }
         }

@@ -14,8 +14,6 @@ namespace DORMEVEL.WinForms.UserControls
     /// </summary>
     public class frmItemSelector : Form
     {
-        private bool busy;
-
         public frmItemSelector()
         {
             this.Text = "Tracker Remover";
@@ -37,14 +35,12 @@ namespace DORMEVEL.WinForms.UserControls
             });
 
             // The check box texts are the item names the cleanup switches on.
-            var names = new[] { "chkTempFiles", "chkRecycleBin", "chkHistory", "chkCookies" };
             var items = new[] { "Temporary Files", "Recycle Bin", "History", "Cookies" };
             var boxes = new List<CheckBox>();
             for (int i = 0; i < items.Length; i++)
             {
                 var box = new CheckBox
                 {
-                    Name = names[i],
                     Text = items[i],
                     Font = new Font("Segoe UI", 9.5f),
                     Location = new Point(30, 50 + i * 32),
@@ -56,7 +52,6 @@ namespace DORMEVEL.WinForms.UserControls
 
             var btnCancel = new Button
             {
-                Name = "btnCancel",
                 Text = "Cancel",
                 DialogResult = DialogResult.Cancel,
                 Size = new Size(90, 32),
@@ -64,7 +59,6 @@ namespace DORMEVEL.WinForms.UserControls
             };
             var btnOK = new Button
             {
-                Name = "btnOK",
                 Text = "OK",
                 Size = new Size(90, 32),
                 Location = new Point(234, 200),
@@ -75,19 +69,14 @@ namespace DORMEVEL.WinForms.UserControls
             btnOK.Click += async (s, e) =>
             {
                 var selected = boxes.Where(b => b.Checked).Select(b => b.Text).ToList();
-                busy = true;
                 btnOK.Enabled = btnCancel.Enabled = false;
                 this.Cursor = Cursors.WaitCursor;
                 await Task.Run(() => Clean(selected));
-                busy = false;
                 this.DialogResult = DialogResult.OK;
             };
             this.Controls.Add(btnCancel);
             this.Controls.Add(btnOK);
             this.CancelButton = btnCancel;
-
-            // The window stays open while the cleanup runs.
-            this.FormClosing += (s, e) => { if (busy) e.Cancel = true; };
         }
 
         private static void Clean(List<string> selected)
