@@ -74,7 +74,6 @@ namespace DORMEVEL.Tests
                 // Pause holds through the policy sync until Resume; then the file written meanwhile is caught.
                 Ui.Run(() => Item("Pause Protection").PerformClick());
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-                Directory.CreateDirectory(desktop);
                 string threat = Path.Combine(desktop, "paused-" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".com");
                 File.WriteAllText(threat, TestEnv.Eicar);
                 Ui.Until(() => !main.RealtimeEnabled, "the policy sync to keep protection off");

@@ -57,7 +57,6 @@ namespace DORMEVEL.Tests
             // reads the message: the new record stays, with the file it names.
             Ui.Until(() => main.RealtimeEnabled, "protection on");
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-            Directory.CreateDirectory(desktop);
             string caught = Path.Combine(desktop, "caught-" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".com");
             File.WriteAllText(caught, TestEnv.Eicar);
             Ui.Until(() => QuarantineDatabase.GetAllItems().Any(i => i.OriginalLocation == caught), "the guard to quarantine the file");

@@ -33,7 +33,6 @@ namespace DORMEVEL.Tests
             var main = App.Main;
             Ui.Until(() => main.RealtimeEnabled, "protection on");
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop), id = Guid.NewGuid().ToString("N").Substring(0, 6);
-            Directory.CreateDirectory(desktop);
             string infected = Path.Combine(desktop, $"invoice-{id}.txt"), bokbot = Path.Combine(desktop, $"notes-{id}.txt"), letter = Path.Combine(desktop, $"letter-{id}.txt");
             var output = new StringWriter();
             var console = Console.Out;

@@ -59,15 +59,15 @@ namespace DORMEVEL.WinForms.Helper
         /// </summary>
         public static void ClearHistory(bool browsersClosed)
         {
-            DeleteProfileFiles(HistoryFiles, browsersClosed);
+            DeleteProfileFiles(HistoryFiles);
         }
 
         public static void ClearCookies(bool browsersClosed)
         {
-            DeleteProfileFiles(CookieFiles, browsersClosed);
+            DeleteProfileFiles(CookieFiles);
         }
 
-        private static void DeleteProfileFiles(string[] names, bool browsersClosed)
+        private static void DeleteProfileFiles(string[] names)
         {
             string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             string roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
