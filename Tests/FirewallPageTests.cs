@@ -11,6 +11,7 @@ namespace DORMEVEL.Tests
     {
         const string ServiceLog = @"C:\DORMEVEL\service.log";
         const string RulesFile = @"C:\ProgramData\DORMEVEL\firewall_rules.json";
+        const string BlockedAppsFile = @"C:\ProgramData\DORMEVEL\blocked_apps.txt";
 
         /// <summary>What the service logged since the test began: each fw command it took.</summary>
         static string NewLog(int from) => File.Exists(ServiceLog) ? File.ReadAllText(ServiceLog).Substring(from) : "";
@@ -54,22 +55,29 @@ namespace DORMEVEL.Tests
                     Ui.ChooseFile(exe);
                     Ui.Until(() => Items(apps).Contains(Path.GetFileName(exe)), "the app listed as blocked");
                 }
-                var listed = ServiceRules(json => json.Contains("Blocked_chatter") && json.Contains("Blocked_editor"));
-                Assert.Contains("Blocked_chatter  —  Block", listed);
-                Assert.Contains("Blocked_editor  —  Block", listed);
-                Assert.Contains("Blocked_chatter", Items(apps));
+                var listed = ServiceRules(json => json.Contains("chatter.exe") && json.Contains("editor.exe"));
+                Assert.Contains("chatter.exe  —  Block", listed);
+                Assert.Contains("editor.exe  —  Block", listed);
                 Assert.Contains("fw block Blocked_chatter " + chatter, NewLog(logStart));
+                // The policy pass rewrites blocked_apps.txt from the service's rules: the apps keep their names.
+                string[] AfterPolicyPass()
+                {
+                    var since = DateTime.UtcNow;
+                    Ui.Until(() => File.GetLastWriteTimeUtc(BlockedAppsFile) > since, "a policy pass to sync the blocked apps");
+                    return File.ReadAllLines(BlockedAppsFile).Where(a => a.Contains("chatter") || a.Contains("editor")).ToArray();
+                }
+                Assert.Equal(new[] { "chatter.exe", "editor.exe" }, AfterPolicyPass());
 
                 Ui.Run(() =>
                 {
-                    apps.SelectedItem = "Blocked_chatter";
+                    apps.SelectedItem = "chatter.exe";
                     Ui.Click(Ui.Find<Button>(page, "btnRemoveApp"));
                 });
-                Assert.DoesNotContain("Blocked_chatter", Items(apps));
-                listed = ServiceRules(json => !json.Contains("Blocked_chatter"));
-                Assert.DoesNotContain("Blocked_chatter  —  Block", listed);
-                Assert.Contains("Blocked_editor  —  Block", listed);
-                Assert.Equal(new[] { "Blocked_editor" }, Items(apps).Where(a => a == "Blocked_chatter" || a == "Blocked_editor"));
+                Assert.DoesNotContain("chatter.exe", Items(apps));
+                listed = ServiceRules(json => !json.Contains("chatter.exe"));
+                Assert.Equal(new[] { "editor.exe" }, AfterPolicyPass());
+                Assert.Equal(new[] { "editor.exe  —  Block" }, listed.Where(r => r.Contains("chatter") || r.Contains("editor")));
+                Assert.Equal(new[] { "editor.exe" }, Items(apps).Where(a => a.Contains("chatter") || a.Contains("editor")));
 
                 Ui.Run(() => Ui.Click(toggle));
                 Assert.Equal(wasOn, main.IsFirewallOn());

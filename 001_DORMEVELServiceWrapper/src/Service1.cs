@@ -104,7 +104,7 @@ namespace DORMEVEL.ServiceWrapper
 
         /// <summary>
         /// Lines: command, rule name, exe path. Afterwards the firewall's state is logged and the rules
-        /// this program made are written back for the window.
+        /// this program made are written back for the window under their apps' file names.
         /// </summary>
         static void Firewall(string[] lines)
         {
@@ -123,7 +123,7 @@ namespace DORMEVEL.ServiceWrapper
             foreach (NetFwTypeLib.INetFwRule r in FirewallHelper.GetPolicy().Rules)
             {
                 if (r.Description == "Blocked app by application" || r.Description == "Allowed app by application")
-                    rules.Add(new FirewallRuleModel { Name = r.Name, Action = r.Action == NetFwTypeLib.NET_FW_ACTION_.NET_FW_ACTION_BLOCK ? "Block" : "Allow" });
+                    rules.Add(new FirewallRuleModel { Name = Path.GetFileName(r.ApplicationName), Action = r.Action == NetFwTypeLib.NET_FW_ACTION_.NET_FW_ACTION_BLOCK ? "Block" : "Allow" });
             }
             File.WriteAllText(RulesFile, JsonConvert.SerializeObject(rules));
         }

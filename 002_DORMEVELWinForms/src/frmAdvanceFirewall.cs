@@ -105,8 +105,7 @@ namespace DORMEVEL.WinForms
         public void RemoveSelectedApp()
         {
             if (!(lstBlockedApps.SelectedItem is string app)) return;
-            // Names synced from firewall_rules.json are rule names already.
-            string ruleName = app.StartsWith("Blocked_", StringComparison.OrdinalIgnoreCase) ? app : "Blocked_" + Path.GetFileNameWithoutExtension(app);
+            string ruleName = "Blocked_" + Path.GetFileNameWithoutExtension(app);
             _main.RemoveBlockedAppLocal(app);
             _main.SendFirewallCommand("remove", ruleName);
             LoadBlockedApps();
