@@ -41,8 +41,10 @@ public static class FirewallHelper
     public static bool IsFirewallEnabled()
     {
         var policy = GetPolicy();
-        // Reports only the Private profile, while SetFirewall writes all three profiles.
-        return policy.get_FirewallEnabled(NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PRIVATE);
+        // Enabled only while all three profiles that SetFirewall writes are on.
+        return policy.get_FirewallEnabled(NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PRIVATE)
+            && policy.get_FirewallEnabled(NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PUBLIC)
+            && policy.get_FirewallEnabled(NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_DOMAIN);
     }
 
     public static void SetFirewall(bool enabled)

@@ -18,8 +18,7 @@ internal class RoundedRadioButton : System.Windows.Forms.Control
             {
                 _checked = value;
                 // The knob rests 4 px inside either end. At the default 80x35 size the checked
-                // target is 80 - 35 + 4 = 49. The target comes from the size at toggle time, so a
-                // later resize does not move a knob that is already at rest.
+                // target is 80 - 35 + 4 = 49. A later resize moves the knob to its new end.
                 targetKnobX = _checked ? (this.Width - this.Height) + 4 : 4;
                 // CheckedChanged is raised right away, before the slide animation finishes.
                 animationTimer.Start();
@@ -80,6 +79,12 @@ internal class RoundedRadioButton : System.Windows.Forms.Control
             }
             this.Invalidate();
         };
+    }
+
+    protected override void OnSizeChanged(EventArgs e)
+    {
+        base.OnSizeChanged(e);
+        knobX = targetKnobX = Checked ? (this.Width - this.Height) + 4 : 4;
     }
 
     protected override void OnClick(EventArgs e)

@@ -36,7 +36,7 @@ namespace DORMEVEL.WinForms
             int radius = 25; 
             Rectangle bounds = new Rectangle(0, 0, this.Width, this.Height);
 
-            GraphicsPath path = new GraphicsPath();
+            using GraphicsPath path = new GraphicsPath();
             // AddArc takes a bounding square, so each corner is a quarter circle of diameter 25.
             // For a 300x200 control the arcs sit at (0,0), (275,0), (275,175) and (0,175).
             path.AddArc(bounds.X, bounds.Y, radius, radius, 180, 90);               
@@ -125,7 +125,7 @@ namespace DORMEVEL.WinForms
         {
             // Earlier copies are closed before a new one is started, so only the process started
             // below remains.
-            await ClamdShutdown.CloseEarlierInstancesAsync(clamdPath: @"C:\Program Files\ClamAV\bradaro.exe", clamdConfPath: @"C:\ProgramData\Eltavik\SEM\clamd.conf", graceMs: 4000);
+            await ClamdShutdown.CloseEarlierInstancesAsync(clamdPath: @"C:\Program Files\ClamAV\bradaro.exe", clamdConfPath: @"C:\ProgramData\Eltavik\SEM\clam.conf", graceMs: 4000);
 
             try
             {

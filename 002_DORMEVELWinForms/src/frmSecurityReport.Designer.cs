@@ -337,7 +337,7 @@ namespace DORMEVEL.WinForms
 
             rbSummary.CheckedChanged += (s, e) =>
             {
-                if (rbSummary.Checked && !showingSummary)
+                if (rbSummary.Checked && slidingToHistory)
                 {
                     StartTransition(false);
                     rbHistory.Checked = false;
@@ -352,7 +352,7 @@ namespace DORMEVEL.WinForms
 
             rbHistory.CheckedChanged += (s, e) =>
             {
-                if (rbHistory.Checked && showingSummary)
+                if (rbHistory.Checked && !slidingToHistory)
                 {
                     StartTransition(true);
                     rbHistory.Checked = true;
@@ -651,8 +651,9 @@ namespace DORMEVEL.WinForms
         {
             if (slidingToHistory)
             {
-                panelSummary.Left -= animationStep;
-                panelHistory.Left -= animationStep;
+                int step = Math.Min(animationStep, panelHistory.Left - 20);
+                panelSummary.Left -= step;
+                panelHistory.Left -= step;
 
                 if (panelHistory.Left <= 20)
                 {
@@ -662,8 +663,9 @@ namespace DORMEVEL.WinForms
             }
             else
             {
-                panelSummary.Left += animationStep;
-                panelHistory.Left += animationStep;
+                int step = Math.Min(animationStep, 20 - panelSummary.Left);
+                panelSummary.Left += step;
+                panelHistory.Left += step;
 
                 if (panelSummary.Left >= 20)
                 {

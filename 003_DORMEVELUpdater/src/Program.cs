@@ -94,6 +94,7 @@ namespace DORMEVEL.Updater
                             string destFile = Path.Combine(targetFolder, fileName);
 
                             bool success = false;
+                            string error = null;
 
                             for (int i = 0; i < 5; i++)
                             {
@@ -103,15 +104,16 @@ namespace DORMEVEL.Updater
                                     success = true;
                                     break;
                                 }
-                                catch
+                                catch (Exception ex)
                                 {
+                                    error = ex.Message;
                                     Thread.Sleep(1000);
                                 }
                             }
 
                             if (!success)
                             {
-                                Log(logPath, "❌ Failed to extract: " + fileName);
+                                Log(logPath, "❌ Failed to extract: " + fileName + " (" + error + ")");
                                 continue;
                             }
 

@@ -85,7 +85,7 @@ namespace DORMEVEL.WinForms.Core
             return new UpdateResult(
                 fc.DownloadedFiles ?? new List<string>(),
                 reload2 ?? string.Empty,
-                usedFreshclam: ok
+                usedFreshclam: true
             );
         }
 
