@@ -56,6 +56,19 @@ namespace DORMEVEL.Tests
             Assert.True(File.ReadAllBytes(link).SequenceEqual(new byte[data.Length]));
             Assert.True(Ui.Shown("You are about to permanently shred: \n" + file));
 
+            // A file open in another program is kept whole and the run is not reported done, chosen alone or in a folder's subfolder.
+            string held = Path.Combine(dir, "held"), open = Path.Combine(held, "old", "open.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(open));
+            File.WriteAllText(open, "kept");
+            using (new FileStream(open, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Choose("Select File...", open);
+                Shred("Shred finished with errors.");
+                Choose("Select Folder...", held);
+                Shred("Shred finished with errors.");
+            }
+            Assert.Equal("kept", File.ReadAllText(open));
+
             // A folder with a subfolder: all gone.
             string folder = Path.Combine(dir, "papers");
             Directory.CreateDirectory(Path.Combine(folder, "old"));

@@ -256,6 +256,8 @@ namespace DORMEVEL.WinForms
 
             dragOverlay.Controls.Add(dragText);
             Controls.Add(dragOverlay);
+            // Added last, the overlay would sit behind the same-sized settings card.
+            dragOverlay.BringToFront();
         }
     }
 }

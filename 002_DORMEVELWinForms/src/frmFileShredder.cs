@@ -14,6 +14,10 @@ namespace DORMEVEL.WinForms
     {
         // Backing field for cancellation
         private System.Threading.CancellationTokenSource _cts;
+        // Set by the worker when a file or folder could not be shredded, so the run is not reported done.
+        private bool _shredFailed;
+        // The Browse menu last shown, disposed when the next one is made.
+        private ContextMenuStrip _browseMenu;
 
         // Native helper to refresh the shell (used for Recycle Bin refresh)
         private const uint SHCNE_ASSOCCHANGED = 0x8000000;
@@ -42,7 +46,8 @@ namespace DORMEVEL.WinForms
 
         private void BtnBrowse_Click(object sender, EventArgs e)
         {
-            ContextMenuStrip contextMenu = new ContextMenuStrip();
+            _browseMenu?.Dispose();
+            ContextMenuStrip contextMenu = _browseMenu = new ContextMenuStrip();
             var fileOption = contextMenu.Items.Add("Select File...");
             var folderOption = contextMenu.Items.Add("Select Folder...");
 
@@ -126,6 +131,7 @@ namespace DORMEVEL.WinForms
                 progressBar.Visible = true;
                 // A fresh source for each run keeps an earlier cancel from carrying over.
                 _cts = new CancellationTokenSource();
+                _shredFailed = false;
 
                 progressBar.Value = 0;
                 lblStatus.Text = "Shredding...";
@@ -154,6 +160,10 @@ namespace DORMEVEL.WinForms
                 {
                     lblStatus.InvokeIfRequired(() => lblStatus.Text = "Operation canceled.");
                     ShowToast("Shred canceled.", Color.Orange);
+                }
+                else if (_shredFailed)
+                {
+                    ShowToast("Shred finished with errors.", Color.DarkOrange);
                 }
                 else
                 {
@@ -212,10 +222,12 @@ namespace DORMEVEL.WinForms
                 }
                 catch (UnauthorizedAccessException)
                 {
+                    _shredFailed = true;
                     ShowToast($"Access denied: {path}", Color.OrangeRed);
                 }
                 catch (Exception)
                 {
+                    _shredFailed = true;
                     ShowToast($"Error shredding file: {Path.GetFileName(path)}", Color.DarkOrange);
                 }
             }
@@ -285,13 +297,20 @@ namespace DORMEVEL.WinForms
                         {
                             SecureOverwrite(dataFile, passes);
                         }
+                        else if (Directory.Exists(dataFile))
+                        {
+                            // A deleted folder's data entry is a folder: its files are shredded and
+                            // the emptied folders removed.
+                            ShredFolder(dataFile, passes, token);
+                        }
 
                         File.Delete(meta);
                         if (File.Exists(dataFile)) File.Delete(dataFile);
                     }
                     catch
                     {
-                        // Swallow and continue to avoid crash
+                        // Go on with the next item; the run is reported with errors.
+                        _shredFailed = true;
                     }
                 }
                 // Best-effort shell refresh after shredding
@@ -354,6 +373,7 @@ namespace DORMEVEL.WinForms
             }
             catch (Exception ex)
             {
+                _shredFailed = true;
                 ShowToast($"Failed to enumerate files: {ex.Message}", Color.DarkRed);
                 return;
             }
@@ -371,10 +391,12 @@ namespace DORMEVEL.WinForms
                 }
                 catch (UnauthorizedAccessException)
                 {
+                    _shredFailed = true;
                     ShowToast($"Access denied: {file}", Color.OrangeRed);
                 }
                 catch (Exception)
                 {
+                    _shredFailed = true;
                     ShowToast($"Error shredding: {Path.GetFileName(file)}", Color.DarkOrange);
                 }
                 // Failed files are counted too, so progress still reaches 100%.
@@ -388,7 +410,8 @@ namespace DORMEVEL.WinForms
             try
             {
                 // Longest paths first puts children before parents, such as A\B\C before A\B, so
-                // most folders are already empty when deleted.
+                // folders are already empty when deleted. A folder still holding a file that failed
+                // stays, so that file is never deleted unshredded.
                 dirs = Directory.GetDirectories(folderPath, "*", SearchOption.AllDirectories)
                                    .OrderByDescending(d => d.Length)
                                    .ToArray();
@@ -406,10 +429,11 @@ namespace DORMEVEL.WinForms
                     var di = new DirectoryInfo(dir);
                     // A read-only folder cannot be deleted until its attributes are cleared.
                     di.Attributes = FileAttributes.Normal;
-                    Directory.Delete(dir, true);
+                    Directory.Delete(dir, false);
                 }
                 catch (UnauthorizedAccessException)
                 {
+                    _shredFailed = true;
                     ShowToast($"Access denied: {dir}", Color.OrangeRed);
                 }
                 catch
@@ -453,8 +477,8 @@ namespace DORMEVEL.WinForms
                 for (int p = 0; p < passes; p++)
                 {
                     // FileShare.None keeps other handles out during each pass. If the file is open
-                    // elsewhere, this open throws, and the outer catch ends this file's overwrite
-                    // silently.
+                    // elsewhere, this open throws, and the outer catch passes the error on, so the
+                    // caller keeps the file and reports it.
                     using (var fs = new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.None))
                     {
                         fs.Seek(0, SeekOrigin.Begin);
@@ -490,7 +514,8 @@ namespace DORMEVEL.WinForms
             }
             catch
             {
-                // Best-effort: swallow errors so shredder continues.
+                // The caller reports the error and goes on, without deleting this file.
+                throw;
             }
         }
 
