@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using DORMEVEL.WinForms;
 using Xunit;
@@ -85,6 +86,12 @@ namespace DORMEVEL.Tests
                 // Locked: only the policy's lists, no editing.
                 File.WriteAllText(PolicyFile, withLists.Replace("\"allowClientOverride\": true", "\"allowClientOverride\": false"));
                 Ui.Until(() => Locked() && Items(trusted).SequenceEqual(new[] { admin }) && Items(blocked).SequenceEqual(new[] { adminBad }), "the lock");
+                // The scanner drops the user's sites too: the blocked one passes, the trusted one is no longer trusted.
+                var scanner = (DORMEVEL.WinForms.Halper.WebProtection)typeof(frmWebProtection).GetField("_scanner", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(page);
+                string allowed = null;
+                Ui.Run(() => { scanner.OnAllowed += s => allowed = s; });
+                Assert.True(Ui.Run(() => scanner.ScanUrlAsync(bad).Result && scanner.ScanUrlAsync(mine).Result));
+                Assert.Equal(mine, allowed);
                 Ui.Until(() => Zone(mine) == "" && Zone(bad) == "" && Zone(admin) == "2", "the service to drop the user's sites");
 
                 // Unlocked again: the user's own lists come back, and a removed site leaves the zone lists.

@@ -137,6 +137,8 @@ public static class InternetOptionsManager
             // Only the "https" scheme is mapped, so http addresses of the same site keep their old
             // zone.
             targetKey.SetValue("https", 2, RegistryValueKind.DWord);
+            targetKey.Close();
+            baseKey.Close();
         }
     }
     /// <summary>
@@ -170,6 +172,8 @@ public static class InternetOptionsManager
                 targetKey = baseKey;
             }
             targetKey.SetValue("https", 4, RegistryValueKind.DWord);
+            targetKey.Close();
+            baseKey.Close();
         }
     }
     /// <summary>
@@ -196,7 +200,7 @@ public static class InternetOptionsManager
                 ? baseKey
                 : baseKey.OpenSubKey(subDomain, true);
 
-            if (targetKey == null) return;
+            if (targetKey == null) { baseKey.Close(); return; }
 
             bool deleted = false;
 
@@ -218,11 +222,14 @@ public static class InternetOptionsManager
             }
 
             // Now check base key for emptiness
+            targetKey.Close();
+            baseKey.Close();
             baseKey = root.OpenSubKey(baseDomain, true);
             if (baseKey != null && baseKey.ValueCount == 0 && baseKey.SubKeyCount == 0)
             {
                 root.DeleteSubKeyTree(baseDomain);
             }
+            baseKey?.Close();
         }
     }
 

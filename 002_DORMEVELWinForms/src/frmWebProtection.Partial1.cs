@@ -122,11 +122,14 @@ namespace DORMEVEL.WinForms
                     }
                 }
 
-                // 3. Update backend scanner
+                // 3. Update backend scanner: the lists fed last time leave it first, so sites
+                // missing from the new lists are no longer trusted or blocked.
+                foreach (var site in lstTrusted.DataSource as List<string> ?? new List<string>())
+                    _scanner.RemoveTrusted(site);
+                foreach (var site in lstBlocked.DataSource as List<string> ?? new List<string>())
+                    _scanner.RemoveUntrusted(site);
                 foreach (var site in localTrusted)
                 {
-                    // This method only adds to the scanner. Sites missing from the lists are not
-                    // removed from the scanner here.
                     _scanner.AddTrusted(site);
                 }
 

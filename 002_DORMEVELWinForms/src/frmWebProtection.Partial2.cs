@@ -16,9 +16,9 @@ namespace DORMEVEL.WinForms
         public frmWebProtection()
         {
             InitializeComponent();
-            // Config loading, scanner creation and the layout rewrite run only when DesignMode
-            // reports false.
-            if (!DesignMode)
+            // Config loading, scanner creation and the layout rewrite run only outside the designer.
+            // DesignMode is always false in a constructor, so the usage mode tells.
+            if (System.ComponentModel.LicenseManager.UsageMode != System.ComponentModel.LicenseUsageMode.Designtime)
                 InitializeRuntime();
         }
 
