@@ -61,5 +61,41 @@ namespace DORMEVEL.Tests
             Ui.Until(() => Directory.GetFiles(Commands, "camera_*").Any(f => File.ReadAllText(f) == "unblock"), "the camera unblocked");
             Assert.Equal("On", Status("Real-Time Scanning"));
         }
+
+        [Fact]
+        public void A_users_firewall_choice_gives_way_when_the_server_withdraws_the_override()
+        {
+            var main = App.Main;
+            string original = File.ReadAllText(PolicyFile);
+            string off = original.Replace("\"firewallEnabled\": true", "\"firewallEnabled\": false");
+            try
+            {
+                File.WriteAllText(PolicyFile, off);
+                Ui.Until(() => main.ActivePolicy?.firewallEnabled == false, "the server's firewall off, still overridable");
+                Ui.Run(() => main.SetUserFirewallOverride(true));
+                File.WriteAllText(PolicyFile, off.Replace("\"allowClientOverride\": true", "\"allowClientOverride\": false"));
+                Ui.Until(() => main.ActivePolicy?.allowClientOverride == false, "the override withdrawn");
+                Assert.False(main.IsFirewallOn());
+            }
+            finally { File.WriteAllText(PolicyFile, original); }
+            Ui.Until(() => main.ActivePolicy?.allowClientOverride == true, "the override allowed again");
+            Ui.Run(() => main.SetUserFirewallOverride(true));
+        }
+
+        [Fact]
+        public void Settings_that_cannot_be_written_load_as_the_defaults()
+        {
+            const string settings = @"C:\ProgramData\EltavikAV\FeatureSettings.xml";
+            string saved = File.Exists(settings) ? File.ReadAllText(settings) : null;
+            File.Delete(settings);
+            Directory.CreateDirectory(settings);   // the path taken, so seeding the defaults cannot write
+            try
+            {
+                var load = System.Threading.Tasks.Task.Run(() => FeatureSettingsManager.Load());
+                Assert.True(load.Wait(10000), "the load to end");
+                Assert.Equal(FeatureSettingsManager.GetDefaultSettingsList().Select(f => f.Status), load.Result.Select(f => f.Status));
+            }
+            finally { Directory.Delete(settings); if (saved != null) File.WriteAllText(settings, saved); }
+        }
     }
 }

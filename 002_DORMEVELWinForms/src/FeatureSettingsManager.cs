@@ -13,7 +13,7 @@ public static class FeatureSettingsManager
 {
     private static readonly string SettingsPath = @"C:\ProgramData\EltavikAV\FeatureSettings.xml";
 
-    public static List<FeatureSetting> Load()
+    public static List<FeatureSetting> Load(bool seeded = false)
     {
         try
         {
@@ -21,7 +21,7 @@ public static class FeatureSettingsManager
             {
                 // Fresh install: create file with defaults
                 SeedDefaultsIfMissing();
-                return Load();
+                return seeded ? GetDefaultSettingsList() : Load(true);
             }
 
             // If file exists but is empty (0 bytes), treat as corrupted: reset
@@ -30,7 +30,7 @@ public static class FeatureSettingsManager
             {
                 try { File.Delete(SettingsPath); } catch { /* ignore */ }
                 SeedDefaultsIfMissing();
-                return Load();
+                return seeded ? GetDefaultSettingsList() : Load(true);
             }
 
             var serializer = new XmlSerializer(typeof(List<FeatureSetting>));
@@ -59,6 +59,11 @@ public static class FeatureSettingsManager
                 return GetDefaultSettingsList();
             }
         }
+        catch (IOException)
+        {
+            // A read error such as a sharing violation is no corruption: the file stays
+            return GetDefaultSettingsList();
+        }
         catch
         {
             // Any parse issue (invalid XML etc.): reset then seed
@@ -68,7 +73,7 @@ public static class FeatureSettingsManager
             try
             {
                 SeedDefaultsIfMissing();
-                return Load();
+                return seeded ? GetDefaultSettingsList() : Load(true);
             }
             catch { return GetDefaultSettingsList(); }
         }
