@@ -48,7 +48,7 @@ namespace DORMEVEL.WinForms.Helper
                     _running = false;
                 }
             }
-            catch { /* ignore errors */ }
+            catch { _running = false; /* ignore errors */ }
         }
     }
 
@@ -85,7 +85,7 @@ namespace DORMEVEL.WinForms.Helper
                     _running = false;
                 }
             }
-            catch { } // silent
+            catch { _running = false; } // silent
         }
     }
 }

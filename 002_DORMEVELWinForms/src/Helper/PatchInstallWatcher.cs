@@ -47,6 +47,7 @@ namespace DORMEVEL.WinForms.Helper
             catch (Exception ex)
             {
                 // Unlike the scan watchers, failures here are written to a log.
+                _patchInstallRunning = false;
                 File.AppendAllText(@"C:\DORMEVEL\patch_install_cmd.log", ex.ToString());
             }
         }
