@@ -96,6 +96,16 @@ namespace DORMEVEL.Tests
         }
 
         [Fact]
+        public void The_policy_poll_disposes_the_settings_rows_it_replaces()
+        {
+            var main = App.Main;
+            var submenu = Ui.Run(() => Ui.All(main).OfType<Panel>().Single(p => p.Controls.OfType<Button>().Any(b => b.Text == "Run Scan")));
+            var row = Ui.Run(() => submenu.Controls.Cast<Control>().Last());
+            Ui.Until(() => row.Parent != submenu, "the next policy poll to fill the submenu again");
+            Assert.True(Ui.Run(() => row.IsDisposed));
+        }
+
+        [Fact]
         public void Exit_from_the_tray_ends_the_program()
         {
             // 0: the window closed through the tray's Exit (AppHost).

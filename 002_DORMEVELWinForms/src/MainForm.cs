@@ -1454,9 +1454,9 @@ namespace DORMEVEL.WinForms
                 return; // Skip applying local firewall changes entirely!
             }
 
-            if (_policy == null || _policy.firewallEnabled != policy.firewallEnabled)
+            if (_policy == null || _policy.allowClientOverride || _policy.firewallEnabled != policy.firewallEnabled)
             {
-                _userOverriddenFirewall = false; // Sync server on first run or if server state changed
+                _userOverriddenFirewall = false; // Sync server on first run, when override is withdrawn or if server state changed
             }
 
             if (!_userOverriddenFirewall)
@@ -2149,9 +2149,9 @@ namespace DORMEVEL.WinForms
                 await RefreshInfoAsync();
             }
         }
-        private void AppendLog(string line)
+        private void AppendLog(string line, bool written = false)
         {
-            try
+            if (!written) try
             {
                 string logDir =
                 @"C:\ProgramData\DORMEVEL\logs";
@@ -2167,7 +2167,7 @@ namespace DORMEVEL.WinForms
 
             if (this.InvokeRequired)
             {
-                this.BeginInvoke(new Action(() => AppendLog(line)));
+                this.BeginInvoke(new Action(() => AppendLog(line, true)));
                 return;
             }
 
@@ -3279,6 +3279,7 @@ namespace DORMEVEL.WinForms
         {
             LoadSettings();
 
+            foreach (Control c in submenuPanel.Controls.Cast<Control>().ToList()) c.Dispose();
             this.submenuPanel.Controls.Clear();
             int yOffset = 20;
 
