@@ -180,5 +180,26 @@ namespace DORMEVEL.Tests
             Assert.Contains("STATUS:cancelled", serviceResult);
             Assert.DoesNotContain("SCANNED:3000", serviceResult);
         }
+
+        [Fact]
+        public void A_result_cut_short_before_its_status_word_ends_the_scan()
+        {
+            string folder = TestEnv.WorkFolder("cut");
+            for (int i = 0; i < 3000; i++) File.WriteAllText(Path.Combine(folder, $"f{i}.txt"), "file " + i);
+            var scan = Start("Run Manual Scan");
+            Control pause = Ui.Run(() => Ui.All(scan).First(c => c.Text.Contains("Pause")));
+            Ui.Post(() => ((Button)Ui.All(scan).First(c => c.Text.Contains("Scan Folder"))).PerformClick());
+            Ui.ChooseFile(folder);
+            Ui.Until(() => pause.Visible, "the scan to start");
+            Ui.Run(() => ((Button)pause).PerformClick());
+
+            // While the service's scan is paused, its result file appears as a write cut short leaves it.
+            string progressDir = @"C:\ProgramData\DORMEVEL\progress";
+            string session = Path.GetFileName(Directory.GetFiles(progressDir, "*_pause.txt").Single()).Replace("_pause.txt", "");
+            File.WriteAllText(Path.Combine(@"C:\ProgramData\DORMEVEL\results", session + "_result.txt"), "STATUS:compl");
+            WaitForResult("Scan Error");
+            File.WriteAllText(Path.Combine(progressDir, session + "_cancel.txt"), "cancel");
+            Assert.False(MainForm.IsScanRunning);
+        }
     }
 }

@@ -381,9 +381,12 @@ namespace DORMEVEL.WinForms
                 // Check if completed
                 if (File.Exists(resultFile))
                 {
+                    // Only the tick that takes the monitor goes on, so overlapping ticks process
+                    // the result once.
+                    var monitor = System.Threading.Interlocked.Exchange(ref progressMonitor, null);
+                    if (monitor == null) return;
                     LogToFile("*** RESULT FILE FOUND ***");
-                    progressMonitor?.Dispose();
-                    progressMonitor = null;
+                    monitor.Dispose();
 
                     // This blocks a thread-pool thread, not the UI thread.
                     System.Threading.Thread.Sleep(300); // Wait for file to be released
@@ -438,6 +441,7 @@ namespace DORMEVEL.WinForms
                                     circularProgress.Text = percent + "%";
                                     lblItemsScanned.Text = $"{scanned}\nItems scanned";
                                     lblThreatsFixed.Text = $"{infected} Threats";
+                                    if (isPaused) return;
                                     lblStatusBanner.Text = "🛡️ Scanning your PC for threats...";
                                     lblStatusBanner.ForeColor = Color.FromArgb(37, 99, 235);
                                 }));
@@ -501,11 +505,12 @@ namespace DORMEVEL.WinForms
                     }
                 }
 
-                // An empty file is treated the same as an unreadable one. The method returns
-                // without updating the UI or deleting the file.
+                // An empty file is treated the same as an unreadable one. The monitor starts again,
+                // so a later tick reads the file once the service has written it.
                 if (string.IsNullOrEmpty(content))
                 {
                     LogToFile("ERROR: Failed to read result file after 5 attempts");
+                    progressMonitor = new System.Threading.Timer(MonitorScanProgress, null, 200, 200);
                     return;
                 }
 
@@ -643,7 +648,7 @@ namespace DORMEVEL.WinForms
                         FilesScanned = scanned,
                         ThreatsFound = infected,
                         Status = status,
-                        StartedAt = DateTime.Now.AddMinutes(-5),
+                        StartedAt = new DateTime(long.Parse(currentSessionId)), // the session id is the start time in ticks
                         Threats = threatsWithStatus.Select(t => t.FilePath).ToList(),
                         DetailedThreats = threatsWithStatus
                     };
@@ -675,27 +680,25 @@ namespace DORMEVEL.WinForms
         }
 
         /// <summary>
-        /// Must run on the UI thread. "completed", "cancelled" and "error" clear the global running
-        /// flag and log DONE. Only "completed" and "cancelled" get their own styling; any other
-        /// status, including "unknown", takes the error branch. The monitor is stopped here as
-        /// well, because the cancel path calls this directly.
+        /// Must run on the UI thread. Every status clears the global running flag; "completed",
+        /// "cancelled" and "error" also log DONE. Only "completed" and "cancelled" get their own
+        /// styling; any other status, including "unknown", takes the error branch. The monitor is
+        /// stopped here as well, because the cancel path calls this directly.
         /// </summary>
         private void UpdateUIWithResults(string status, int scanned, int infected,
             List<string> infectedFiles)
         {
             try
             {
+                MainForm.IsScanRunning = false;
                 if (status == "completed" || status == "cancelled" || status == "error")
                 {
-                    MainForm.IsScanRunning = false;
                     // EventId is set by a background task started in SendScanRequest. If that call
                     // has not finished or has failed, it is still 0 and no DONE event is logged.
                     if (EventId > 0)
                         EventLogger.LogEventAPI(
                             EventId, "SCAN", "DONE", "Scan " + status
                         );
-
-                    ScanCompleted?.Invoke();
                 }
                 LogToFile("Updating UI with final results");
 
