@@ -201,5 +201,23 @@ namespace DORMEVEL.Tests
             File.WriteAllText(Path.Combine(progressDir, session + "_cancel.txt"), "cancel");
             Assert.False(MainForm.IsScanRunning);
         }
+
+        [Fact]
+        public void A_scan_without_a_reachable_scanner_ends_in_an_error_not_a_clean_result()
+        {
+            string settings = TestEnv.Bin("001_DORMEVELServiceWrapper", "appsettings.json"), saved = File.ReadAllText(settings);
+            string folder = TestEnv.WorkFolder("unreachable");
+            File.WriteAllText(Path.Combine(folder, "tool.com"), TestEnv.Eicar);
+            File.WriteAllText(settings, saved.Replace("3311", "1")); // the service's scanner setting: a port where no clamd listens
+            try
+            {
+                var scan = Start("Run Manual Scan");
+                Ui.Post(() => ((Button)Ui.All(scan).First(c => c.Text.Contains("Scan Folder"))).PerformClick());
+                Ui.ChooseFile(folder);
+                Ui.Until(() => Ui.Shown("Scan Completed!") || Ui.Shown("Scan Error"), "the result", 120000);
+                Assert.True(Ui.Shown("Scan Error"));
+            }
+            finally { File.WriteAllText(settings, saved); }
+        }
     }
 }

@@ -250,11 +250,12 @@ namespace DORMEVEL.WinForms
                             }
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!(ex.GetBaseException() is SocketException))
                     {
                         Log($"Error scanning {file}: {ex.Message}");
                         // A failed file still counts as scanned so the count can reach the total.
-                        // It is not counted as infected.
+                        // It is not counted as infected. An unreachable scanner is not caught here
+                        // and ends the run as "error".
                         lock (scanLock) { scanned++; }
                     }
                 });
