@@ -62,6 +62,15 @@ namespace DORMEVEL.Tests
                 locked = Regex.Replace(locked, "\"ScheduledScanTime\":\\s*[^,]*", $"\"ScheduledScanTime\": \"{at:HH:mm}\"");
                 File.WriteAllText(PolicyJson, locked);
                 Ui.Until(() => main.ActivePolicy?.allowClientOverride == false, "the locked policy");
+                // The page opened before the lock saves nothing on Apply.
+                string before = File.ReadAllText(ScheduleXml);
+                Ui.Run(() =>
+                {
+                    Ui.All(page).OfType<ComboBox>().Single(c => c.Items.Contains("Weekly")).SelectedItem = "Daily";
+                    ((Button)Ui.All(page).First(c => c.Text == "Apply")).PerformClick();
+                });
+                Assert.True(Ui.Shown("does not allow custom scheduling"));
+                Assert.Equal(before, File.ReadAllText(ScheduleXml));
                 page = Open(main);
                 Assert.Contains(Ui.Run(() => Ui.All(page).Select(c => c.Text).ToList()), t => t.Contains("managed by administrator policy"));
                 Assert.False(Ui.Run(() => Ui.All(page).First(c => c.Text == "Apply").Enabled));
@@ -78,6 +87,70 @@ namespace DORMEVEL.Tests
                 File.Delete(ScheduleXml);
             }
             Ui.Until(() => main.ActivePolicy?.allowClientOverride == true, "the policy unlocked again");
+        }
+
+        static XElement Saved() => XDocument.Parse(File.ReadAllText(ScheduleXml)).Root;
+
+        static void Apply(Control page) => ((Button)Ui.All(page).First(c => c.Text == "Apply")).PerformClick();
+
+        [Fact]
+        public void Apply_saves_the_shown_default_time_a_preset_and_the_off_state_and_the_page_shows_the_saved_schedule_again()
+        {
+            var main = App.Main;
+            try
+            {
+                // The default time, 04:00 AM.
+                var page = Open(main);
+                Ui.Run(() => Apply(page));
+                Assert.Equal("04:00", Saved().Element("CustomSchedule").Element("Time").Value);
+
+                // A preset: its day and time, weekly.
+                Ui.Run(() =>
+                {
+                    Ui.All(page).OfType<RadioButton>().Single(r => r.Text == "Select preset schedule").Checked = true;
+                    Ui.All(page).OfType<ComboBox>().Single(c => c.Items.Contains("Every Wednesday 4:00 AM")).SelectedItem = "Every Wednesday 4:00 AM";
+                    Apply(page);
+                });
+                var wednesday = DateTime.Today.AddDays(((int)DayOfWeek.Wednesday - (int)DateTime.Today.DayOfWeek + 7) % 7).AddHours(4);
+                if (wednesday <= DateTime.Now) wednesday = wednesday.AddDays(7);
+                Assert.Equal(wednesday, DateTime.Parse(Saved().Element("NextScan").Value));
+                Assert.Equal("Weekly", Saved().Element("CustomSchedule").Element("Frequency").Value);
+                Assert.Equal("04:00", Saved().Element("CustomSchedule").Element("Time").Value);
+                Assert.Equal(new[] { "Wednesday" }, Saved().Descendants("Day").Where(d => (string)d.Attribute("set") == "true").Select(d => (string)d.Attribute("name")));
+
+                // A schedule of the user's own, shown again on the page opened anew, and applied again unchanged.
+                int hour = (DateTime.Now.Hour + 6) % 24;
+                Ui.Run(() =>
+                {
+                    Ui.All(page).OfType<RadioButton>().Single(r => r.Text == "Create my own schedule").Checked = true;
+                    var combos = Ui.All(page).OfType<ComboBox>().ToList();
+                    combos.Single(c => c.Items.Contains("Monthly")).SelectedItem = "Monthly";
+                    combos.Single(c => c.Items.Contains("12")).SelectedItem = (hour % 12 == 0 ? 12 : hour % 12).ToString("D2");
+                    combos.Single(c => c.Items.Contains("55")).SelectedItem = "35";
+                    Ui.All(page).OfType<RadioButton>().Single(r => r.Text == (hour < 12 ? "AM" : "PM")).Checked = true;
+                    var days = Ui.All(page).OfType<CheckBox>().ToList();
+                    days[1].Checked = days[5].Checked = true;
+                    Apply(page);
+                });
+                string saved = Saved().Element("CustomSchedule").ToString();
+                page = Open(main);
+                Ui.Run(() => Apply(page));
+                Assert.Equal(saved, Saved().Element("CustomSchedule").ToString());
+
+                // Turned off, and the off state applied.
+                Ui.Run(() =>
+                {
+                    Ui.Click(Ui.All(page).First(c => c.Text == "Turn Off"));
+                    Assert.True(Ui.All(page).First(c => c.Text == "Apply").Enabled);
+                    Apply(page);
+                });
+                Assert.Equal("false", Saved().Element("Enabled").Value);
+            }
+            finally
+            {
+                File.Delete(ScheduleXml);
+            }
+            Ui.Until(() => Row(main)?.Text == "Off", "the server's policy without a schedule again");
         }
     }
 }

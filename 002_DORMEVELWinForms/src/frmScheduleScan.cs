@@ -87,12 +87,6 @@ namespace DORMEVEL.WinForms
             // Calculate next scan
             DateTime nextScan = CalculateNextScan(scheduleType, frequency, selectedDays, selectedTime);
 
-            // Save XmlFile
-            SaveScanScheduleXml(isEnabled, nextScan, scheduleType, frequency, selectedDays, selectedTime);
-
-            // Update UI
-            lblNextScan.Text = $"Next scheduled scan: {nextScan:dddd, d MMMM yyyy h:mm tt}";
-
             // 🔒 Policy restriction check 
             if (_mainForm.IsScheduledScanOverrideAllowed() == false)
             {
@@ -105,6 +99,12 @@ namespace DORMEVEL.WinForms
                 return;
             }
 
+            // Save XmlFile
+            SaveScanScheduleXml(isEnabled, nextScan, scheduleType, frequency, selectedDays, selectedTime);
+
+            // Update UI
+            lblNextScan.Text = $"Next scheduled scan: {nextScan:dddd, d MMMM yyyy h:mm tt}";
+
             // Notify MainForm for background timer
             var activeDays = selectedDays.Where(d => d.Item2).Select(d => d.Item1.Substring(0, 3).ToUpper());
             string daysString = string.Join(",", activeDays);
@@ -115,6 +115,8 @@ namespace DORMEVEL.WinForms
 
         private TimeSpan GetSelectedTime()
         {
+            // A preset gives its own time: 5:00 AM for the monthly one, else 4:00 AM.
+            if (rdoPreset.Checked) return new TimeSpan(cmbPresetSchedule.SelectedIndex == 2 ? 5 : 4, 0, 0);
             int hour = int.Parse(cmbHour.SelectedItem.ToString());
             int minute = int.Parse(cmbMinute.SelectedItem.ToString());
 
@@ -132,12 +134,13 @@ namespace DORMEVEL.WinForms
         {
             // The order must match dayCheckboxes (S M T W T F S, Sunday first). The names must
             // equal DayOfWeek member names because CalculateNextScan passes them to Enum.Parse.
+            // A preset sets the day its label names.
             string[] days = { "Sunday", "Monday", "Tuesday", "Wednesday", "Thursday", "Friday", "Saturday" };
 
             List<(string, bool)> selectedDays = new List<(string, bool)>();
             for (int i = 0; i < dayCheckboxes.Length; i++)
             {
-                selectedDays.Add((days[i], dayCheckboxes[i].Checked));
+                selectedDays.Add((days[i], rdoPreset.Checked ? $"{cmbPresetSchedule.SelectedItem}".Contains(days[i]) : dayCheckboxes[i].Checked));
             }
 
             return selectedDays;
@@ -145,7 +148,9 @@ namespace DORMEVEL.WinForms
 
         private string GetFrequency()
         {
-            // No selection counts as Weekly; any text not listed falls to Daily.
+            // A preset is monthly for its first-Thursday item, else weekly. No selection counts as
+            // Weekly; any text not listed falls to Daily.
+            if (rdoPreset.Checked) return cmbPresetSchedule.SelectedIndex == 2 ? "Monthly" : "Weekly";
             string frequency = cmbFrequency.SelectedItem?.ToString() ?? "Weekly";
             string result = frequency switch
             {
@@ -251,12 +256,13 @@ namespace DORMEVEL.WinForms
             isScheduleEnabled = !isScheduleEnabled;
             btnTurnOff.Text = isScheduleEnabled ? "Turn Off" : "Turn On";
             lblScheduledTitle.Text = isScheduleEnabled ? "Scheduled Scans: On" : "Scheduled Scans: Off";
-            pnlScheduleConfig.Enabled = isScheduleEnabled;
+            // Apply stays usable, so the off state can be saved.
+            foreach (Control c in pnlScheduleConfig.Controls) c.Enabled = isScheduleEnabled || c == btnApply;
         }
 
         private void LoadScanSchedule()
         {
-            // With no saved file, the designer defaults (on, nothing selected) stay.
+            // With no saved file, the designer defaults (on, 04:00 AM, no day) stay.
             if (!File.Exists(xmlPath))
                 return;
 
@@ -268,10 +274,21 @@ namespace DORMEVEL.WinForms
             isScheduleEnabled = enabled;
             btnTurnOff.Text = enabled ? "Turn Off" : "Turn On";
             lblScheduledTitle.Text = enabled ? "Scheduled Scans: On" : "Scheduled Scans: Off";
-            pnlScheduleConfig.Enabled = enabled;
+            foreach (Control c in pnlScheduleConfig.Controls) c.Enabled = enabled || c == btnApply;
             // Next scan
             DateTime nextScan = DateTime.Parse(root.Element("NextScan")?.Value ?? DateTime.Now.ToString());
             lblNextScan.Text = $"Next scheduled scan: {nextScan:dddd, d MMMM yyyy h:mm tt}";
+            // Saved frequency, days and time
+            var custom = root.Element("CustomSchedule");
+            cmbFrequency.SelectedItem = custom?.Element("Frequency")?.Value;
+            foreach (var day in custom?.Element("Days")?.Elements("Day") ?? Enumerable.Empty<XElement>())
+                dayCheckboxes[(int)Enum.Parse(typeof(DayOfWeek), (string)day.Attribute("name"))].Checked = (string)day.Attribute("set") == "true";
+            if (TimeSpan.TryParse(custom?.Element("Time")?.Value, out TimeSpan time))
+            {
+                cmbHour.SelectedItem = (time.Hours % 12 == 0 ? 12 : time.Hours % 12).ToString("D2");
+                cmbMinute.SelectedItem = time.Minutes.ToString("D2");
+                rdoTick[time.Hours < 12 ? 0 : 1].Checked = true;
+            }
         }
 
         protected override void Dispose(bool disposing)
@@ -417,6 +434,7 @@ namespace DORMEVEL.WinForms
                 DropDownStyle = ComboBoxStyle.DropDownList
             };
             cmbHour.Items.AddRange(new object[] { "01", "02", "03", "04", "05", "06", "07", "08", "09", "10", "11", "12" });
+            cmbHour.SelectedIndex = 3;
 
             cmbMinute = new ComboBox()
             {
@@ -425,6 +443,7 @@ namespace DORMEVEL.WinForms
                 DropDownStyle = ComboBoxStyle.DropDownList
             };
             cmbMinute.Items.AddRange(new object[] { "00", "05", "10", "15", "20", "25", "30", "35", "40", "45", "50", "55" });
+            cmbMinute.SelectedIndex = 0;
 
             // AM / PM toggles
             ticks = new Panel()
@@ -442,7 +461,8 @@ namespace DORMEVEL.WinForms
                     Appearance = Appearance.Button,
                     Size = new System.Drawing.Size(45, 25),
                     Location = new System.Drawing.Point(i * 50, 0),
-                    TextAlign = System.Drawing.ContentAlignment.MiddleCenter
+                    TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
+                    Checked = i == 0
                 };
                 ticks.Controls.Add(rdoTick[i]);
             }
