@@ -47,7 +47,7 @@ namespace DORMEVEL.Tests
             var slot = now.Date.AddHours(now.Hour).AddMinutes(now.Minute / 5 * 5 + 10); // a step of the picker, 5 to 10 minutes ahead
             try
             {
-                // The schedule: on ("Turn On" is shown while it is on), temporary files and history, every other week on the slot's day.
+                // The schedule: on ("Turn On" is shown while it is on), temporary files and history, every week on the slot's day.
                 Ui.Run(() =>
                 {
                     if (toggle.Text == "Turn Off") Ui.Click(toggle);
@@ -57,7 +57,7 @@ namespace DORMEVEL.Tests
                     var days = boxes.Where(b => b.Text.Length == 1).ToList();
                     for (int i = 0; i < 7; i++) days[i].Checked = i == (int)slot.DayOfWeek;
                     var combos = Ui.All(page).OfType<ComboBox>().ToList();
-                    combos.Single(c => c.Items.Contains("Every other week")).SelectedItem = "Every other week";
+                    combos.Single(c => c.Items.Contains("Every week")).SelectedItem = "Every week";
                     combos.Single(c => c.Items.Contains("12")).SelectedItem = (slot.Hour % 12 == 0 ? 12 : slot.Hour % 12).ToString("D2");
                     combos.Single(c => c.Items.Contains("55")).SelectedItem = slot.Minute.ToString("D2");
                     Ui.All(page).OfType<RadioButton>().Single(r => r.Text == (slot.Hour < 12 ? "AM" : "PM")).Checked = true;
@@ -68,6 +68,21 @@ namespace DORMEVEL.Tests
                 Assert.Equal("true", root.Element("Enabled").Value);
                 Assert.Equal(slot, DateTime.Parse(root.Element("NextScan").Value));
                 Assert.Equal(new[] { "true", "false", "true", "false" }, root.Element("DataRemoval").Elements().Select(e => e.Value));
+
+                // Every other week at a time just gone today, as after a run: next in two weeks.
+                var gone = now.Date.AddHours(now.Hour).AddMinutes(now.Minute / 5 * 5);
+                Ui.Run(() =>
+                {
+                    var days = Ui.All(page).OfType<CheckBox>().Where(b => b.Text.Length == 1).ToList();
+                    for (int i = 0; i < 7; i++) days[i].Checked = i == (int)gone.DayOfWeek;
+                    var combos = Ui.All(page).OfType<ComboBox>().ToList();
+                    combos.Single(c => c.Items.Contains("Every other week")).SelectedItem = "Every other week";
+                    combos.Single(c => c.Items.Contains("12")).SelectedItem = (gone.Hour % 12 == 0 ? 12 : gone.Hour % 12).ToString("D2");
+                    combos.Single(c => c.Items.Contains("55")).SelectedItem = gone.Minute.ToString("D2");
+                    Ui.All(page).OfType<RadioButton>().Single(r => r.Text == (gone.Hour < 12 ? "AM" : "PM")).Checked = true;
+                    ((Button)Ui.All(page).First(c => c.Text == "Apply")).PerformClick();
+                });
+                Assert.Equal(gone.AddDays(14), DateTime.Parse(XDocument.Parse(File.ReadAllText(ScheduleXml)).Root.Element("NextScan").Value));
 
                 // The timed run: the page's timer ticks once a minute and runs when the minute is the saved one.
                 // Rather than wait up to ten minutes for the slot, the saved time is moved to this minute and the

@@ -49,6 +49,7 @@ private void InitializeAutoScanTimer()
             // the controls that SchedulerAdd creates.
             try
             {
+                Directory.CreateDirectory(@"C:\DORMEVEL");
                 File.AppendAllText(@"C:\DORMEVEL\stats.log", $"{DateTime.Now} TrackerRemover: Constructor entered\n");
                 FeatureSettingsManager.SeedDefaultsIfMissing();
                 File.AppendAllText(@"C:\DORMEVEL\stats.log", $"{DateTime.Now} TrackerRemover: Seed defaults done\n");
@@ -336,11 +337,11 @@ private void InitializeAutoScanTimer()
             switch (frequency)
             {
                 case "Weekly":
-                    // Weekly begins its search seven days from now, while EveryOtherWeek begins
-                    // today and can return a time later today.
-                    return GetNextCustomDay(now.AddDays(7), checkedDays, time);
-                case "EveryOtherWeek":
+                    // Weekly begins its search today and can return a time later today, while
+                    // EveryOtherWeek begins seven days from now, so a run is followed two weeks later.
                     return GetNextCustomDay(now, checkedDays, time);
+                case "EveryOtherWeek":
+                    return GetNextCustomDay(now.AddDays(7), checkedDays, time);
                 case "FirstWeek":
                     // The month-based frequencies use only the first checked day in
                     // Sunday-to-Saturday order, and they always land in next month, never the
@@ -355,14 +356,14 @@ private void InitializeAutoScanTimer()
         private DateTime GetNextCustomDay(DateTime from, List<DayOfWeek> days, TimeSpan time)
         {
             // This looks two weeks ahead from from and returns the first checked day whose time is
-            // after the current moment. If none qualifies, it returns the day after from.
+            // after from. If none qualifies, it returns the day after from.
             for (int i = 0; i < 14; i++)
             {
                 var date = from.Date.AddDays(i);
                 if (days.Contains(date.DayOfWeek))
                 {
                     var result = date.Date + time;
-                    if (result > DateTime.Now)
+                    if (result > from)
                         return result;
                 }
             }
