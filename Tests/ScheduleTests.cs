@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -103,6 +104,14 @@ namespace DORMEVEL.Tests
                 var page = Open(main);
                 Ui.Run(() => Apply(page));
                 Assert.Equal("04:00", Saved().Element("CustomSchedule").Element("Time").Value);
+                // The switch, wider than its default size, draws its knob at the pill's right end.
+                Ui.Run(() =>
+                {
+                    var toggle = Ui.All(page).First(c => c.Text == "Turn Off");
+                    using var bmp = new Bitmap(toggle.Width, toggle.Height);
+                    toggle.DrawToBitmap(bmp, new Rectangle(Point.Empty, toggle.Size));
+                    Assert.Equal(Color.White.ToArgb(), bmp.GetPixel(toggle.Width - 8, toggle.Height / 2).ToArgb());
+                });
 
                 // A preset: its day and time, weekly.
                 Ui.Run(() =>
