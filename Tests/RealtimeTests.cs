@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -54,6 +55,27 @@ namespace DORMEVEL.Tests
             Assert.Equal("Win.Trojan.Bokbot-Test.UNOFFICIAL", QuarantineDatabase.GetAllItems().Single(i => i.OriginalLocation == bokbot).ThreatId);
             Assert.Contains(infected, File.ReadAllText(QuarantineXml));
             WaitFor(() => File.ReadLines("server/received.log").Any(l => l.Contains("POST /api/client/save-scan") && l.Contains($"\"fullPath\":\"{infected}\"")), "the save-scan post");
+        }
+
+        [Fact]
+        public void A_file_renamed_inside_a_subfolder_of_a_watched_folder_is_scanned()
+        {
+            string root = TestEnv.WorkFolder("watched"), sub = Path.Combine(root, "drafts");
+            Directory.CreateDirectory(sub);
+            string renamed = Path.Combine(sub, "report.txt");
+            File.WriteAllText(renamed, TestEnv.Eicar);
+            var guard = new RealtimeGuard { WatchRoots = new[] { root } };
+            guard.Start();
+            try
+            {
+                // Mono reports a rename as the new name's creation; Windows raises Renamed, with
+                // names relative to the watched folder.
+                var watcher = ((System.Collections.Generic.List<FileSystemWatcher>)typeof(RealtimeGuard).GetField("_watchers", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(guard)).Single(w => w.Path == root);
+                typeof(FileSystemWatcher).GetMethod("OnRenamed", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(watcher, new object[] { new RenamedEventArgs(WatcherChangeTypes.Renamed, root, Path.Combine("drafts", "report.txt"), Path.Combine("drafts", "report.tmp")) });
+                WaitFor(() => !File.Exists(renamed), "the renamed file quarantined", 10000);
+            }
+            finally { guard.Stop(); }
         }
 
         [Fact]

@@ -216,7 +216,7 @@ namespace DORMEVEL.WinForms
                 // A rename is handled as a change to the new path, so it goes through the debounce
                 // path rather than the immediate one.
                 w.Renamed += (s, e) => OnChange(s, new FileSystemEventArgs(WatcherChangeTypes.Changed,
-                    Path.GetDirectoryName(e.FullPath) ?? "", e.Name ?? ""));
+                    root, e.Name ?? ""));
                 w.EnableRaisingEvents = true;
                 _watchers.Add(w);
             }
