@@ -419,6 +419,7 @@ namespace DORMEVEL.WinForms
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void LoadExcludedPaths()
         {
             // The set is cleared before the file check, so a deleted exclusion file removes all
@@ -448,6 +449,7 @@ namespace DORMEVEL.WinForms
             catch { }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool IsExcluded(string path)
         {
             if (string.IsNullOrWhiteSpace(path)) return false;
@@ -616,7 +618,7 @@ namespace DORMEVEL.WinForms
                 else
                 {
                     LogToFile($"Threat detected! Quarantining: {path}");
-                    TryQuarantine(path, sig);
+                    if (TryQuarantine(path, sig) == null) LogToFile($"Quarantine failed: {path}");
                 }
             }
             OnScanResult?.Invoke(path, verdict, sig);
@@ -780,12 +782,15 @@ namespace DORMEVEL.WinForms
                 };
 
                 // Each item is recorded both in the database and in the XML list. The XML list is
-                // read whole, appended and rewritten.
+                // read whole, appended and rewritten, one detection at a time.
                 QuarantineDatabase.InsertItem(item);
 
-                var items = LoadFromXml();
-                items.Add(item);
-                SaveToXml(items);
+                lock (_xmlLock)
+                {
+                    var items = LoadFromXml();
+                    items.Add(item);
+                    SaveToXml(items);
+                }
 
                 return dest;
             }
@@ -826,6 +831,7 @@ namespace DORMEVEL.WinForms
         }
 
         static readonly object _clamdLock = new();
+        static readonly object _xmlLock = new();
 
         sealed class LruVerdictCache
         {
@@ -836,6 +842,7 @@ namespace DORMEVEL.WinForms
             /// Capacity is at least 100 whatever is passed in.
             /// </summary>
             public LruVerdictCache(int capacity) { _cap = Math.Max(100, capacity); }
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public bool TryGet(string key, out bool ok)
             {
                 if (_map.TryGetValue(key, out var node))
@@ -847,6 +854,7 @@ namespace DORMEVEL.WinForms
                 }
                 ok = false; return false;
             }
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public void Put(string key, bool ok)
             {
                 if (_map.TryGetValue(key, out var n))
