@@ -113,9 +113,9 @@ public static class QuarantineDatabase
                         // stays and is tried again on the next run.
                         File.Copy(item.Location, item.OriginalLocation, true);
                         File.Delete(item.Location);
-                        // Deletes by OriginalLocation, so every row sharing that original path
-                        // goes, not only this one.
-                        DeleteItem(item.OriginalLocation);
+                        // Deletes by Location, so only this row goes, not others sharing the
+                        // original path.
+                        DeleteItemAt(item.Location);
                     }
                     catch { }
                 }
