@@ -239,14 +239,15 @@ namespace DORMEVEL.WinForms
                         return;
                     }
 
+                    // ✅ Save exclusion to XML
+                    try { SaveFileToXml(filePath); }
+                    catch (Exception ex) { MessageBox.Show("Failed to save exclusion: " + ex.Message); return; }
+
                     // The guard reloads only after the save, so it reads a file that already holds
                     // the new path.
                     Panel panel = CreateFileEntry(fileName, filePath);
                     filePanels.Add(panel);
                     flpExcludedFiles.Controls.Add(panel);
-
-                    // ✅ Save exclusion to XML
-                    SaveFileToXml(filePath);
 
                     // ✅ Reload exclusions in RealtimeGuard
                     _realtimeGuard?.LoadExcludedPaths();
@@ -285,6 +286,7 @@ namespace DORMEVEL.WinForms
 
                 flpExcludedFiles.Controls.Remove(p);
                 filePanels.Remove(p);
+                p.Dispose();
             }
 
             // ✅ Reload exclusions after removal
