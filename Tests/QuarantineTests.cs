@@ -80,6 +80,37 @@ namespace DORMEVEL.Tests
             Assert.Contains(again.Location, File.ReadAllText(QuarantineXml));
         }
 
+        [Fact]
+        public void Details_stay_in_their_row_when_the_list_scrolls()
+        {
+            var main = App.Main;
+            string dir = TestEnv.WorkFolder("many");
+            var guard = new RealtimeGuard();
+            for (int i = 0; i < 8; i++)
+            {
+                string file = Path.Combine(dir, $"item{i}.doc");
+                File.WriteAllText(file, "a document");
+                guard.TryQuarantine(file, "Doc.Test.Many");
+            }
+            Ui.Run(() => Ui.Click(Ui.All(main).First(c => c.Tag as string == "Quarantined Items" && c.GetType().Name == "RoundButton")));
+            var page = Ui.Run(() => Ui.All(main).OfType<frmQuarantine>().Single());
+            var grid = Ui.Run(() => Ui.All(page).OfType<DataGridView>().Single());
+            Ui.Until(() => Rows(grid).Count(r => r.StartsWith(dir)) == 8, "the items listed");
+            int row = Ui.Run(() => Rows(grid).IndexOf(Path.Combine(dir, "item1.doc")));
+            Ui.Run(() => grid.FirstDisplayedScrollingRowIndex = row);
+            Ui.XClick(grid, Ui.Run(() => { var r = grid.GetCellDisplayRectangle(grid.ColumnCount - 1, row, false); return new System.Drawing.Point(r.X + r.Width / 2, r.Y + 12); }));
+            var details = Ui.Run(() => Ui.All(page).OfType<Label>().Single(l => l.Visible && l.Text.StartsWith("Threat:")).Parent);
+
+            Ui.Run(() => grid.FirstDisplayedScrollingRowIndex = row - 1);
+            Ui.Run(() =>
+            {
+                var rowRect = grid.RectangleToScreen(grid.GetCellDisplayRectangle(0, row, false));
+                var detailsRect = details.Parent.RectangleToScreen(details.Bounds);
+                Assert.InRange(detailsRect.Top, rowRect.Top + 1, rowRect.Bottom);
+                Assert.InRange(detailsRect.Bottom, rowRect.Top + 1, rowRect.Bottom);
+            });
+        }
+
         static System.Collections.Generic.List<string> Rows(DataGridView grid) =>
             grid.Rows.Cast<DataGridViewRow>().Select(r => ((QuarantineItem)r.DataBoundItem).OriginalLocation).ToList();
 

@@ -274,7 +274,7 @@ namespace DORMEVEL.WinForms
                 // Hide for the currently shown item
                 HideOverlay();
                 // Reset height
-                if (dgv.Rows[rowIndex].Height > 30) dgv.Rows[rowIndex].Height = 30;
+                if (dgv.Rows[rowIndex].Height > dgv.RowTemplate.Height) dgv.Rows[rowIndex].Height = dgv.RowTemplate.Height;
 
                 var btnCell = dgv.Rows[rowIndex].Cells[dgv.ColumnCount - 1];
                 btnCell.Value = "More info";
@@ -337,7 +337,7 @@ namespace DORMEVEL.WinForms
                     var btnCell = dgv.Rows[idx].Cells[dgv.ColumnCount - 1];
                     btnCell.Value = "More info";
                     // Restores the collapsed height used everywhere the overlay closes.
-                    dgv.Rows[idx].Height = 30;
+                    dgv.Rows[idx].Height = dgv.RowTemplate.Height;
                 }
             }
             // Cleared in every case so a later hide never touches a removed row.
@@ -347,16 +347,17 @@ namespace DORMEVEL.WinForms
         {
             try
             {
-                if (overlayPanel == null || dgv == null) return;
-                if (!overlayPanel.Visible) return;
-                if (dgv.CurrentRow == null)
+                if (detailsOverlay == null || dgv == null) return;
+                if (!detailsOverlay.Visible) return;
+                if (overlayForItem == null)
                 {
-                    overlayPanel.Visible = false;
+                    detailsOverlay.Visible = false;
                     return;
                 }
-                var rect = dgv.GetCellDisplayRectangle(0, dgv.CurrentRow.Index, true);
-                overlayPanel.SetBounds(rect.X, rect.Bottom, dgv.Width, overlayPanel.Height);
-                overlayPanel.BringToFront();
+                // The overlay sits in the bottom of its expanded row.
+                var rect = dgv.GetCellDisplayRectangle(0, boundList.IndexOf(overlayForItem), false);
+                detailsOverlay.SetBounds(rect.X, rect.Bottom - detailsOverlay.Height, dgv.Width, detailsOverlay.Height);
+                detailsOverlay.BringToFront();
             }
             catch (Exception) { /* ignore repositioning errors */ }
         }
@@ -583,12 +584,13 @@ namespace DORMEVEL.WinForms
                                               MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
                 if (confirm == DialogResult.Yes)
                 {
-                    // A missing or undeletable quarantine file does not stop the record removal
-                    // below.
-                    try { if (File.Exists(item.Location)) File.Delete(item.Location); } catch (Exception) { }
-                    QuarantineDatabase.DeleteItem(item.OriginalLocation);
+                    // A missing quarantine file does not stop the record removal below; an
+                    // undeletable one does. Only this item's own record goes.
+                    try { if (File.Exists(item.Location)) File.Delete(item.Location); }
+                    catch (Exception ex) { MessageBox.Show($"❌ Delete failed:\n{ex.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
+                    QuarantineDatabase.DeleteItemAt(item.Location);
 
-                    RemoveItemFromXml(item.OriginalLocation); // remove from XML
+                    RemoveItemFromXml(item.Location); // remove from XML
 
                     boundList.Remove(item);
 
