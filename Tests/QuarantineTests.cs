@@ -98,7 +98,7 @@ namespace DORMEVEL.Tests
             Ui.Until(() => Rows(grid).Count(r => r.StartsWith(dir)) == 8, "the items listed");
             int row = Ui.Run(() => Rows(grid).IndexOf(Path.Combine(dir, "item1.doc")));
             Ui.Run(() => grid.FirstDisplayedScrollingRowIndex = row);
-            Ui.XClick(grid, Ui.Run(() => { var r = grid.GetCellDisplayRectangle(grid.ColumnCount - 1, row, false); return new System.Drawing.Point(r.X + r.Width / 2, r.Y + 12); }));
+            Ui.Run(() => CellClick(grid, row, grid.ColumnCount - 1)); // its "More info"
             var details = Ui.Run(() => Ui.All(page).OfType<Label>().Single(l => l.Visible && l.Text.StartsWith("Threat:")).Parent);
 
             Ui.Run(() => grid.FirstDisplayedScrollingRowIndex = row - 1);

@@ -27,6 +27,21 @@ namespace DORMEVEL.Tests
             lock (Ui.Dialogs) return Ui.Dialogs.Last(d => d.StartsWith(title));
         }
 
+        /// <summary>A manual scan of 3000 files, paused once it runs: the page, its Pause button and the service's session.</summary>
+        static (frmScan scan, Control pause, string session) PausedScan(string name)
+        {
+            string folder = TestEnv.WorkFolder(name);
+            for (int i = 0; i < 3000; i++) File.WriteAllText(Path.Combine(folder, $"f{i}.txt"), "file " + i);
+            var scan = Start("Run Manual Scan");
+            Control pause = Ui.Run(() => Ui.All(scan).First(c => c.Text.Contains("Pause")));
+            Ui.Post(() => ((Button)Ui.All(scan).First(c => c.Text.Contains("Scan Folder"))).PerformClick());
+            Ui.ChooseFile(folder);
+            Ui.Until(() => pause.Visible, "the scan to start");
+            Ui.Run(() => ((Button)pause).PerformClick());
+            string session = Ui.Run(() => Directory.GetFiles(@"C:\ProgramData\DORMEVEL\progress", "*_pause.txt").Single());
+            return (scan, pause, Path.GetFileName(session).Replace("_pause.txt", ""));
+        }
+
         static ListBox Infected(frmScan scan) => Ui.Run(() => Ui.All(scan).OfType<ListBox>().Single());
         static string[] Items(ListBox list) => Ui.Run(() => list.Items.Cast<string>().ToArray());
 
@@ -141,20 +156,10 @@ namespace DORMEVEL.Tests
         [Fact]
         public void A_running_scan_pauses_resumes_and_cancels()
         {
-            string folder = TestEnv.WorkFolder("many");
-            for (int i = 0; i < 3000; i++) File.WriteAllText(Path.Combine(folder, $"f{i}.txt"), "file " + i);
-
-            var scan = Start("Run Manual Scan");
-            Control pause = Ui.Run(() => Ui.All(scan).First(c => c.Text.Contains("Pause")));
-            Ui.Post(() => ((Button)Ui.All(scan).First(c => c.Text.Contains("Scan Folder"))).PerformClick());
-            Ui.ChooseFile(folder);
-            Ui.Until(() => pause.Visible, "the scan to start");
-            Ui.Run(() => ((Button)pause).PerformClick());
+            var (scan, pause, session) = PausedScan("many");
             Assert.Contains("Resume", Ui.Run(() => pause.Text));
 
             string progressDir = @"C:\ProgramData\DORMEVEL\progress";
-            string session = Ui.Run(() => Directory.GetFiles(progressDir, "*_pause.txt").Single());
-            session = Path.GetFileName(session).Replace("_pause.txt", "");
             string progress = Path.Combine(progressDir, session + "_progress.txt");
             string resultFile = Path.Combine(@"C:\ProgramData\DORMEVEL\results", session + "_result.txt");
             System.Threading.Thread.Sleep(4000);
@@ -184,18 +189,10 @@ namespace DORMEVEL.Tests
         [Fact]
         public void A_result_cut_short_before_its_status_word_ends_the_scan()
         {
-            string folder = TestEnv.WorkFolder("cut");
-            for (int i = 0; i < 3000; i++) File.WriteAllText(Path.Combine(folder, $"f{i}.txt"), "file " + i);
-            var scan = Start("Run Manual Scan");
-            Control pause = Ui.Run(() => Ui.All(scan).First(c => c.Text.Contains("Pause")));
-            Ui.Post(() => ((Button)Ui.All(scan).First(c => c.Text.Contains("Scan Folder"))).PerformClick());
-            Ui.ChooseFile(folder);
-            Ui.Until(() => pause.Visible, "the scan to start");
-            Ui.Run(() => ((Button)pause).PerformClick());
+            var (_, _, session) = PausedScan("cut");
 
             // While the service's scan is paused, its result file appears as a write cut short leaves it.
             string progressDir = @"C:\ProgramData\DORMEVEL\progress";
-            string session = Path.GetFileName(Directory.GetFiles(progressDir, "*_pause.txt").Single()).Replace("_pause.txt", "");
             File.WriteAllText(Path.Combine(@"C:\ProgramData\DORMEVEL\results", session + "_result.txt"), "STATUS:compl");
             WaitForResult("Scan Error");
             File.WriteAllText(Path.Combine(progressDir, session + "_cancel.txt"), "cancel");
