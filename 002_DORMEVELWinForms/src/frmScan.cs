@@ -61,7 +61,7 @@ namespace DORMEVEL.WinForms
         private readonly string progressDir = @"C:\ProgramData\DORMEVEL\progress";
         private readonly string resultsDir = @"C:\ProgramData\DORMEVEL\results";
         private System.Threading.Timer progressMonitor;
-        private string scnchk = "";
+        private string scanMode = "";
         private bool isPaused = false;
         private int monitorCallCount = 0;
         private int lastScannedCount = 0;
@@ -71,12 +71,12 @@ namespace DORMEVEL.WinForms
         private int rightX = 450;
 
         /// <summary>
-        /// scnchk selects the mode: "Manual", "Quick" or "Full". Only Quick and Full start on their
+        /// scanMode selects the mode: "Manual", "Quick" or "Full". Only Quick and Full start on their
         /// own. Manual waits for the folder or file buttons.
         /// </summary>
-        public frmScan(string scnchk)
+        public frmScan(string scanMode)
         {
-            this.scnchk = scnchk;
+            this.scanMode = scanMode;
             InitializeComponent();
 
             try
@@ -90,7 +90,7 @@ namespace DORMEVEL.WinForms
             }
             catch { }
 
-            if (scnchk == "Manual")
+            if (scanMode == "Manual")
             {
                 // Manual mode shows no threat column, so the left message panel takes the full
                 // width of its parent.
@@ -117,7 +117,7 @@ namespace DORMEVEL.WinForms
 
             pnlbrowse.Padding = new Padding(5);
 
-            if (scnchk != "Manual")
+            if (scanMode != "Manual")
             {
                 // Hide folder button and textbox
                 txtPath.Visible = false;
@@ -145,14 +145,14 @@ namespace DORMEVEL.WinForms
                     Size = new Size(800, 60)
                 };
 
-                pnlbrowse.Controls.AddRange(new Control[] { lblHead, lblDescrip }); // ✅ Added controls
+                pnlbrowse.Controls.AddRange(new Control[] { lblHead, lblDescrip });
 
-                if (scnchk == "Full")
+                if (scanMode == "Full")
                 {
                     lblHead.Text = "Full Scan";
                     lblDescrip.Text = "Complete scan of all drives. This may take 30+ minutes.";
                 }
-                else if (scnchk == "Quick")
+                else if (scanMode == "Quick")
                 {
                     lblHead.Text = "Quick Scan";
                     lblDescrip.Text = "Fast scan of common locations. Takes 5-10 minutes.";
@@ -166,11 +166,11 @@ namespace DORMEVEL.WinForms
         public void StartScan()
         {
             // Trigger scan directly based on requested type
-            if (scnchk == "Quick")
+            if (scanMode == "Quick")
             {
                 SendScanRequest("Quick", "");
             }
-            else if (scnchk == "Full")
+            else if (scanMode == "Full")
             {
                 SendScanRequest("Full", "");
             }
@@ -184,12 +184,12 @@ namespace DORMEVEL.WinForms
             // The cancel and pause buttons stay hidden until ResetUIForScan shows them.
             await Task.Delay(300);
 
-            // ✅ These buttons stay hidden until scan actually starts
+            // These buttons stay hidden until scan actually starts
             btnCancelScan.Visible = false;
             btnpauseresume.Visible = false;
 
             // Auto-start scan for Quick and Full
-            if (scnchk == "Quick" || scnchk == "Full")
+            if (scanMode == "Quick" || scanMode == "Full")
             {
                 await Task.Delay(500); // Small delay to ensure UI is fully loaded
                 StartScan();
@@ -622,16 +622,14 @@ namespace DORMEVEL.WinForms
                     {
                         var parts = f.Split('|');
                         string path = parts[0];
-                        string thrm = parts.Length > 1 ? parts[1] : "Malware";
-
-                        string validCategory = "Virus";
+                        string threatName = parts.Length > 1 ? parts[1] : "Malware";
 
                         return new
                         {
                             FilePath = path,
                             FileName = Path.GetFileName(path),
-                            ThreatName = thrm,
-                            ThreatCategory = validCategory,
+                            ThreatName = threatName,
+                            ThreatCategory = "Virus",
                             RiskLevel = "High",
                             ActionTaken = "Quarantined",
                             DetectionMethod = "Detected",
@@ -644,7 +642,7 @@ namespace DORMEVEL.WinForms
                     {
                         ClientId = Program.ClientId,
                         SessionId = currentSessionId,
-                        ScanType = scnchk,  // Use actual scan type (Quick/Full/Manual)
+                        ScanType = scanMode,  // Use actual scan type (Quick/Full/Manual)
                         FilesScanned = scanned,
                         ThreatsFound = infected,
                         Status = status,
@@ -716,7 +714,6 @@ namespace DORMEVEL.WinForms
                 // Update scan count
                 string formattedCount = scanned.ToString("N0");
 
-                // ✅ Status Logic
                 if (status == "completed")
                 {
                     check.Visible = true;
@@ -1295,7 +1292,7 @@ namespace DORMEVEL.WinForms
                 ForeColor = Color.FromArgb(220, 38, 38),
                 AutoSize = true,
                 Location = new Point(20, 20),
-                Visible = false // 👈 Hidden until threats exist
+                Visible = false // Hidden until threats exist
             };
             pnlmessagebox2.Controls.Add(lblThreatHeader);
 
@@ -1442,19 +1439,19 @@ namespace DORMEVEL.WinForms
             // Panel) or as the direct parent.
             btnAcknowledge.Click += (s, e) =>
             {
-                var p1 = this.Parent as Panel;
-                if (p1 is not null && p1.Parent is not null)
+                var parentPanel = this.Parent as Panel;
+                if (parentPanel is not null && parentPanel.Parent is not null)
                 {
-                    var p = p1.Parent as frmScanDashboard;
-                    if (p is not null)
+                    var dashboard = parentPanel.Parent as frmScanDashboard;
+                    if (dashboard is not null)
                     {
-                        p.ShowSelectors(); return;
+                        dashboard.ShowSelectors(); return;
                     }
                 }
-                var ps= this.Parent as frmScanDashboard;
-                if (ps is not null)
+                var parentDashboard = this.Parent as frmScanDashboard;
+                if (parentDashboard is not null)
                 {
-                    ps.ShowSelectors();
+                    parentDashboard.ShowSelectors();
                 }
             };
             pnlmessagebox1.Controls.Add(btnAcknowledge);
