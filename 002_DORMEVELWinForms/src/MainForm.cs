@@ -1868,12 +1868,12 @@ namespace DORMEVEL.WinForms
                     Details = "File quarantined by antivirus engine"
                 };
 
-                // ✅ STORE IN QUARANTINE DATABASE
+                // STORE IN QUARANTINE DATABASE
                 QuarantineDatabase.InsertItem(item);
 
                 AppendLog("File quarantined: " + quarantinedPath);
 
-                // ✅ REPORT TO SERVER
+                // REPORT TO SERVER
                 ThreatReporter.ReportThreatAsync(
                     "Scheduled/USB Scan",
                     file,
@@ -1881,7 +1881,7 @@ namespace DORMEVEL.WinForms
                     "Quarantined"
                 );
 
-                // ✅ SAFE UI UPDATE
+                // SAFE UI UPDATE
                 if (this.InvokeRequired)
                 {
                     this.BeginInvoke(new Action(() =>

@@ -239,7 +239,7 @@ namespace DORMEVEL.WinForms
                         return;
                     }
 
-                    // ✅ Save exclusion to XML
+                    // Save exclusion to XML
                     try { SaveFileToXml(filePath); }
                     catch (Exception ex) { MessageBox.Show("Failed to save exclusion: " + ex.Message); return; }
 
@@ -249,7 +249,7 @@ namespace DORMEVEL.WinForms
                     filePanels.Add(panel);
                     flpExcludedFiles.Controls.Add(panel);
 
-                    // ✅ Reload exclusions in RealtimeGuard
+                    // Reload exclusions in RealtimeGuard
                     _realtimeGuard?.LoadExcludedPaths();
                 }
             }
@@ -289,7 +289,7 @@ namespace DORMEVEL.WinForms
                 p.Dispose();
             }
 
-            // ✅ Reload exclusions after removal
+            // Reload exclusions after removal
             _realtimeGuard?.LoadExcludedPaths();
         }
 

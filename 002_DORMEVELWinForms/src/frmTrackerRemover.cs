@@ -471,7 +471,7 @@ private void InitializeAutoScanTimer()
             
             btnTurnOff.Checked = enabled;
 
-            // ✅ Set top human-readable title/time
+            // Set top human-readable title/time
             lblScheduledTitle.Text = enabled ? "Scheduled Tracker Remover: On" : "Scheduled Tracker Remover: Off";
             lblNextScan.Text = enabled
                 ? $"Next scheduled Tracker Remover: {nextScan:dddd, d MMMM yyyy h:mm tt}"
@@ -745,7 +745,7 @@ private void InitializeAutoScanTimer()
             {
                 checkboxes[i].Font = new Font("Segoe UI", 9.5f);
                 checkboxes[i].ForeColor = Color.FromArgb(51, 65, 85);
-                checkboxes[i].BackColor = Color.Transparent; // ✅ Transparent
+                checkboxes[i].BackColor = Color.Transparent;
                 checkboxes[i].Location = new Point(30 + i * 210, 85);
                 checkboxes[i].AutoSize = true;
                 pnlScheduledStatus.Controls.Add(checkboxes[i]);
