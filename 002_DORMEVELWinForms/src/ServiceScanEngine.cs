@@ -379,16 +379,16 @@ namespace DORMEVEL.WinForms
                     if (drive.IsReady && drive.DriveType == DriveType.Fixed)
                     {
                         Log($"Scanning drive: {drive.Name}");
-                        var root0 = drive.RootDirectory.FullName;
+                        var driveRoot = drive.RootDirectory.FullName;
                         // Exclude common system paths handled in SafeEnumerateFilesDeep
                         var excludedDirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
                         {
-                            Path.Combine(root0, @"Windows\WinSxS"),
-                            Path.Combine(root0, @"Windows\System32\DriverStore"),
-                            Path.Combine(root0, @"$Recycle.Bin"),
-                            Path.Combine(root0, @"System Volume Information")
+                            Path.Combine(driveRoot, @"Windows\WinSxS"),
+                            Path.Combine(driveRoot, @"Windows\System32\DriverStore"),
+                            Path.Combine(driveRoot, @"$Recycle.Bin"),
+                            Path.Combine(driveRoot, @"System Volume Information")
                         };
-                        files.AddRange(SafeEnumerateFilesDeepWithExclusions(root0, excludedDirs));
+                        files.AddRange(SafeEnumerateFilesDeepWithExclusions(driveRoot, excludedDirs));
                     }
                 }
 

@@ -42,11 +42,11 @@ namespace DORMEVEL.WinForms
             pnlManualScan.Visible = false;
             pnlQuickScan.Visible = false;
 
-            Control? frmScan = new frmScan("Quick");
+            Control scanView = new frmScan("Quick");
             // Setting Parent adds the view to this.Controls, which is where ShowSelectors looks
             // for it.
-            frmScan.Parent = this;
-            frmScan.Location = new Point(0, 0);
+            scanView.Parent = this;
+            scanView.Location = new Point(0, 0);
         }
 
         private void btnFullScan_Click(object sender, EventArgs e)
@@ -55,9 +55,9 @@ namespace DORMEVEL.WinForms
             pnlManualScan.Visible = false;
             pnlQuickScan.Visible = false;
 
-            Control? frmScan = new frmScan("Full");
-            frmScan.Parent = this;
-            frmScan.Location = new Point(0, 0);
+            Control scanView = new frmScan("Full");
+            scanView.Parent = this;
+            scanView.Location = new Point(0, 0);
         }
 
         private void btnManualScan_Click(object sender, EventArgs e)
@@ -66,9 +66,9 @@ namespace DORMEVEL.WinForms
             pnlManualScan.Visible = false;
             pnlQuickScan.Visible = false;
 
-            Control? frmScan = new frmScan("Manual");
-            frmScan.Parent = this;
-            frmScan.Location = new Point(0, 0);
+            Control scanView = new frmScan("Manual");
+            scanView.Parent = this;
+            scanView.Location = new Point(0, 0);
         }
     }
 }

@@ -72,19 +72,16 @@ namespace DORMEVEL.WinForms.Core
             }
 
             // Fallback: freshclam
-            var fc = await FreshclamProcess.RunAsync(progress, ct);
+            var freshclam = await FreshclamProcess.RunAsync(progress, ct);
 
             // Even if freshclam "failed" (because clamd may already be holding DB),
             // still ask clamd to RELOAD so it picks up what's on disk.
-            var reload2 = await _clam.ReloadAsync(ct);
-
-            // Treat as overall success if reload reports success, regardless of freshclam exit code
-            bool ok = (reload2 ?? "").ToUpperInvariant().Contains("RELOAD") || fc.ExitCode == 0;
+            var reloadAfterFreshclam = await _clam.ReloadAsync(ct);
 
             // A null file list or reply becomes empty, so the result never carries nulls.
             return new UpdateResult(
-                fc.DownloadedFiles ?? new List<string>(),
-                reload2 ?? string.Empty,
+                freshclam.DownloadedFiles ?? new List<string>(),
+                reloadAfterFreshclam ?? string.Empty,
                 usedFreshclam: true
             );
         }
