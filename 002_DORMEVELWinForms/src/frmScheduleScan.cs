@@ -14,7 +14,7 @@ namespace DORMEVEL.WinForms
         private System.ComponentModel.IContainer components;
         private Panel pnlScheduledStatus;
         private Panel pnlScheduleConfig;
-        private Panel ticks;
+        private Panel pnlAmPm;
         private Label lblScheduledTitle;
         private Label lblScheduledDesc;
         private Label lblNextScan;
@@ -26,7 +26,7 @@ namespace DORMEVEL.WinForms
         private ComboBox cmbFrequency;
         private ComboBox cmbHour;
         private ComboBox cmbMinute;
-        private RadioButton[] rdoTick;
+        private RadioButton[] rdoAmPm;
         private CheckBox[] dayCheckboxes;
         private RoundedRadioButton btnTurnOff;
         private RoundButton btnApply;
@@ -120,10 +120,10 @@ namespace DORMEVEL.WinForms
             int hour = int.Parse(cmbHour.SelectedItem.ToString());
             int minute = int.Parse(cmbMinute.SelectedItem.ToString());
 
-            bool isPM = rdoTick[1].Checked;
+            bool isPM = rdoAmPm[1].Checked;
 
             // Converts the 12-hour picker to 24-hour time: 3 PM becomes 15, 12 PM stays 12, and 12
-            // AM becomes 0. rdoTick[1] is the PM toggle.
+            // AM becomes 0. rdoAmPm[1] is the PM toggle.
             if (isPM && hour < 12) hour += 12;
             if (!isPM && hour == 12) hour = 0;
 
@@ -287,7 +287,7 @@ namespace DORMEVEL.WinForms
             {
                 cmbHour.SelectedItem = (time.Hours % 12 == 0 ? 12 : time.Hours % 12).ToString("D2");
                 cmbMinute.SelectedItem = time.Minutes.ToString("D2");
-                rdoTick[time.Hours < 12 ? 0 : 1].Checked = true;
+                rdoAmPm[time.Hours < 12 ? 0 : 1].Checked = true;
             }
         }
 
@@ -446,16 +446,16 @@ namespace DORMEVEL.WinForms
             cmbMinute.SelectedIndex = 0;
 
             // AM / PM toggles
-            ticks = new Panel()
+            pnlAmPm = new Panel()
             {
                 Location = new System.Drawing.Point(380, 240),
                 Size = new System.Drawing.Size(100, 30)
             };
-            rdoTick = new RadioButton[2];
+            rdoAmPm = new RadioButton[2];
             string[] periodLabels = { "AM", "PM" };
             for (int i = 0; i < 2; i++)
             {
-                rdoTick[i] = new RadioButton()
+                rdoAmPm[i] = new RadioButton()
                 {
                     Text = periodLabels[i],
                     Appearance = Appearance.Button,
@@ -464,7 +464,7 @@ namespace DORMEVEL.WinForms
                     TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
                     Checked = i == 0
                 };
-                ticks.Controls.Add(rdoTick[i]);
+                pnlAmPm.Controls.Add(rdoAmPm[i]);
             }
 
             btnApply = new RoundButton()
@@ -484,7 +484,7 @@ namespace DORMEVEL.WinForms
             pnlScheduleConfig.Controls.Add(cmbFrequency);
             pnlScheduleConfig.Controls.Add(cmbHour);
             pnlScheduleConfig.Controls.Add(cmbMinute);
-            pnlScheduleConfig.Controls.Add(ticks);
+            pnlScheduleConfig.Controls.Add(pnlAmPm);
             pnlScheduleConfig.Controls.Add(btnApply);
 
             this.Controls.Add(pnlScheduledStatus);

@@ -37,12 +37,12 @@ private void InitializeAutoScanTimer()
         private CheckBox chkTempFiles, chkCookies, chkRecycleBin, chkHistory;
         private Label lblScheduledTitle, lblNextScan, lblScheduleTitle, lblScheduleDesc;
         private RadioButton rdoPreset, rdoCustom;
-        private RadioButton[] rdoTick;
+        private RadioButton[] rdoAmPm;
         private ComboBox cmbSchedule, cmbPresetSchedule, cmbFrequency, cmbHour, cmbMinute;
         private List<FeatureSetting> _featureSettings;
         private MainForm _mainForm;
         private CheckBox[] dayCheckboxes;
-        private Panel ticks;
+        private Panel pnlAmPm;
         public frmTrackerRemover()
         {
             // The order matters: SchedulerAdd reads _featureSettings, and LoadScanSchedule fills
@@ -253,7 +253,7 @@ private void InitializeAutoScanTimer()
         {
             int hour = int.Parse(cmbHour.SelectedItem.ToString());
             int minute = int.Parse(cmbMinute.SelectedItem.ToString());
-            bool isPM = rdoTick[1].Checked;
+            bool isPM = rdoAmPm[1].Checked;
 
             // This converts 12-hour time to 24-hour time. For example, 12 AM becomes 0, 12 PM
             // stays 12, and 03 PM becomes 15.
@@ -522,7 +522,7 @@ private void InitializeAutoScanTimer()
                     int hour = pTime.Hours % 12; if (hour == 0) hour = 12;
                     cmbHour.SelectedItem = hour.ToString("D2");
                     cmbMinute.SelectedItem = pTime.Minutes.ToString("D2");
-                    rdoTick[0].Checked = pTime.Hours < 12; rdoTick[1].Checked = pTime.Hours >= 12;
+                    rdoAmPm[0].Checked = pTime.Hours < 12; rdoAmPm[1].Checked = pTime.Hours >= 12;
                 }
                 // Clear custom day selection UI
                 foreach (var cb in dayCheckboxes) { cb.Checked = false; cb.BackColor = Color.White; cb.ForeColor = Color.Gray; }
@@ -547,7 +547,7 @@ private void InitializeAutoScanTimer()
                     int hour = cTime.Hours % 12; if (hour == 0) hour = 12;
                     cmbHour.SelectedItem = hour.ToString("D2");
                     cmbMinute.SelectedItem = cTime.Minutes.ToString("D2");
-                    rdoTick[0].Checked = cTime.Hours < 12; rdoTick[1].Checked = cTime.Hours >= 12;
+                    rdoAmPm[0].Checked = cTime.Hours < 12; rdoAmPm[1].Checked = cTime.Hours >= 12;
                 }
 
                 // Day selection UI
@@ -570,14 +570,13 @@ private void InitializeAutoScanTimer()
             }
 
             // If nextScan passed, schedule the next one and update UI
-            if (enabled && nextScan < DateTime.Now && TimeSpan.TryParse(timeStr, out TimeSpan posTsPas)) 
+            if (enabled && nextScan < DateTime.Now && TimeSpan.TryParse(timeStr, out TimeSpan scheduledTime)) 
             {
-                var tsPas = posTsPas;
                 string freq = GetFrequency();
-                nextScan = CalculateNextScan(scheduleType, freq, GetSelectedDays(), tsPas);
+                nextScan = CalculateNextScan(scheduleType, freq, GetSelectedDays(), scheduledTime);
 
                 SaveScanScheduleXml(
-                    enabled, nextScan, scheduleType, freq, GetSelectedDays(), tsPas,
+                    enabled, nextScan, scheduleType, freq, GetSelectedDays(), scheduledTime,
                     chkTempFiles.Checked, chkRecycleBin.Checked, chkHistory.Checked, chkCookies.Checked
                 );
 
@@ -707,7 +706,7 @@ private void InitializeAutoScanTimer()
              .ToList();
             foreach (var group in grouped)
             {
-                if (group.Key != null && group.Key.ToString().Contains("Web"))
+                if (group.Key != null && group.Key.Contains("Web"))
                 {
                     foreach (var setting in group)
                     {
@@ -892,19 +891,19 @@ private void InitializeAutoScanTimer()
             cmbMinute.Items.AddRange(new[] { "00", "05", "10", "15", "20", "25", "30", "35", "40", "45", "50", "55" });
             cmbMinute.SelectedIndex = 0;
 
-            ticks = new Panel
+            pnlAmPm = new Panel
             {
                 Location = new Point(330, 240),
                 Size = new Size(100, 30),
                 BackColor = Color.Transparent
             };
-            string[] rtick = { "AM", "PM" };
-            rdoTick = new RadioButton[rtick.Length];
-            for (int i = 0; i < rtick.Length; i++)
+            string[] amPm = { "AM", "PM" };
+            rdoAmPm = new RadioButton[amPm.Length];
+            for (int i = 0; i < amPm.Length; i++)
             {
-                rdoTick[i] = new RadioButton
+                rdoAmPm[i] = new RadioButton
                 {
-                    Text = rtick[i],
+                    Text = amPm[i],
                     Appearance = Appearance.Button,
                     TextAlign = ContentAlignment.MiddleCenter,
                     Size = new Size(40, 25),
@@ -915,25 +914,25 @@ private void InitializeAutoScanTimer()
                     ForeColor = i == 0 ? Color.White : Color.Gray,
                     Checked = i == 0,
                 };
-                // The AM and PM buttons share the ticks panel, so checking one unchecks the other
+                // The AM and PM buttons share the AM/PM panel, so checking one unchecks the other
                 // automatically. Only the colours need resetting. As with the day buttons, this
                 // runs only on user clicks.
-                rdoTick[i].Click += (sender, e) =>
+                rdoAmPm[i].Click += (sender, e) =>
                 {
                     // Reset all buttons
-                    for (int j = 0; j < rtick.Length; j++)
+                    for (int j = 0; j < amPm.Length; j++)
                     {
-                        rdoTick[j].BackColor = Color.White;
-                        rdoTick[j].ForeColor = Color.Gray;
+                        rdoAmPm[j].BackColor = Color.White;
+                        rdoAmPm[j].ForeColor = Color.Gray;
                     }
 
                     // Highlight only the active button
                     ((RadioButton)sender).BackColor = Color.FromArgb(16, 185, 129);
                     ((RadioButton)sender).ForeColor = Color.White;
                 };
-                ticks.Controls.Add(rdoTick[i]);
+                pnlAmPm.Controls.Add(rdoAmPm[i]);
             }
-            pnlScheduleConfig.Controls.Add(ticks);
+            pnlScheduleConfig.Controls.Add(pnlAmPm);
 
             // Apply Button
             btnApply = new RoundButton
@@ -966,8 +965,7 @@ private void InitializeAutoScanTimer()
 
             // The config panel is enabled only while the text reads "Turn On", meaning the
             // schedule is enabled.
-            bool turningOff = btnTurnOff.Text != "Turn Off";
-            pnlScheduleConfig.Enabled = turningOff;
+            pnlScheduleConfig.Enabled = btnTurnOff.Text != "Turn Off";
 
             // Subscribe to events
             rdoPreset.CheckedChanged += RdoPreset_CheckedChanged;
