@@ -28,8 +28,7 @@ namespace DORMEVEL.WinForms
         private Label detailsText;           // Content inside the overlay
 
         /// <summary>
-        /// RemoveItemFromXml rewrites this file. LoadFromXml opens the same path written out as a
-        /// literal, so the two must stay equal.
+        /// RemoveItemFromXml rewrites this file and LoadFromXml reads it.
         /// </summary>
         private const string QuarantineXmlPath = "C:\\ProgramData\\EltavikAV\\QuarantineItems.xml";
         private BindingList<QuarantineItem> boundList = new BindingList<QuarantineItem>();
@@ -194,10 +193,10 @@ namespace DORMEVEL.WinForms
             dgv.SelectionChanged += (s, e) => { UpdateButtons(); HideOverlay(); };
 
             // Reposition overlay on scroll/resize/column/row changes
-            dgv.Scroll += (s, e2) => RepositionOrHideOverlay();
-            dgv.SizeChanged += (s, e2) => RepositionOrHideOverlay();
-            dgv.ColumnWidthChanged += (s, e3) => RepositionOrHideOverlay();
-            dgv.RowHeightChanged += (s, e4) => RepositionOrHideOverlay();
+            dgv.Scroll += (s, e) => RepositionOrHideOverlay();
+            dgv.SizeChanged += (s, e) => RepositionOrHideOverlay();
+            dgv.ColumnWidthChanged += (s, e) => RepositionOrHideOverlay();
+            dgv.RowHeightChanged += (s, e) => RepositionOrHideOverlay();
             pnlGrid.Controls.Add(dgv);
 
             // Build an inline details overlay panel inside the grid panel
@@ -501,11 +500,11 @@ namespace DORMEVEL.WinForms
         /// </summary>
         private List<QuarantineItem> LoadFromXml()
         {
-            if (!File.Exists("C:\\ProgramData\\EltavikAV\\QuarantineItems.xml"))
+            if (!File.Exists(QuarantineXmlPath))
                 return new List<QuarantineItem>();
 
             XmlSerializer serializer = new XmlSerializer(typeof(List<QuarantineItem>));
-            using (var reader = new FileStream("C:\\ProgramData\\EltavikAV\\QuarantineItems.xml", FileMode.Open))
+            using (var reader = new FileStream(QuarantineXmlPath, FileMode.Open))
             {
                 return (List<QuarantineItem>)serializer.Deserialize(reader);
             }
@@ -613,13 +612,11 @@ namespace DORMEVEL.WinForms
             // A null item gives an empty details panel.
             if (item == null) return string.Empty;
 
-            string lines =
+            return
                 $"Threat: {item.ThreatId}\r\n" +
                 $"Detected: {item.QuarantinedAt:dd-MM-yyyy h:mm tt}\r\n" +
                 $"Location: {item.Location}\r\n\r\n" +
                 $"{item.Details}";
-
-            return lines;
         }
     }
     /// <summary>

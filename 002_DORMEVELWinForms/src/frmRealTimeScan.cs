@@ -442,8 +442,8 @@ namespace DORMEVEL.WinForms
 
             // Load actual status from FeatureSettingsManager
             string realtimeStatus = "On";
-            var deviceSettings = _featureSettings.GroupBy(f => f.Category).ToList();
-            foreach (var group in deviceSettings)
+            var settingGroups = _featureSettings.GroupBy(f => f.Category).ToList();
+            foreach (var group in settingGroups)
             {
                 if (group.Key.ToString() == "\U0001F4BB  Device")
                 {

@@ -152,14 +152,13 @@ namespace DORMEVEL.WinForms
             // Weekly; any text not listed falls to Daily.
             if (rdoPreset.Checked) return cmbPresetSchedule.SelectedIndex == 2 ? "Monthly" : "Weekly";
             string frequency = cmbFrequency.SelectedItem?.ToString() ?? "Weekly";
-            string result = frequency switch
+            return frequency switch
             {
                 "Daily" => "Daily",
                 "Weekly" => "Weekly",
                 "Monthly" => "Monthly",
                 _ => "Daily"
             };
-            return result;
         }
 
         private DateTime CalculateNextScan(string scheduleType, string frequency, List<(string, bool)> selectedDays, TimeSpan time)
