@@ -42,7 +42,7 @@ namespace DORMEVEL.WinForms
         public HashSet<string> ExtExclusions { get; } = new(StringComparer.OrdinalIgnoreCase)
         { ".tmp",".log",".bak",".iso",".cab",".msi",".zip",".rar",".7z",".mp4",".mp3",".avi",".jpg",".png" };
 
-        public string QuarantineDir { get; set; } = @"C:\ProgramData\EltavikAV\Quarantine";
+        public string QuarantineDir { get; set; } = QuarantineFolder;
         public TimeSpan Debounce { get; set; } = TimeSpan.FromMilliseconds(600);
         public bool WebProtectionEnabled { get; private set; } = true;
         public event Action<bool>? OnWebProtectionChanged;
@@ -464,28 +464,28 @@ namespace DORMEVEL.WinForms
             string normalizedPath = path.Trim();
             string fileName = Path.GetFileName(normalizedPath);
 
-            foreach (var ex in _excludedPaths)
+            foreach (var excluded in _excludedPaths)
             {
-                if (string.IsNullOrWhiteSpace(ex)) continue;
+                if (string.IsNullOrWhiteSpace(excluded)) continue;
 
                 // Exact absolute path match
-                if (string.Equals(normalizedPath, ex, StringComparison.OrdinalIgnoreCase)) return true;
+                if (string.Equals(normalizedPath, excluded, StringComparison.OrdinalIgnoreCase)) return true;
 
                 // Directory prefix match (excluded path is a folder)
-                string exWithSlash = ex.TrimEnd('\\') + "\\";
-                if (normalizedPath.StartsWith(exWithSlash, StringComparison.OrdinalIgnoreCase)) return true;
+                string excludedWithSlash = excluded.TrimEnd('\\') + "\\";
+                if (normalizedPath.StartsWith(excludedWithSlash, StringComparison.OrdinalIgnoreCase)) return true;
 
                 // Simple filename match
-                if (string.Equals(fileName, ex, StringComparison.OrdinalIgnoreCase)) return true;
+                if (string.Equals(fileName, excluded, StringComparison.OrdinalIgnoreCase)) return true;
 
                 // Same filename: compare resolved full paths
-                if (string.Equals(fileName, Path.GetFileName(ex), StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(fileName, Path.GetFileName(excluded), StringComparison.OrdinalIgnoreCase))
                 {
                     try
                     {
-                        string fullA = Path.GetFullPath(normalizedPath);
-                        string fullEx = Path.GetFullPath(ex);
-                        if (string.Equals(fullA, fullEx, StringComparison.OrdinalIgnoreCase)) return true;
+                        string fullPath = Path.GetFullPath(normalizedPath);
+                        string fullExcluded = Path.GetFullPath(excluded);
+                        if (string.Equals(fullPath, fullExcluded, StringComparison.OrdinalIgnoreCase)) return true;
                     }
                     catch { }
                 }
