@@ -141,13 +141,13 @@ namespace DORMEVEL.WinForms
 
             lblQuarantinedCount.Text = qCount.ToString();
             lblThreatsCount.Text = (3 + qCount).ToString();
-            lblScannedCount.Text = 665.ToString();
+            lblScannedCount.Text = "665";
 
             // Generate realistic mock historical data
             var mockHistory = new List<HistoryDto>();
             int[] scans = new[] { 120, 145, 130, 160, 110 };
             int[] threats = new[] { 2, 0, 1, 0, qCount };
-            int[] qts = new[] { 1, 0, 1, 0, qCount };
+            int[] quarantines = new[] { 1, 0, 1, 0, qCount };
 
             for (int i = 4; i >= 0; i--)
             {
@@ -157,7 +157,7 @@ namespace DORMEVEL.WinForms
                     date = DateTime.Now.AddDays(-i).ToString("MMM dd"),
                     threats = threats[idx],
                     scanned = scans[idx],
-                    quarantined = qts[idx]
+                    quarantined = quarantines[idx]
                 });
             }
 
@@ -177,7 +177,7 @@ namespace DORMEVEL.WinForms
                 history = new List<HistoryDto>();
                 int[] scans = new[] { 120, 145, 130, 160, 110 };
                 int[] threats = new[] { 2, 0, 1, 0, qCount };
-                int[] qts = new[] { 1, 0, 1, 0, qCount };
+                int[] quarantines = new[] { 1, 0, 1, 0, qCount };
                 for (int i = 4; i >= 0; i--)
                 {
                     int idx = 4 - i;
@@ -186,7 +186,7 @@ namespace DORMEVEL.WinForms
                         date = DateTime.Now.AddDays(-i).ToString("MMM dd"),
                         threats = threats[idx],
                         scanned = scans[idx],
-                        quarantined = qts[idx]
+                        quarantined = quarantines[idx]
                     });
                 }
             }
@@ -530,11 +530,11 @@ namespace DORMEVEL.WinForms
             {
                 if (cat.Key.ToString() == "💻  Device")
                 {
-                    foreach (var f2 in cat)
+                    foreach (var setting in cat)
                     {
-                        if (f2.FeatureName == "Real-Time Scanning")
+                        if (setting.FeatureName == "Real-Time Scanning")
                         {
-                            rtStatus = f2.Status;
+                            rtStatus = setting.Status;
                             break;
                         }
                     }
