@@ -363,13 +363,12 @@ namespace DORMEVEL.WinForms
         {
             if (string.IsNullOrWhiteSpace(folderPath) || !Directory.Exists(folderPath)) return;
 
-            var enumOptions = SearchOption.AllDirectories;
             string[] files;
             try
             {
                 // The file list is taken once, up front, so totalFiles stays fixed for progress.
                 // Files created afterwards are not shredded.
-                files = Directory.GetFiles(folderPath, "*", enumOptions);
+                files = Directory.GetFiles(folderPath, "*", SearchOption.AllDirectories);
             }
             catch (Exception ex)
             {
@@ -553,10 +552,10 @@ namespace DORMEVEL.WinForms
                 {
                     Environment.GetFolderPath(Environment.SpecialFolder.System),
                     Environment.GetFolderPath(Environment.SpecialFolder.Windows),
-                    Path.GetPathRoot(Environment.SystemDirectory + "/"),
-                    Path.Combine(Path.GetPathRoot(Environment.SystemDirectory + "/"), "Program Files"),
-                    Path.Combine(Path.GetPathRoot(Environment.SystemDirectory + "/"), "Program Files (x86)"),
-                    Path.Combine(Path.GetPathRoot(Environment.SystemDirectory + "/"), "ProgramData")
+                    systemRoot,
+                    Path.Combine(systemRoot, "Program Files"),
+                    Path.Combine(systemRoot, "Program Files (x86)"),
+                    Path.Combine(systemRoot, "ProgramData")
                 };
 
                 // The drive root itself is protected, but not everything beneath it
