@@ -2104,10 +2104,10 @@ namespace DORMEVEL.WinForms
                 lblDb.Text = "Definitions: " + (string.IsNullOrWhiteSpace(stats) ? "(STATS not available)" : stats);
 
                 
-                var ver = Path.Combine(_dbDir, "VERSION.txt");
-                if (File.Exists(ver))
+                var versionFile = Path.Combine(_dbDir, "VERSION.txt");
+                if (File.Exists(versionFile))
                 {
-                    var last = File.ReadAllLines(ver).LastOrDefault();
+                    var last = File.ReadAllLines(versionFile).LastOrDefault();
                     if (!string.IsNullOrWhiteSpace(last))
                         AppendLog("VERSION.txt → " + last);
                 }
@@ -2159,8 +2159,7 @@ namespace DORMEVEL.WinForms
                 Directory.CreateDirectory(logDir);
                 var logFile = Path.Combine(logDir, "client.log");
 
-                var line2 = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {line}";
-                File.AppendAllText(logFile, line2 + Environment.NewLine);
+                File.AppendAllText(logFile, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {line}" + Environment.NewLine);
             }
             catch { }
             if (this.IsDisposed) return;
@@ -2517,7 +2516,7 @@ namespace DORMEVEL.WinForms
             // 
             // pnlMain
             // 
-            this.pnlMain.BorderColor = Color.FromArgb(226, 232, 240); // BorderLight
+            this.pnlMain.BorderColor = BorderLight;
             this.pnlMain.BorderRadius = 12;
             this.pnlMain.BorderThickness = 1;
             this.pnlMain.Location = new System.Drawing.Point(65, 55);
@@ -2969,14 +2968,14 @@ namespace DORMEVEL.WinForms
                 lbl.MouseEnter += Row_MouseEnter;
                 lbl.MouseLeave += Row_MouseLeave;
 
-                rowPanel.MouseEnter += (s2, e2) =>
+                rowPanel.MouseEnter += (s, e) =>
                 {
-                    ((Panel)s2).BackColor = BgDarkHover;
+                    ((Panel)s).BackColor = BgDarkHover;
                     lbl.ForeColor = TextLight;
                 };
-                rowPanel.MouseLeave += (s2, e2) =>
+                rowPanel.MouseLeave += (s, e) =>
                 {
-                    ((Panel)s2).BackColor = BgDark;
+                    ((Panel)s).BackColor = BgDark;
                     lbl.ForeColor = TextSecondary;
                 };
 
@@ -3097,7 +3096,7 @@ namespace DORMEVEL.WinForms
             }
         }
 
-        public void PageCall(UserControl sender)
+        public void PageCall(UserControl page)
         {
             // Hide both default panels
             panelDashboard.Visible = false;
@@ -3117,24 +3116,24 @@ namespace DORMEVEL.WinForms
             }
 
             // Add new user control
-            sender.Size = new Size(1035, 645);
-            sender.Location = new Point(0, 0);
-            sender.BackColor = BgLight;
-            pnlMain.Controls.Add(sender);
-            sender.Show();
+            page.Size = new Size(1035, 645);
+            page.Location = new Point(0, 0);
+            page.BackColor = BgLight;
+            pnlMain.Controls.Add(page);
+            page.Show();
 
             // Collapse sidebar
             CollapseLeftMenu();
         }
 
-        public void PageCalls(UserControl sender)
+        public void PageCalls(UserControl page)
         {
             // Add new user control
-            sender.Size = new Size(1035, 645);
-            sender.Location = new Point(0, 0);
-            sender.BackColor = BgLight;
-            pnlMain.Controls.Add(sender);
-            sender.Show();
+            page.Size = new Size(1035, 645);
+            page.Location = new Point(0, 0);
+            page.BackColor = BgLight;
+            pnlMain.Controls.Add(page);
+            page.Show();
         }
 
         private void SidebarButton_Click(object? sender, EventArgs e) => SliderMenuClick(sender);
@@ -3338,7 +3337,7 @@ namespace DORMEVEL.WinForms
 
             if (ctrl is Control)
             {
-                string feature = (ctrl as Control)!.Tag as string;
+                string feature = ctrl.Tag as string;
 
                 if (feature != null)
                 {
@@ -3410,12 +3409,12 @@ namespace DORMEVEL.WinForms
                 parentPnl.GradientMode = System.Drawing.Drawing2D.LinearGradientMode.Horizontal;
                 parentPnl.Invalidate();
             }
-            else if (sender is RoundButton btn && btn.Parent is RoundedPanel hPnl)
+            else if (sender is RoundButton btn && btn.Parent is RoundedPanel btnParentPnl)
             {
-                hPnl.GradientStartColor = RowGradientStart;
-                hPnl.GradientEndColor = RowGradientEnd;
-                hPnl.GradientMode = System.Drawing.Drawing2D.LinearGradientMode.Horizontal;
-                hPnl.Invalidate();
+                btnParentPnl.GradientStartColor = RowGradientStart;
+                btnParentPnl.GradientEndColor = RowGradientEnd;
+                btnParentPnl.GradientMode = System.Drawing.Drawing2D.LinearGradientMode.Horizontal;
+                btnParentPnl.Invalidate();
                 btn.FlatAppearance.BorderSize = 0;
             }
         }
@@ -3436,12 +3435,12 @@ namespace DORMEVEL.WinForms
                 parentPnl.GradientMode = System.Drawing.Drawing2D.LinearGradientMode.Horizontal;
                 parentPnl.Invalidate();
             }
-            else if (sender is RoundButton btn && btn.Parent is RoundedPanel hPnl)
+            else if (sender is RoundButton btn && btn.Parent is RoundedPanel btnParentPnl)
             {
-                hPnl.GradientStartColor = RowHoverStart;
-                hPnl.GradientEndColor = RowHoverEnd;
-                hPnl.GradientMode = System.Drawing.Drawing2D.LinearGradientMode.Horizontal;
-                hPnl.Invalidate();
+                btnParentPnl.GradientStartColor = RowHoverStart;
+                btnParentPnl.GradientEndColor = RowHoverEnd;
+                btnParentPnl.GradientMode = System.Drawing.Drawing2D.LinearGradientMode.Horizontal;
+                btnParentPnl.Invalidate();
                 btn.FlatAppearance.BorderSize = 0;
             }
         }
