@@ -44,39 +44,39 @@ public static class InternetOptionsManager
             if (root == null)
                 return sites;
 
-            foreach (var tld in root.GetSubKeyNames())
+            foreach (var baseDomain in root.GetSubKeyNames())
             {
-                using (var tldKey = root.OpenSubKey(tld))
+                using (var baseKey = root.OpenSubKey(baseDomain))
                 {
-                    if (tldKey == null) continue;
-                    object rootZone = tldKey.GetValue("");
-                    if (rootZone is int z2 && z2 == zoneId)
+                    if (baseKey == null) continue;
+                    object rootZone = baseKey.GetValue("");
+                    if (rootZone is int rootZoneId && rootZoneId == zoneId)
                     {
-                        sites.Add(tld);
+                        sites.Add(baseDomain);
                     }
 
 
-                    foreach (var valueName in tldKey.GetValueNames())
+                    foreach (var valueName in baseKey.GetValueNames())
                     {
-                        object val = tldKey.GetValue(valueName);
+                        object val = baseKey.GetValue(valueName);
                         if (val is int intVal && intVal == zoneId)
                         {
-                            sites.Add(tld);
+                            sites.Add(baseDomain);
                         }
                     }
 
-                    foreach (var sub in tldKey.GetSubKeyNames())
+                    foreach (var sub in baseKey.GetSubKeyNames())
                     {
-                        using (var subKey = tldKey.OpenSubKey(sub))
+                        using (var subKey = baseKey.OpenSubKey(sub))
                         {
                             if (subKey == null) continue;
 
                             object subRootZone = subKey.GetValue("");
-                            if (subRootZone is int z3 && z3 == zoneId)
+                            if (subRootZone is int subRootZoneId && subRootZoneId == zoneId)
                             {
                                 // A child key's name is prefixed to its parent, so "music" under
                                 // "youtube.com" gives "music.youtube.com".
-                                sites.Add($"{sub}.{tld}");
+                                sites.Add($"{sub}.{baseDomain}");
                             }
 
                             foreach (var valueName in subKey.GetValueNames())
@@ -84,7 +84,7 @@ public static class InternetOptionsManager
                                 object val = subKey.GetValue(valueName);
                                 if (val is int intVal && intVal == zoneId)
                                 {
-                                    sites.Add($"{sub}.{tld}");
+                                    sites.Add($"{sub}.{baseDomain}");
                                 }
                             }
                         }
