@@ -64,12 +64,12 @@ namespace DORMEVEL.WinForms
                 lblDb.Text = "Definitions: " + (string.IsNullOrWhiteSpace(statsLine) ? "(STATS not available)" : statsLine);
 
                 // Optional: show VERSION.txt from DB dir if present
-                var vtxt = Path.Combine(_dbDir, "VERSION.txt");
-                if (File.Exists(vtxt))
+                var versionFile = Path.Combine(_dbDir, "VERSION.txt");
+                if (File.Exists(versionFile))
                 {
                     // An empty file gives no lines, so LastOrDefault returns null and nothing is
                     // logged.
-                    var line = File.ReadAllLines(vtxt).LastOrDefault();
+                    var line = File.ReadAllLines(versionFile).LastOrDefault();
                     if (!string.IsNullOrWhiteSpace(line))
                         AppendLog("VERSION.txt → " + line);
                 }
@@ -209,10 +209,10 @@ namespace DORMEVEL.WinForms
                 btnUpdate = new Button() { Text = "Update", Location = new Point(24, 120), Size = new Size(110, 27) };
                 btnRefresh = new Button() { Text = "Refresh Info", Location = new Point(140, 120), Size = new Size(126, 27) };
                 btnStartClamd = new Button() { Text = "Start Clamd", Location = new Point(272, 120), Size = new Size(106, 27) };
-                var x = new Label() { Text = @"clamd.exe --config-file=""C:\ProgramData\Eltavik\SEM\freshclam.conf"" --foreground --debug", Location = new Point(27, 216), AutoSize = true };
+                var lblClamdCommand = new Label() { Text = @"clamd.exe --config-file=""C:\ProgramData\Eltavik\SEM\freshclam.conf"" --foreground --debug", Location = new Point(27, 216), AutoSize = true };
                 panelDashboard.Controls.AddRange(new Control[]
                 {
-                    lblEngine, lblDb, btnUpdate, btnRefresh, btnStartClamd,x
+                    lblEngine, lblDb, btnUpdate, btnRefresh, btnStartClamd, lblClamdCommand
                 });
                 btnUpdate.Click += this.btnUpdate_Click;
                 btnRefresh.Click += this.btnRefresh_Click;
