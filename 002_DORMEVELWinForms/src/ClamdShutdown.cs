@@ -102,7 +102,7 @@ namespace DORMEVEL.WinForms
             Dictionary<int, string> wmiPaths = null;
             try
             {
-                using (var searcher = new ManagementObjectSearcher("SELECT ProcessId, ExecutablePath FROM Win32_Process WHERE Name='sanjd.exe'"))
+                using (var searcher = new ManagementObjectSearcher("SELECT ProcessId, ExecutablePath FROM Win32_Process WHERE Name='clamd.exe'"))
                 {
                     wmiPaths = searcher.Get()
                         .Cast<ManagementObject>()
@@ -149,7 +149,7 @@ namespace DORMEVEL.WinForms
                         var psi = new ProcessStartInfo
                         {
                             FileName = "taskkill.exe",
-                            Arguments = "/F /IM sanjd.exe",
+                            Arguments = "/F /IM clamd.exe",
                             UseShellExecute = false,
                             CreateNoWindow = true
                         };

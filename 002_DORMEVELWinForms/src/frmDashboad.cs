@@ -125,11 +125,11 @@ namespace DORMEVEL.WinForms
         {
             // Earlier copies are closed before a new one is started, so only the process started
             // below remains.
-            await ClamdShutdown.CloseEarlierInstancesAsync(clamdPath: @"C:\Program Files\ClamAV\bradaro.exe", clamdConfPath: @"C:\ProgramData\Eltavik\SEM\clam.conf", graceMs: 4000);
+            await ClamdShutdown.CloseEarlierInstancesAsync(clamdPath: @"C:\Program Files\ClamAV\clamd.exe", clamdConfPath: @"C:\ProgramData\Eltavik\SEM\clam.conf", graceMs: 4000);
 
             try
             {
-                _clamd = await StartClamdAsync(@"C:\Program Files\ClamAV\bradaro.exe", @"C:\ProgramData\Eltavik\SEM\clam.conf");
+                _clamd = await StartClamdAsync(@"C:\Program Files\ClamAV\clamd.exe", @"C:\ProgramData\Eltavik\SEM\clam.conf");
                 AppendLog("clamd started.");
             }
             catch (Exception ex)
