@@ -8,12 +8,7 @@ namespace DORMEVEL.WinForms.Helper
 {
     public static class KnownFolders
     {
-        /// <summary>
-        /// Downloads and DownloadsFolderGuid hold the same value.
-        /// </summary>
         public static readonly Guid Downloads = new Guid("374DE290-123F-4565-9164-39C4925E467B");
-
-        private static readonly Guid DownloadsFolderGuid = new Guid("374DE290-123F-4565-9164-39C4925E467B");
 
         [DllImport("shell32.dll")]
         private static extern int SHGetKnownFolderPath([MarshalAs(UnmanagedType.LPStruct)] Guid rfid, uint dwFlags, IntPtr hToken, out IntPtr ppszPath);
@@ -24,7 +19,7 @@ namespace DORMEVEL.WinForms.Helper
         public static string GetDownloadsFolder()
         {
             IntPtr pszPath;
-            SHGetKnownFolderPath(DownloadsFolderGuid, 0, IntPtr.Zero, out pszPath);
+            SHGetKnownFolderPath(Downloads, 0, IntPtr.Zero, out pszPath);
 
             string folderPath = Marshal.PtrToStringUni(pszPath);
             // The string is copied into managed memory first, then the shell-allocated buffer is
