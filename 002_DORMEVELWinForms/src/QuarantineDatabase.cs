@@ -174,8 +174,7 @@ public static class QuarantineDatabase
                     {
                         // When parsing fails, TryParse sets parsedDate to DateTime.MinValue, so an
                         // unreadable value reads as MinValue, not the current time.
-                        DateTime parsedDate = DateTime.Now;
-                        DateTime.TryParse(reader["QuarantinedAt"]?.ToString(), out parsedDate);
+                        DateTime.TryParse(reader["QuarantinedAt"]?.ToString(), out DateTime parsedDate);
 
                         items.Add(new QuarantineItem
                         {
