@@ -1,4 +1,3 @@
-#pragma warning disable CS0442
 namespace DORMEVEL.WinForms
 {
     static class ApplicationConfiguration

@@ -10,7 +10,7 @@ namespace DORMEVEL.WinForms.Helper
         const int ACCENT_ENABLE_BLURBEHIND = 3;
         const int ACCENT_ENABLE_GRADIENT = 1;
         const int ACCENT_DISABLED = 0;
-        const int WINDOW_COMPOSITION_ATTRIBUTE = 19;
+        const int WCA_ACCENT_POLICY = 19;
 
         /// <summary>
         /// Sequential layout of four ints, 16 bytes. Field order must match what the native call
@@ -55,7 +55,7 @@ namespace DORMEVEL.WinForms.Helper
 
                 var data = new WindowCompositionAttributeData
                 {
-                    Attribute = WINDOW_COMPOSITION_ATTRIBUTE,
+                    Attribute = WCA_ACCENT_POLICY,
                     SizeOfData = sizeOfData,
                     Data = Marshal.AllocHGlobal(sizeOfData)
                 };
@@ -85,7 +85,7 @@ namespace DORMEVEL.WinForms.Helper
 
             var data = new WindowCompositionAttributeData
             {
-                Attribute = WINDOW_COMPOSITION_ATTRIBUTE,
+                Attribute = WCA_ACCENT_POLICY,
                 SizeOfData = sizeOfData,
                 Data = Marshal.AllocHGlobal(sizeOfData)
             };
