@@ -48,9 +48,6 @@ namespace DORMEVEL.WinForms
 
             lblStatus.Text = "Ready";
 
-            // -------------------------------------------------------
-            // Restore UI Layout to match high-quality Exclusions View
-            // -------------------------------------------------------
             // Hide legacy or unneeded scanner, host, and log sections
             groupBoxScanner.Visible = false;
             groupBoxHosts.Visible = false;
@@ -88,7 +85,7 @@ namespace DORMEVEL.WinForms
             splitContainerMain.Location = new Point(20, 85);
             splitContainerMain.Size = new Size(this.Width - 40, this.Height - 110);
 
-            // Configure consistent exclusions list UI matching frmExclusions.cs
+            // The trusted and blocked lists fill the page
             groupBoxLists.Dock = DockStyle.Fill;
             groupBoxLists.Text = "";
             groupBoxLists.FlatStyle = FlatStyle.Flat;
