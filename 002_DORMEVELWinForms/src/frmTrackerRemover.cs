@@ -461,8 +461,8 @@ private void InitializeAutoScanTimer()
             var root = doc.Root;
             // A missing or invalid Enabled counts as off. A missing NextScan, as in the file
             // written when turning off, becomes now.
-            bool enabled = bool.TryParse(root.Element("Enabled")?.Value, out bool _enabled) && _enabled;
-            DateTime nextScan = DateTime.TryParse(root.Element("NextScan")?.Value, out DateTime _next) ? _next : DateTime.Now;
+            bool enabled = bool.TryParse(root.Element("Enabled")?.Value, out bool parsedEnabled) && parsedEnabled;
+            DateTime nextScan = DateTime.TryParse(root.Element("NextScan")?.Value, out DateTime parsedNext) ? parsedNext : DateTime.Now;
             string scheduleType = root.Element("ScheduleType")?.Value ?? "Custom";
 
             // UI Initialization
