@@ -80,6 +80,7 @@ namespace DORMEVEL.Tests
                 System.Threading.Thread.Sleep(6000);
                 Assert.True(File.Exists(threat));
                 Assert.False(Ui.Run(() => main.RealtimeEnabled));
+                TestEnv.ClamdSteady();
                 Ui.Run(() => Item("Resume Protection").PerformClick());
                 Ui.Until(() => !File.Exists(threat) && main.RealtimeEnabled, "protection back on, catching the file");
                 Assert.Equal("Pause Protection", Ui.Run(() => Item("Pause Protection").Text));

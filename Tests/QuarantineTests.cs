@@ -58,6 +58,7 @@ namespace DORMEVEL.Tests
             Ui.Until(() => main.RealtimeEnabled, "protection on");
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
             string caught = Path.Combine(desktop, "caught-" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".com");
+            TestEnv.ClamdSteady();
             File.WriteAllText(caught, TestEnv.Eicar);
             Ui.Until(() => QuarantineDatabase.GetAllItems().Any(i => i.OriginalLocation == caught), "the guard to quarantine the file");
             page = Ui.Run(() =>

@@ -33,6 +33,7 @@ namespace DORMEVEL.Tests
         {
             var main = App.Main;
             Ui.Until(() => main.RealtimeEnabled, "protection on");
+            TestEnv.ClamdSteady();
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop), id = Guid.NewGuid().ToString("N").Substring(0, 6);
             string infected = Path.Combine(desktop, $"invoice-{id}.txt"), bokbot = Path.Combine(desktop, $"notes-{id}.txt"), letter = Path.Combine(desktop, $"letter-{id}.txt");
             var output = new StringWriter();
@@ -129,6 +130,7 @@ namespace DORMEVEL.Tests
             Ui.ChooseFile(excluded);
             Ui.Until(() => File.Exists(@"C:\ProgramData\EltavikAV/ExcludedFiles.xml") && File.ReadAllText(@"C:\ProgramData\EltavikAV/ExcludedFiles.xml").Contains(excluded), "the exclusion saved");
 
+            TestEnv.ClamdSteady();
             File.WriteAllText(excluded, TestEnv.Eicar);
             string other = Path.Combine(desktop, "other-" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".exe");
             File.WriteAllText(other, TestEnv.Eicar);

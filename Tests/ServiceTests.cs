@@ -30,6 +30,7 @@ namespace DORMEVEL.Tests
         public void A_clamd_stop_request_stops_clamd()
         {
             const string stop = @"C:\ProgramData\DORMEVEL\commands\clamd_stop.txt";
+            TestEnv.ClamdSteady();
             int before = Process.GetProcessesByName("clamd").Single().Id;
             const string log = @"C:\DORMEVEL\service.log";
             int seen = File.Exists(log) ? File.ReadAllLines(log).Length : 0;
@@ -42,8 +43,7 @@ namespace DORMEVEL.Tests
             }, "the service to take the request");
             Assert.False(TestEnv.Running(before));
             // test.sh keeps clamd as a service would and starts it again.
-            var clamd = new DORMEVEL.WinForms.Core.ClamAvClient("127.0.0.1", 3311);
-            Ui.Until(() => Task.Run(() => clamd.GetVersionInfoAsync()).ContinueWith(t => !t.IsFaulted).Result, "clamd back", 60000);
+            TestEnv.ClamdSteady();
         }
     }
 }

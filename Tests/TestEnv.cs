@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -51,6 +53,20 @@ namespace DORMEVEL.Tests
             string dir = Path.Combine(Path.GetTempPath(), "dormevel-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+
+        /// <summary>
+        /// While protection is off and nothing scans, the program asks the service to stop clamd, and test.sh
+        /// starts it again: a stop takes about seven seconds and leaves clamd down twice. This waits until no
+        /// stop is asked for or under way and clamd answers, before a file is written for clamd to judge.
+        /// </summary>
+        public static void ClamdSteady()
+        {
+            const string stop = @"C:\ProgramData\DORMEVEL\commands\clamd_stop.txt", log = @"C:\DORMEVEL\service.log";
+            var clamd = new DORMEVEL.WinForms.Core.ClamAvClient("127.0.0.1", 3311);
+            Ui.Until(() => !File.Exists(stop)
+                && !(File.Exists(log) && File.ReadLines(log).Where(l => l.EndsWith(" clamd stop")).Any(l => DateTime.ParseExact(l.Substring(0, 19), "yyyy-MM-dd HH:mm:ss", null) > DateTime.Now.AddSeconds(-6)))
+                && Task.Run(() => clamd.GetVersionInfoAsync()).ContinueWith(t => !t.IsFaulted).Result, "clamd steady", 60000);
         }
 
         public static bool Running(int pid)
